@@ -1,0 +1,36 @@
+using Plugin.Media;
+using Plugin.Media.Abstractions;
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using Xamarin.Forms;
+
+using MelsaTix.Services.ElroTixAPI;
+using MelsaTix.Model;
+using MelsaTix.Helpers;
+using MelsaTix.ViewModel;
+using MelsaTix.ViewModel.Deprecated;
+
+namespace MelsaTix.ViewPages
+{
+    public partial class SendMessageToDispatchPage : ContentPage
+    {
+        
+        public SendMessageToDispatchPage()
+        {
+            try
+            {
+                InitializeComponent();
+
+                BindingContext = new SendMessageToDispatchPageViewModel();
+            }
+            catch (Exception ex)
+            {
+             
+            }
+        }
+    }
+
+   
+    
+}

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace MelsaTix
+{
+    public partial class MelsaTixPage : ContentPage
+	{
+		public MelsaTixPage ()
+		{
+			InitializeComponent ();
+		}
+	}
+}

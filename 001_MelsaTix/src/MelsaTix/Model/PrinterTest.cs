@@ -1,0 +1,14 @@
+using DraviLin;
+using DraviLin.DataStore;
+
+namespace DraviLin.Model
+{
+    public class PrinterTest
+    {
+        public PrinterTest ()
+        {
+            BarCode = "";
+        }
+        public string BarCode { get; set;  }
+    }
+}

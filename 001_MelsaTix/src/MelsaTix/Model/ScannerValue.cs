@@ -1,0 +1,10 @@
+namespace DraviLin.Model
+{
+    public class ScannerValue
+    {
+        public string Value { get; set; }
+        public ScannerValue()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Xamarin.Forms;
+namespace MelsaTix.Renderer
+{
+    public class BorderLessEntry : Entry
+    {
+    }
+}

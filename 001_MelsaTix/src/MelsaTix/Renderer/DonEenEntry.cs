@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace MelsaTix.Renderer
+{
+    public class DoneOptionEntry : Entry
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace TalnoVio.Mobile.Shared.MD.Model
+{
+    class sfColor
+    {
+    }
+}

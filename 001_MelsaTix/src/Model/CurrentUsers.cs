@@ -1,0 +1,9 @@
+namespace DraviLin.Model
+{
+    public class CurrentUsers
+    {
+        public CurrentUsers()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using DraviLin.Model;
+using System;
+
+namespace DraviLin.DataStore
+{
+    [Obsolete]
+    public class OrderStore
+    {
+    }
+}

@@ -1,0 +1,503 @@
+using MelsaTix.CustomControl;
+using MelsaTix.Behaviors;
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+
+using Acr.UserDialogs;
+using Rg.Plugins.Popup.Extensions;
+using MelsaTix.Utility;
+using MelsaTix.ViewModel;
+using DraviLin.BusinessRules;
+using DraviLin.Model;
+using DraviLin.Services;
+using DraviLin.Database.Managers;
+using DraviLin.Resources;
+using DraviLin.Configuration;
+using Xamarin.Forms;
+using Xamarin.Forms.Maps;
+using Color = Xamarin.Forms.Color;
+using DraviLin.Database;
+using System.Runtime.CompilerServices;
+
+namespace MelsaTix.ViewPages.OrderPages
+{
+    public partial class AllOrderPage : ContentPage, IManifestPage
+    {
+        private OpenOrderPageViewModel objOpenOrderPageView;
+        private bool StopsTapped;
+        private bool LocationsTapped;
+        private bool MapTapped;
+        private bool OrdersTapped = true;
+        private bool isScanner = false;
+        private DateTime lastTextChanged;
+
+        private Color EnableStackColor = Xamarin.Forms.Color.FromHex("#1a5280");
+        private Color EnableButtonTextColor = Xamarin.Forms.Color.FromHex("#ffffff");
+        private Color EnableBoxviewColor = Xamarin.Forms.Color.FromHex("#ffffff");
+        private Color DisableStackColor = Xamarin.Forms.Color.FromHex("#ffffff");
+        private Color DisableButtonTextColor = Xamarin.Forms.Color.FromHex("#1a5280");
+        private Color DisableBoxviewColor = Xamarin.Forms.Color.FromHex("#1a5280");
+
+        public AllOrderPage()
+        {
+            InitializeComponent();
+            SetupPage();
+        }
+
+        private void SetupPage()
+        {
+            if (objOpenOrderPageView == null)
+                BindingContext = objOpenOrderPageView = new OpenOrderPageViewModel();
+
+            OrderListview.IsVisible = true;
+            MyMap.IsVisible = false;
+
+            AlternateView.IsVisible = false;
+            DefaultView.IsVisible = true;
+            MoreOptionPopup.IsVisible = false;
+
+            //orderid stack start
+            OrdersStack.BackgroundColor = EnableStackColor;
+            OrdersButton.TextColor = EnableButtonTextColor;
+            OrdersBoxview.Color = EnableBoxviewColor;
+            //stops stack
+            StopsStack.BackgroundColor = LocationsStack.BackgroundColor = MapStack.BackgroundColor = DisableStackColor;
+            StopsButton.TextColor = LocationsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
+            StopsBoxView.Color = LocationBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
+        }
+
+        public async Task RefreshManifest()
+        {
+            await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadIfNeeded);
+        }
+
+
+        public async Task RefreshManifestStatusChange()
+        {
+            await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DonwnloadNone);
+        }
+
+
+        protected override bool OnBackButtonPressed()
+        {
+            return base.OnBackButtonPressed();
+        }
+
+        protected override void OnDisappearing()
+        {
+            objOpenOrderPageView.ScannerRelease();
+            MessagingCenter.Unsubscribe<DraviLin.Model.NotificationMessage>(this, "NEW");
+        }
+
+        protected override void OnAppearing()
+        {
+            objOpenOrderPageView.ScannerSetup();
+            MessagingCenter.Instance.Subscribe<DraviLin.Model.NotificationMessage>(this, "NEW", message =>
+            {
+                if (message != null)
+                {
+                    objOpenOrderPageView.SubscribeHandleNewTextMessage(message);
+                }
+            });            
+        }
+
+        //orderid 
+        private async void OrdersButton_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                UserDialogs.Instance.ShowLoading();
+                OrderListview.IsVisible = true;
+                MyMap.IsVisible = false;
+
+
+                OrdersStack.BackgroundColor = EnableStackColor;
+                OrdersButton.TextColor = EnableButtonTextColor;
+                OrdersBoxview.Color = EnableBoxviewColor;
+
+                StopsStack.BackgroundColor = LocationsStack.BackgroundColor = MapStack.BackgroundColor = DisableStackColor;
+                StopsButton.TextColor = LocationsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
+                StopsBoxView.Color = LocationBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
+
+                await objOpenOrderPageView.OrdersFunction();
+
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception exception)
+            {
+                UserDialogs.Instance.Alert(exception.Message, "OrdersClicked", "OK");
+            }
+        }
+
+        //stops
+        private async void StopsButton_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+
+
+                UserDialogs.Instance.ShowLoading();
+
+                OrderListview.IsVisible = true;
+                MyMap.IsVisible = false;
+
+                StopsStack.BackgroundColor = EnableStackColor;
+                StopsButton.TextColor = EnableButtonTextColor;
+                StopsBoxView.Color = EnableBoxviewColor;
+
+                OrdersStack.BackgroundColor = LocationsStack.BackgroundColor = MapStack.BackgroundColor = DisableStackColor;
+                OrdersButton.TextColor = LocationsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
+                OrdersBoxview.Color = LocationBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
+
+
+                await objOpenOrderPageView.StopsFunction();
+
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception exception)
+            {
+                UserDialogs.Instance.Alert(exception.Message, "StopsClicked", "OK");
+            }
+        }
+
+        //location
+        private async void LocationsButton_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+
+                UserDialogs.Instance.ShowLoading();
+
+                OrderListview.IsVisible = true;
+                MyMap.IsVisible = false;
+
+                LocationsStack.BackgroundColor = EnableStackColor;
+                LocationsButton.TextColor = EnableButtonTextColor;
+                LocationBoxView.Color = EnableBoxviewColor;
+
+                OrdersStack.BackgroundColor = StopsStack.BackgroundColor = MapStack.BackgroundColor = DisableStackColor;
+                OrdersButton.TextColor = StopsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
+                OrdersBoxview.Color = StopsBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
+
+                await objOpenOrderPageView.LocationsFunction();
+
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception exception)
+            {
+                UserDialogs.Instance.Alert(exception.Message, "LocationsClicked", "OK");
+            }
+        }
+
+        //map
+        private async void MapButton_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                UserDialogs.Instance.ShowLoading();
+
+                System.Console.WriteLine("AllOrderPage calling GetManifest to display Maps");
+                await OrderService.Instance.GetManifest(ManifestType.Order, ManifestDownLoadTask.DonwnloadNone);
+
+                double MyLat = 45.030269;
+                double MyLng = -93.187507;
+
+
+                OrderListview.IsVisible = false;
+                MyMap.IsVisible = true;
+
+                MapStack.BackgroundColor = EnableStackColor;
+                MapButton.TextColor = EnableButtonTextColor;
+                MapBoxView.Color = EnableBoxviewColor;
+
+                OrdersStack.BackgroundColor = LocationsStack.BackgroundColor = StopsStack.BackgroundColor = DisableStackColor;
+                OrdersButton.TextColor = LocationsButton.TextColor = StopsButton.TextColor = DisableButtonTextColor;
+                OrdersBoxview.Color = LocationBoxView.Color = StopsBoxView.Color = DisableBoxviewColor;
+
+                GeoLocation currLatLng = DraviLin.Services.LocationService.Instance.LastLocation;
+                Xamarin.Forms.Maps.Position myposition;
+                if (currLatLng != null)
+                {
+                    myposition = new Position((double)currLatLng.Latitude, (double)currLatLng.Longitude);
+                }
+                else
+                {
+                    myposition = new Position(MyLat, MyLng);
+                }
+
+                GeoLocation rm = new GeoLocation()
+                {
+                    Latitude = (decimal)myposition.Latitude,
+                    Longitude = (decimal)myposition.Longitude,
+                    ContractorId = ""
+                };
+
+                Position ordersUL = myposition;
+                int ordersCount = 0;
+                decimal distance = 0;
+                foreach (IManifestItem order in objOpenOrderPageView.OrdersList)
+                {
+                    if (order.Latitude != 0)
+                    {
+
+                        decimal distanceFrom = rm.DistanceTo(order.Latitude, order.Longitude, "Miles");
+                        if (distanceFrom > distance)
+                        {
+                            distance = distanceFrom;
+                        }
+
+                        ordersCount += 1;
+
+                        Position orderPosition = new Position((double)order.Latitude, (double)order.Longitude);
+                        if (orderPosition.Latitude > ordersUL.Latitude || orderPosition.Longitude < ordersUL.Longitude)
+                        {
+                            ordersUL = orderPosition;
+                        }
+
+                        Pin orderPin = new Pin
+                        {
+                            Position = orderPosition,
+                            Type = PinType.Place,
+                            Label = $"{order.Sequence} {order.ManifestLine1} {order.ManifestStopTime}",
+                            Address = order.KeyValue
+                        };
+
+                        orderPin.Clicked += Pin_Clicked;
+                        MyMap.Pins.Add(orderPin);
+
+                    }
+                }
+
+                var searchRange = Convert.ToDouble(distance * (decimal)1.5);
+                MyMap.MoveToRegion(MapSpan.FromCenterAndRadius(myposition, Distance.FromMiles(searchRange)));
+
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception exception)
+            {
+                UserDialogs.Instance.HideLoading();
+                UserDialogs.Instance.Alert(exception.Message, "Map", "OK");
+            }
+        }
+
+        //maps map
+        private async void Pin_Clicked(object sender, EventArgs e)
+        {
+            Pin tapSender = sender as Pin;
+            var orderNumber = tapSender.Address;
+            string sfjob;
+
+            Order order = await OrderService.Instance.GetOrder(orderNumber);
+
+            if (order != null)
+            {
+                sfjob = order.OrderNumber + " " + order.MainLocation.ScheduledTime.ToString("HH:mm") + Environment.NewLine + order.MainLocation.Name + Environment.NewLine + order.MainLocation.Addr1.Trim() + " " + order.MainLocation.Addr2.Trim() + " " + Environment.NewLine + order.MainLocation.City.Trim();
+
+                await DisplayAlert($"Order: { orderNumber}", sfjob, "Open Order", "Close").ContinueWith(task =>
+                {
+                    if (task.Result)
+                    {
+                        Device.BeginInvokeOnMainThread(async () =>
+                        {
+                            await Navigation.PushAsync(new OrderDetailPage(order));
+                        });
+                    }
+                });
+            }
+        }
+
+
+
+        private void SearchImageDefault_Tapped(object sender, EventArgs e)
+        {
+            AlternateView.IsVisible = true;
+            DefaultView.IsVisible = false;
+        }
+
+        private void SortImageDefault_Tapped(object sender, EventArgs e)
+        {
+            var sfsortpage = new SortPopupPage();
+
+            sfsortpage.SortChanged += (o, os) =>
+            {
+                objOpenOrderPageView.ChangeSort(os.SortOrder);
+            };
+
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(sfsortpage);
+        }
+
+        private void MoreImageDefault_Tapped(object sender, EventArgs e)
+        {
+            if (MoreOptionPopup.IsVisible)
+            {
+                MoreOptionPopup.IsVisible = false;
+            }
+            else
+            {
+                MoreOptionPopup.IsVisible = true;
+            }
+        }
+
+        private async void Picker_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            var selectedItem = sender as Picker;
+            switch (selectedItem.SelectedItem.ToString())
+            {
+                case "Unaccepted":
+
+                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
+
+                    break;
+                case "Picks":
+
+                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Picks);
+
+                    break;
+                case "Drops":
+
+                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Drops);
+
+                    break;
+                default:
+                    AlternateView.IsVisible = false;
+                    DefaultView.IsVisible = true;
+                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.All);
+                    break;
+            }
+        }
+
+        private void MoreImageAlternate_Tapped(object sender, EventArgs e)
+        {
+            if (MoreOptionPopup.IsVisible)
+            {
+                MoreOptionPopup.IsVisible = false;
+            }
+            else
+            {
+                MoreOptionPopup.IsVisible = true;
+            }
+        }
+
+        //accept all
+        private async void AcceptAll_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadAcceptAll);
+
+            }
+            finally
+            {
+                MoreOptionPopup.IsVisible = false;
+            }
+        }
+
+        //search
+        private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            try
+            {
+                System.Console.WriteLine("***" + e.NewTextValue);
+                if (string.IsNullOrEmpty(e.OldTextValue) && !string.IsNullOrEmpty(e.NewTextValue))
+                {
+                    lastTextChanged = DateTime.Now;
+                }
+                else if (!string.IsNullOrEmpty(e.OldTextValue) && !string.IsNullOrEmpty(e.NewTextValue) && !isScanner)
+                {
+                    if ((DateTime.Now - lastTextChanged).TotalMilliseconds < 100)
+                    {
+                        System.Console.WriteLine("*** IS SCANNER");
+                        isScanner = true;
+                        Device.StartTimer(TimeSpan.FromSeconds(1), () =>
+                        {
+                            _ = Task.Run(async () =>
+                              {
+                                  //Process Scanned Text
+                                  var toProcess = searchBar.Text;
+                                  //Clear Search Text
+                                  searchBar.Text = "";
+
+                                  
+                                  {
+                                      System.Console.WriteLine("*** Process: " +  toProcess);
+                                      ProcessScanResult result = await objOpenOrderPageView.ProcessScan(toProcess);
+                                      if (result.NavigateTo != null)
+                                      {
+                                          await Navigation.PushAsync(new OrderDetailPage(result.NavigateTo));
+                                      }
+                                  }
+                              });
+                            return true;
+                        });
+                    }
+
+                    if (!isScanner)
+                    {
+                        await objOpenOrderPageView.SearchFilter(e.NewTextValue);
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine("***" + ex.ToString());
+            }
+        }
+
+        //optimize order
+        private async void OptimizeOrder_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadOptimize);
+            }
+            finally
+            {
+                MoreOptionPopup.IsVisible = false;
+            }
+        }
+
+        private async void ResetToDefault_Clicked(object sender, EventArgs e)
+        {
+            try
+            {
+                UserDialogs.Instance.ShowLoading();
+
+                StopPicker.SelectedIndex = 0;
+
+                SetupPage();
+
+                MoreOptionPopup.IsVisible = false;
+
+
+                UserDialogs.Instance.HideLoading();
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.HideLoading();
+                MoreOptionPopup.IsVisible = false;
+                await UserDialogs.Instance.AlertAsync(ex.Message, "Unhandled Exception", "OK");
+            }
+        }
+
+        private async void OrderListview_Refreshing(object sender, EventArgs e)
+        {
+            try
+            {
+                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadRefresh);
+                OrderListview.IsRefreshing = false;
+
+
+
+
+            }
+            catch (System.Exception ex)
+            {
+                OrderListview.IsRefreshing = false;
+                await UserDialogs.Instance.AlertAsync(ex.Message, "Refresh Error", "OK");
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using MelsaTix.DependencyService;
+using Xamarin.Essentials;
+using System.Threading.Tasks;
+
+namespace MelsaTix.Droid.DependencyServices
+{
+    public class AndroidTextToSpeech : ITextToSpeechService
+    {
+
+        public async Task SpeakAsync(string text)
+        {            
+            await TextToSpeech.SpeakAsync(text).ConfigureAwait(true);           
+        }
+    }
+}
