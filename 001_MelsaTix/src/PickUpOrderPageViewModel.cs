@@ -12,7 +12,7 @@ using ZXing.Net.Mobile.Forms;
 using ZXing.Mobile;
 using Acr.UserDialogs;
 using System.IO;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using DraviLin.DataStore;
 using MelsaTix.DependencyService;
 using Plugin.Media;
@@ -592,7 +592,7 @@ namespace MelsaTix.ViewModel
 			{
 				order.PickupRequest.Timestamp = DateTime.Now;
 				await orderService.PickupOrder(order.PickupRequest);
-				await HomePageViewModel.PopToManifest();
+				await HomePage.HomePageViewModel.PopToManifest();
 				UserDialogs.Instance.HideLoading();
 			}
 			catch (Exception e)
@@ -685,14 +685,14 @@ namespace MelsaTix.ViewModel
 					bool yesOrNo = await App.Current.MainPage.DisplayAlert("Add new barcode?", message, "Yes", "No");
 					if (yesOrNo)
 					{
-						LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber);
+						LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
 						order.PickupRequest.Pieces = order.PickupRequest.Pieces + 1;
 						await MelsaTixDatabase.Instance.Database.InsertAsync(new_item.ToLineItemData());
 					}
 				}
 				else if (order.AddOnScanRules == AddOnScanRules.NoPrompt)
 				{
-					LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber);
+					LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
 					order.PickupRequest.Pieces = order.PickupRequest.Pieces + 1;
 					await MelsaTixDatabase.Instance.Database.InsertAsync(new_item.ToLineItemData());
 				}

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MelsaTix.Command.Async;
-using MelsaTix.ViewPages.BasePages;
 using DraviLin.Model;
 
 using Xamarin.Forms;
@@ -11,7 +9,6 @@ using Rg.Plugins.Popup.Services;
 using DraviLin.Services;
 
 using Phrases = Newtonsoft.Json.Linq.JObject;
-using DraviLin.LogService;
 using MelsaTix.DependencyService;
 
 namespace MelsaTix.HandsFree

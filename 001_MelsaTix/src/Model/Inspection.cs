@@ -1,5 +1,4 @@
 using DraviLin.DataStore;
-using DraviLin.Manager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,4 @@
 using MelsaTix.DependencyService;
-using MelsaTix.Resources;
-using MelsaTix.Stoppers;
 using DraviLin.Model;
 using DraviLin.Services;
 using Xamarin.Forms;

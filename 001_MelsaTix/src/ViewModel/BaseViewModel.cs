@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using MelsaTix.DependencyService;
-using MelsaTix.Driver;
 using Xamarin.Essentials;
 using ZXing.Net.Mobile.Forms;
 using Plugin.Permissions;

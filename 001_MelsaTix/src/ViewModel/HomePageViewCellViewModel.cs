@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Plugin.DeviceInfo;
 using ModernHttpClient;
 using Xamarin.Forms.Xaml;
-using DraviLin.Rest;
 
 namespace MelsaTix.ViewModel
 {

@@ -10,7 +10,6 @@ using DraviLin.DataStore;
 using Xamarin.Forms;
 using Acr.UserDialogs;
 using System.Collections.ObjectModel;
-using DraviLin.Util.JsonModel;
 
 using MelsaTix.ViewModel;
 using MelsaTix.ViewPages;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using DraviLin.DataStore;
 using DraviLin.Model;
 using DraviLin.Services;
@@ -186,7 +186,7 @@ namespace MelsaTix.ViewModel
                 orderData.NoDelivery.SystemPkey = selectedException.SystemPkey;
                 orderData.NoDelivery.DriverNotes = DriverNotes;
                 await OrderService.Instance.NoDeliverOrder(orderData.NoDelivery);
-                await HomePageViewModel.PopToManifest();
+                await HomePage.HomePageViewModel.PopToManifest();
                 UserDialogs.Instance.HideLoading();
             }
             catch (Exception ex)

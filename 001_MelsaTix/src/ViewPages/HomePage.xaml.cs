@@ -1,6 +1,5 @@
 using System;
 using MelsaTix.ViewModel;
-using MelsaTix.Services.ElroTixAPI;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Xamarin.Forms;
@@ -30,7 +29,7 @@ namespace MelsaTix.ViewPages
                             {
                                 if (await homePageViewModel.EnsureLoggedInAndStartServices())
                                 {
-                                    await homePageViewModel.SetDashboardGridItems(animated: false);
+                                    await homePageViewModel.SetDashboardGridItems(loginCancelled: false);
                                     BindingContext = homePageViewModel;
                                 }
                                 else

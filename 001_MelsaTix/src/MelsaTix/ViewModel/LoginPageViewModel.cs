@@ -13,11 +13,10 @@ using System.Linq;
 using DraviLin.DataStore;
 using DraviLin.Model;
 using System.Net.Http.Headers;
-using DraviLin.Util;
 using SQLite;
 
 using MelsaTix.ViewPages.SignUp;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 
 using Xamarin.Essentials;
 
@@ -478,9 +477,9 @@ namespace MelsaTix.ViewModel
             try
             {
                 await LoginService.Instance.Login(resp, AvailableForDispatch);
-                if (await HomePageViewModel.EnsureLoggedInAndStartServices())
+                if (await HomePage.HomePageViewModel.EnsureLoggedInAndStartServices())
                 {
-                    await HomePageViewModel.SetDashboardGridItems(false);
+                    await HomePage.HomePageViewModel.SetDashboardGridItems(false);
                 }
                 await Navigation.PopModalAsync();
             }

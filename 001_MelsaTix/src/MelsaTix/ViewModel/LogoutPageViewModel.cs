@@ -1,4 +1,4 @@
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using MelsaTix.DependencyService;
 using Rg.Plugins.Popup.Services;
 using DraviLin.Services;
@@ -97,7 +97,7 @@ namespace MelsaTix.ViewModel
             }
 
 
-            HomePageViewModel.Logout();
+            HomePage.HomePageViewModel.Logout();
         }
 
 

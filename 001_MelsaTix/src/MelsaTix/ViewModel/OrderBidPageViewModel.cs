@@ -1,5 +1,4 @@
 using Acr.UserDialogs;
-using MelsaTix.Helpers;
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Acr.UserDialogs;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using MelsaTix.ViewPages.Signature_Pages;
 using DraviLin.Model;
 using DraviLin.Services;
@@ -247,7 +247,7 @@ namespace MelsaTix.ViewModel
                 {
                     CompleteLabel = "Working";
                     await InspectionService.Instance.SaveNewInspection(CurrentInspectionData);
-                    await HomePageViewModel.ResetDashboardGridItems();
+                    await HomePage.HomePageViewModel.ResetDashboardGridItems();
                     await Navigation.PopToRootAsync();
                 }
             }

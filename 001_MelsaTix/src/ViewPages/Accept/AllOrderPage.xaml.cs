@@ -1,5 +1,4 @@
 using MelsaTix.CustomControl;
-using MelsaTix.Behaviors;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -7,18 +6,12 @@ using System.Threading.Tasks;
 
 using Acr.UserDialogs;
 using Rg.Plugins.Popup.Extensions;
-using MelsaTix.Utility;
 using MelsaTix.ViewModel;
-using DraviLin.BusinessRules;
 using DraviLin.Model;
 using DraviLin.Services;
-using DraviLin.Database.Managers;
-using DraviLin.Resources;
-using DraviLin.Configuration;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Color = Xamarin.Forms.Color;
-using DraviLin.Database;
 using System.Runtime.CompilerServices;
 
 namespace MelsaTix.ViewPages.OrderPages

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using MelsaTix.CustomControl;
 using Acr.UserDialogs;
-using MelsaTix.Utility;
 using MelsaTix.ViewModel;
 using DraviLin.Model;
 using DraviLin.Services;

@@ -2,8 +2,6 @@ using System;
 
 using Acr.UserDialogs;
 using MelsaTix.ViewModel;
-using DraviLin.Constant;
-using DraviLin.Manager;
 using DraviLin.Model;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using System;
 using Acr.UserDialogs;
-using MelsaTix.BLL;
 using MelsaTix.ViewModel;
 using DraviLin.Model;
 using Xamarin.Essentials;

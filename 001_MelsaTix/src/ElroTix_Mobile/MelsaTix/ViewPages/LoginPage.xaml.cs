@@ -1,10 +1,7 @@
 using MelsaTix.Services;
-using MelsaTix.Repository;
 using MelsaTix.ViewModel;
 using System;
 using Xamarin.Forms;
-using MelsaTix.Services.ElroTixAPI;
-using MelsaTix.Helpers;
 using Acr.UserDialogs;
 using MelsaTix.Model;
 

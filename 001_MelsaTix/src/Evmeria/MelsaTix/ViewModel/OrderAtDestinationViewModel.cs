@@ -1,5 +1,5 @@
 using MelsaTix.DependencyService;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using MelsaTix.ViewPages.Signature_Pages;
 using DraviLin.DataStore;
 using DraviLin.Model;
@@ -484,7 +484,7 @@ namespace MelsaTix.ViewModel
                 UserDialogs.Instance.ShowLoading();
                 orderData.DeliveryRequest.Timestamp = DateTime.Now;
                 await orderService.DeliverOrder(orderData.DeliveryRequest, orderData.Attachments);
-                await HomePageViewModel.PopToManifest();
+                await HomePage.HomePageViewModel.PopToManifest();
                 UserDialogs.Instance.HideLoading();
             }
             catch (Exception ex)

@@ -5,8 +5,7 @@ using System.Windows.Input;
 using Acr.UserDialogs;
 using Newtonsoft.Json;
 using MelsaTix.DependencyService;
-using MelsaTix.ViewPages.HomePage;
-using MelsaTix.ViewPages.Scanner_Pages;
+using MelsaTix.ViewPages;
 using DraviLin.DataStore;
 using DraviLin.Model;
 using DraviLin.Services;
@@ -269,7 +268,7 @@ namespace MelsaTix.ViewModel
             {
                 UserDialogs.Instance.ShowLoading("Marking Orders as Picked Up...");
                 await OrderService.Instance.PickupLocation(locationItem);
-                await HomePageViewModel.PopToManifest();
+                await HomePage.HomePageViewModel.PopToManifest();
                 UserDialogs.Instance.HideLoading();
             }
             catch (Exception e)

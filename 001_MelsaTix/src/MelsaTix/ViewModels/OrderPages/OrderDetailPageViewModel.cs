@@ -10,9 +10,8 @@ using ZXing.Net.Mobile.Forms;
 using MelsaTix.ViewPages.OrderPages;
 using DraviLin.Model;
 using DraviLin.DataStore;
-using DraviLin.Constants;
 using Acr.UserDialogs;
-using static MelsaTix.ViewPages.HomePage.HomePageViewModel;
+using MelsaTix.ViewPages;
 using Xamarin.Essentials;
 using ZXing;
 using Application = Xamarin.Forms.Application;
@@ -604,7 +603,7 @@ namespace MelsaTix.ViewModel
 
                 await orderService.AcceptOrder(order.AcceptRequest);
 
-                await PopToManifest();
+                await HomePage.HomePageViewModel.PopToManifest();
 
                 UserDialogs.Instance.HideLoading();
             }

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using DraviLin.Model;
-using DraviLin.Constants;
 
 namespace MelsaTix.ViewModel
 {

@@ -5,9 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Xamarin.Forms;
 
-using MelsaTix.Services.ElroTixAPI;
 using MelsaTix.Model;
-using MelsaTix.Helpers;
 using MelsaTix.ViewModel;
 using MelsaTix.ViewModel.Deprecated;
 

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
-using MelsaTix.ViewPages.HomePage;
+using MelsaTix.ViewPages;
 using DraviLin.Model;
 using DraviLin.Services;
 using Xamarin.Forms;
@@ -166,7 +166,7 @@ namespace MelsaTix.ViewModel
                     {
                         UserDialogs.Instance.ShowLoading("Accepting Order...");
                         await OrderService.Instance.AcceptOrder(order.AcceptRequest);
-                        await HomePageViewModel.PopToManifest();
+                        await HomePage.HomePageViewModel.PopToManifest();
                         UserDialogs.Instance.HideLoading();
                     }
                     catch (Exception ex)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using DraviLin.Service;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
-using DraviLin.RouteOptimize;
 
 namespace DraviLin.Model
 {

@@ -1,0 +1,7 @@
+namespace DraviLin.Helpers
+{
+    public static class LOG
+    {
+        public const string TAG = "MelsaTix";
+    }
+}

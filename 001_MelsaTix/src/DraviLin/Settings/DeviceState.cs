@@ -1,0 +1,8 @@
+namespace DraviLin.Settings
+{
+    public enum DeviceState
+    {
+        BackGround,
+        ForeGround
+    }
+}

@@ -1,0 +1,11 @@
+namespace MelsaTix.HandsFree
+{
+    public enum SpeechProcessResult
+    {
+        Ignored,
+        InProgress,
+        ProcessCurrent,
+        ProcessAll,
+        ProcessOrders
+    }
+}

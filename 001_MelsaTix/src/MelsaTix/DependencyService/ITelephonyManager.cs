@@ -1,0 +1,10 @@
+namespace MelsaTix.DependencyService
+{
+    /// <summary>
+    /// Telephony manager.
+    /// </summary>
+    public interface ITelephonyManager
+    {
+        string GetPhoneNumber();
+    }
+}

@@ -1,0 +1,6 @@
+namespace MelsaTix.ViewModel
+{
+    public interface IScannerViewModel
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace MelsaTix.ViewModel
+{
+    public enum ManifestViewStop
+    {
+        All,
+        Unaccepted,
+        Picks,
+        Drops
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelsaTix.ViewModel
+{
+    public enum ViewDriver
+    {
+        Both,
+        Primary,
+        Secondary
+    }
+}

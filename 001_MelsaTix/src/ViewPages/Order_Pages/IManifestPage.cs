@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace MelsaTix.ViewPages.OrderPages
+{
+    public interface IManifestPage
+    {
+        Task RefreshManifestStatusChange();
+    }
+}

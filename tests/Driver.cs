@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DraviLin.DataStore;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace MelsaTix.Tests
+{
+    // Drives the app as a driver would: the page on top, its entries and buttons, and the dialogs' answers.
+    public static class Driver
+    {
+        public static string DataDir { get; private set; }
+        public static MelsaTixServer.RunningServer Server { get; private set; }
+
+        // A fresh data folder; with a seed, the server stand-in on a free port and the app's address setting pointed at it.
+        public static async Task Prepare(string seedJson = null)
+        {
+            DataDir = Path.Combine(Path.GetTempPath(), "melsatix-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataDir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
+            if (seedJson != null)
+            {
+                var seed = Path.Combine(DataDir, "seed.json");
+                File.WriteAllText(seed, seedJson);
+                Server = MelsaTixServer.Server.Start(seed, 0, MelsaTixServer.Server.DefaultCertPath);
+                var db = new MelsaTixDatabase(Path.Combine(DataDir, "melsaTix.db3"));
+                await Wait.Until(() => db.ServerConfigData != null);
+                db.ServerConfigData.PrimaryUrl = Server.BaseAddress;
+                await db.Database.UpdateAsync(db.ServerConfigData);
+                await db.Database.CloseAsync();
+            }
+        }
+
+        public static async Task<App> StartApp(string seedJson = null)
+        {
+            await Prepare(seedJson);
+            return new App();
+        }
+
+        public static Page Top => HeadlessPlatform.TopPage;
+
+        public static string Screen => HeadlessPlatform.Render(Top);
+
+        public static T[] All<T>(Element root = null) where T : Element => HeadlessPlatform.Descendants(root ?? Top).OfType<T>().ToArray();
+
+        public static Task<T> OnTop<T>() where T : Page => WaitFor(() => Top as T);
+
+        public static async Task<T> WaitFor<T>(Func<T> find, int seconds = 15) where T : class
+        {
+            T found = null;
+            await Wait.Until(() => (found = find()) != null, seconds);
+            return found;
+        }
+
+        public static void Type(string placeholder, string text) => All<Entry>().Single(e => e.Placeholder == placeholder).Text = text;
+
+        public static void Press(string text) => All<Button>().First(b => b.Text == text && b.IsEnabled).SendClicked();
+    }
+}
