@@ -28,7 +28,7 @@ namespace MelsaTix.Tests
                 var db = new MelsaTixDatabase(Path.Combine(DataDir, "melsaTix.db3"));
                 await Wait.Until(() => db.ServerConfigData != null);
                 db.ServerConfigData.PrimaryUrl = Server.BaseAddress;
-                await db.Database.UpdateAsync(db.ServerConfigData);
+                await Wait.Until(async () => await db.Database.UpdateAsync(db.ServerConfigData) == 1);
                 await db.Database.CloseAsync();
             }
         }
