@@ -28,6 +28,7 @@ namespace MelsaTix.Droid
     using Xamarin.Forms;
 
     using static Android.OS.PowerManager;
+    using Environment = System.Environment;
 
     [Activity(Label = "MelsaTix", Icon = "@drawable/icon", Theme = "@style/MyTheme", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
     public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity {

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Content;
 using Android.Graphics;
-using MelsaTix.Interface;
 
 [assembly: ExportRenderer(typeof(Button), typeof(MelsaTix.Droid.Renderer.BorderLessButtonRenderer))]
 

@@ -5,6 +5,7 @@ using Android.OS;
 using MelsaTix.DependencyService;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.GetMyLocation))]
 namespace MelsaTix.Droid.DependencyServices
 {
     // Android version of the Location Data for Android

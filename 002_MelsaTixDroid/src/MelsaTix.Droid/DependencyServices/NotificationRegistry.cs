@@ -8,6 +8,7 @@ using WindowsAzure.Messaging;
 using MelsaTix.DependencyService;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.NotificationRegistry))]
 namespace MelsaTix.Droid.DependencyServices
 
 {

@@ -10,7 +10,10 @@ using Rg.Plugins.Popup.Events;
 using Android.Util;
 using Android.App;
 using Plugin.Permissions.Abstractions;
+using TextToSpeech = Android.Speech.Tts.TextToSpeech;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.SpeechListener))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class SpeechListener : Java.Lang.Object, IRecognitionListener , TextToSpeech.IOnInitListener , ISpeechListener

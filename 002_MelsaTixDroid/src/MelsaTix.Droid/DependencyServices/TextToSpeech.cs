@@ -2,6 +2,7 @@ using MelsaTix.DependencyService;
 using Xamarin.Essentials;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.AndroidTextToSpeech))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class AndroidTextToSpeech : ITextToSpeechService

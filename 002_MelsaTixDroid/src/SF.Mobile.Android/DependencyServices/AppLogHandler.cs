@@ -10,6 +10,8 @@ using ModernHttpClient;
 using Java.IO;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.AttachmentHandler))]
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.LogHandler))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class AttachmentHandler : MelsaTix.DependencyService.IAttachmentHandler

@@ -6,6 +6,7 @@ using MelsaTix.Droid.DependencyServices;
 using Android.Telephony;
 using Android.App;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.AppTelephonyManager))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class AppTelephonyManager : MelsaTix.DependencyService.ITelephonyManager

@@ -13,6 +13,7 @@ using Android.Content.Res;
 using Xamarin.Forms;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.BluetoothProvider))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class BluetoothProvider : MelsaTix.DependencyService.IBluetoothProvider

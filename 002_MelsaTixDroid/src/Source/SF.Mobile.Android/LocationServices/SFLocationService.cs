@@ -11,6 +11,8 @@ using System.Timers;
 using DraviLin.DataStore;
 using DraviLin.Services;
 using Android.Gms.Location;
+using Location = Android.Locations.Location;
+using ILocationListener = Android.Locations.ILocationListener;
 
 namespace MelsaTix.Droid.LocationServices
 {

@@ -9,6 +9,7 @@ using System.IO;
 using System.Net;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(MelsaTix.Droid.DependencyServices.VersionService))]
 namespace MelsaTix.Droid.DependencyServices
 {
     public class VersionService : IVersionService

@@ -1,0 +1,25 @@
+// The resource ids the head's code uses, for the resources in 002_MelsaTixDroid/Resources (aapt numbering; the
+// designer partials beside the code hold only Xml.xamarin_essentials_fileprovider_file_paths = 0x7f0f0000).
+namespace MelsaTix.Droid
+{
+    public partial class Resource
+    {
+        public partial class Drawable
+        {
+            public const int icon = 0x7f020000;
+            public const int icon1 = 0x7f020001;
+            public const int notification_bar_icon = 0x7f020002;
+        }
+
+        public partial class Layout
+        {
+            public const int tabs = 0x7f0b0000;
+            public const int toolbar = 0x7f0b0001;
+        }
+
+        public partial class String
+        {
+            public const int app_name = 0x7f0e0000;
+        }
+    }
+}
