@@ -52,6 +52,16 @@ namespace MelsaTix.Tests
         });
 
         [Fact]
+        public Task TodaysPreTripOpensTheDashboard() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seeds.WithSettings(@"""RequireInspections"": true"));
+            await LogIn("D400", "pw");
+            await Driver.OnTop<HomePage>();
+            await Wait.Until(() => Driver.Screen.Contains("(Open_Orders.png)"));
+            Assert.Single(await MelsaTixDatabase.Instance.Database.Table<InspectionData>().ToListAsync());
+        });
+
+        [Fact]
         public Task RefusesWrongOrMissingCredentials() => Isolated.Run(async () =>
         {
             await Driver.StartApp(Seeds.Basic);
@@ -82,6 +92,17 @@ namespace MelsaTix.Tests
             UserDialogs.ClearShown();
             await LogIn("D300", "pw");
             Assert.Equal("Contractor has been Terminated", await Alerted());
+            Assert.IsType<LoginPage>(Driver.Top);
+        });
+
+        [Fact]
+        public Task ReportsAServerThatCannotBeReached() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seeds.Basic);
+            Driver.Server.Stop();
+            await LogIn("D123", "pw");
+            Assert.Equal("Error", await Alerted());
+            Assert.Contains("Connection refused", UserDialogs.Shown.Last(d => d.Kind == "Alert").Message);
             Assert.IsType<LoginPage>(Driver.Top);
         });
 

@@ -1,6 +1,7 @@
 namespace MelsaTix.Tests
 {
-    // Seed data for the server stand-in: one active driver with an open order, and drivers the server refuses.
+    // Seed data for the server stand-in: an active driver with an open order, one with today's pre-trip inspection,
+    // and drivers the server refuses.
     public static class Seeds
     {
         public const string Basic = @"{
@@ -12,6 +13,7 @@ namespace MelsaTix.Tests
         ""Dest"": { ""Id"": ""L2"", ""Name"": ""City Hospital"", ""City"": ""Elizabeth"", ""Latitude"": 40.66, ""Longitude"": -74.21 },
         ""LineItems"": [ { ""Barcode"": ""BC1001"", ""Description"": ""Box"", ""Quantity"": 1 } ] } ] },
     { ""Id"": ""D200"", ""Password"": ""pw"", ""Status"": ""LOCKOUT"" },
+    { ""Id"": ""D400"", ""Password"": ""pw"", ""Status"": ""ACTIVE"", ""Inspections"": [ { ""InspectionType"": ""PreTrip"", ""VehicleId"": ""V1"" } ] },
     { ""Id"": ""D300"", ""Password"": ""pw"", ""Status"": ""TERMINATED"" }
   ]
 }";
