@@ -314,7 +314,6 @@ namespace Android.App
 
     public enum Result
     {
-        Canceled = 0
     }
 
     [Flags]
@@ -400,12 +399,6 @@ namespace Android.App
 
         internal DownloadManager()
         {
-        }
-
-        // What the app asked to download, in order (the id is the index + 1).
-        internal IReadOnlyList<Request> Enqueued
-        {
-            get { lock (enqueued) { return enqueued.ToArray(); } }
         }
 
         public long Enqueue(Request request)

@@ -53,14 +53,6 @@ namespace Rg.Plugins.Popup
     }
 }
 
-namespace Rg.Plugins.Popup.Events
-{
-    // SpeechListener.cs has `using Rg.Plugins.Popup.Events;` and uses nothing from it: this keeps the namespace there.
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace Xamarin.Essentials
 {
     public static class Platform

@@ -11,8 +11,7 @@ namespace Xamarin.Forms
         Default,
         TwoWay,
         OneWay,
-        OneWayToSource,
-        OneTime
+        OneWayToSource
     }
 
     public sealed class BindableProperty

@@ -536,11 +536,6 @@ namespace Xamarin.Forms
         {
             execute(parameter);
         }
-
-        public void ChangeCanExecute()
-        {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     public sealed class Command<T> : Command

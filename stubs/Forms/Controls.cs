@@ -31,16 +31,6 @@ namespace Xamarin.Forms
         public bool Value { get; }
     }
 
-    public class CheckedChangedEventArgs : EventArgs
-    {
-        public CheckedChangedEventArgs(bool value)
-        {
-            Value = value;
-        }
-
-        public bool Value { get; }
-    }
-
     public class TappedEventArgs : EventArgs
     {
         public TappedEventArgs(object parameter)
@@ -336,57 +326,6 @@ namespace Xamarin.Forms
         }
     }
 
-    public class ImageButton : View
-    {
-        public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(ImageSource), typeof(ImageButton), null);
-        public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(ImageButton), null);
-        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(ImageButton), null);
-        public static readonly BindableProperty CornerRadiusProperty = BindableProperty.Create(nameof(CornerRadius), typeof(int), typeof(ImageButton), 0);
-        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(ImageButton), default(Thickness));
-
-        public event EventHandler Clicked;
-
-        public ImageSource Source
-        {
-            get { return (ImageSource)GetValue(SourceProperty); }
-            set { SetValue(SourceProperty, value); }
-        }
-
-        public ICommand Command
-        {
-            get { return (ICommand)GetValue(CommandProperty); }
-            set { SetValue(CommandProperty, value); }
-        }
-
-        public object CommandParameter
-        {
-            get { return GetValue(CommandParameterProperty); }
-            set { SetValue(CommandParameterProperty, value); }
-        }
-
-        public int CornerRadius
-        {
-            get { return (int)GetValue(CornerRadiusProperty); }
-            set { SetValue(CornerRadiusProperty, value); }
-        }
-
-        public Thickness Padding
-        {
-            get { return (Thickness)GetValue(PaddingProperty); }
-            set { SetValue(PaddingProperty, value); }
-        }
-
-        // The driver presses the image button.
-        public void SendClicked()
-        {
-            if (IsEnabled)
-            {
-                Clicked?.Invoke(this, EventArgs.Empty);
-                Commands.Run(Command, CommandParameter);
-            }
-        }
-    }
-
     static class Commands
     {
         internal static void Run(ICommand command, object parameter)
@@ -464,27 +403,6 @@ namespace Xamarin.Forms
         }
     }
 
-    public class CheckBox : View
-    {
-        public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(CheckBox), false, BindingMode.TwoWay,
-            propertyChanged: (b, o, n) => ((CheckBox)b).CheckedChanged?.Invoke(b, new CheckedChangedEventArgs((bool)n)));
-        public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(CheckBox), Color.Default);
-
-        public event EventHandler<CheckedChangedEventArgs> CheckedChanged;
-
-        public bool IsChecked
-        {
-            get { return (bool)GetValue(IsCheckedProperty); }
-            set { SetValue(IsCheckedProperty, value); }
-        }
-
-        public Color Color
-        {
-            get { return (Color)GetValue(ColorProperty); }
-            set { SetValue(ColorProperty, value); }
-        }
-    }
-
     public class Picker : View
     {
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Picker), null);
@@ -498,7 +416,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((Picker)b).OnSelectedItemChanged(n));
 
         readonly ObservableCollection<string> items = new ObservableCollection<string>();
-        BindingBase itemDisplayBinding;
 
         public event EventHandler SelectedIndexChanged;
 
@@ -543,16 +460,6 @@ namespace Xamarin.Forms
             set { SetValue(SelectedItemProperty, value); }
         }
 
-        public BindingBase ItemDisplayBinding
-        {
-            get { return itemDisplayBinding; }
-            set
-            {
-                itemDisplayBinding = value;
-                ReloadItems();
-            }
-        }
-
         void OnItemsSourceChanged(IList oldValue, IList newValue)
         {
             if (oldValue is INotifyCollectionChanged oldObservable)
@@ -588,12 +495,6 @@ namespace Xamarin.Forms
 
         string DisplayText(object item)
         {
-            if (itemDisplayBinding is Binding binding && item != null)
-            {
-                var probe = new Label { BindingContext = item };
-                probe.SetBinding(Label.TextProperty, new Binding(binding.Path, BindingMode.OneWay, binding.Converter, binding.ConverterParameter, binding.StringFormat));
-                return probe.Text;
-            }
             return item?.ToString();
         }
 
@@ -633,29 +534,7 @@ namespace Xamarin.Forms
         }
     }
 
-    public class ActivityIndicator : View
-    {
-        public static readonly BindableProperty IsRunningProperty = BindableProperty.Create(nameof(IsRunning), typeof(bool), typeof(ActivityIndicator), false);
-        public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(ActivityIndicator), Color.Default);
-
-        public bool IsRunning
-        {
-            get { return (bool)GetValue(IsRunningProperty); }
-            set { SetValue(IsRunningProperty, value); }
-        }
-
-        public Color Color
-        {
-            get { return (Color)GetValue(ColorProperty); }
-            set { SetValue(ColorProperty, value); }
-        }
-    }
-
-    public interface IGestureRecognizer
-    {
-    }
-
-    public class GestureRecognizer : Element, IGestureRecognizer
+    public class GestureRecognizer : Element
     {
     }
 

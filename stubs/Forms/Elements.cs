@@ -370,19 +370,9 @@ namespace Xamarin.Forms
             set { SetValue(ColumnSpacingProperty, value); }
         }
 
-        public static int GetRow(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(RowProperty);
-        }
-
         public static void SetRow(BindableObject bindable, int value)
         {
             bindable.SetValue(RowProperty, value);
-        }
-
-        public static int GetColumn(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(ColumnProperty);
         }
 
         public static void SetColumn(BindableObject bindable, int value)
@@ -390,19 +380,9 @@ namespace Xamarin.Forms
             bindable.SetValue(ColumnProperty, value);
         }
 
-        public static int GetRowSpan(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(RowSpanProperty);
-        }
-
         public static void SetRowSpan(BindableObject bindable, int value)
         {
             bindable.SetValue(RowSpanProperty, value);
-        }
-
-        public static int GetColumnSpan(BindableObject bindable)
-        {
-            return (int)bindable.GetValue(ColumnSpanProperty);
         }
 
         public static void SetColumnSpan(BindableObject bindable, int value)

@@ -8,17 +8,13 @@ namespace Xamarin.Forms.Maps
 {
     public enum MapType
     {
-        Street,
-        Satellite,
-        Hybrid
+        Street
     }
 
     public enum PinType
     {
         Generic,
-        Place,
-        SavedPin,
-        SearchResult
+        Place
     }
 
     public struct Position

@@ -402,8 +402,6 @@ namespace Xamarin.Forms
             set { resources = value ?? new ResourceDictionary(); }
         }
 
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
-
         internal IReadOnlyList<Page> ModalPages
         {
             get

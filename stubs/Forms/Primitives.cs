@@ -22,8 +22,7 @@ namespace Xamarin.Forms
     public enum FontAttributes
     {
         None = 0,
-        Bold = 1,
-        Italic = 2
+        Bold = 1
     }
 
     public enum NamedSize
@@ -49,12 +48,8 @@ namespace Xamarin.Forms
 
     public enum LineBreakMode
     {
-        NoWrap,
         WordWrap,
-        CharacterWrap,
-        HeadTruncation,
-        TailTruncation,
-        MiddleTruncation
+        TailTruncation
     }
 
     public enum StackOrientation
@@ -72,8 +67,7 @@ namespace Xamarin.Forms
     public enum FlowDirection
     {
         MatchParent,
-        LeftToRight,
-        RightToLeft
+        LeftToRight
     }
 
     public enum LayoutAlignment
@@ -400,13 +394,8 @@ namespace Xamarin.Forms
         }
 
         public static Keyboard Default { get; } = new Keyboard(nameof(Default));
-        public static Keyboard Chat { get; } = new Keyboard(nameof(Chat));
         public static Keyboard Email { get; } = new Keyboard(nameof(Email));
-        public static Keyboard Numeric { get; } = new Keyboard(nameof(Numeric));
-        public static Keyboard Plain { get; } = new Keyboard(nameof(Plain));
-        public static Keyboard Telephone { get; } = new Keyboard(nameof(Telephone));
         public static Keyboard Text { get; } = new Keyboard(nameof(Text));
-        public static Keyboard Url { get; } = new Keyboard(nameof(Url));
 
         internal static Keyboard Parse(string text)
         {
