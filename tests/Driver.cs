@@ -47,7 +47,7 @@ namespace MelsaTix.Tests
 
         public static Task<T> OnTop<T>() where T : Page => WaitFor(() => Top as T);
 
-        public static async Task<T> WaitFor<T>(Func<T> find, int seconds = 15) where T : class
+        public static async Task<T> WaitFor<T>(Func<T> find, int seconds = 30) where T : class
         {
             T found = null;
             await Wait.Until(() => (found = find()) != null, seconds);

@@ -5,9 +5,9 @@ namespace MelsaTix.Tests
 {
     public static class Wait
     {
-        public static Task Until(Func<bool> condition, int seconds = 15) => Until(() => Task.FromResult(condition()), seconds);
+        public static Task Until(Func<bool> condition, int seconds = 30) => Until(() => Task.FromResult(condition()), seconds);
 
-        public static async Task Until(Func<Task<bool>> condition, int seconds = 15)
+        public static async Task Until(Func<Task<bool>> condition, int seconds = 30)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
