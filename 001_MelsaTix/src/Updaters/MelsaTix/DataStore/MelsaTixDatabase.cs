@@ -74,27 +74,27 @@ namespace DraviLin.DataStore
 
                     ServerConfigData = configdata;
                 }
-            });
-            database.CreateTableAsync<OrderData>();
-            database.CreateTableAsync<OrderStopData>();
-            database.CreateTableAsync<OrderAcceptData>();
-            database.CreateTableAsync<OrderPickupData>();
-            database.CreateTableAsync<OrderDeliveryData>();
-            database.CreateTableAsync<OrderNoDeliveryData>();
-            database.CreateTableAsync<GeoLocationData>(); 
-            database.CreateTableAsync<LineItemData>();
-            database.CreateTableAsync<ContractorData>();
-            database.CreateTableAsync<MainMenuOptionData>();
-            database.CreateTableAsync<SettingsData>();
-            database.CreateTableAsync<NotificationMessageData>();
-            database.CreateTableAsync<CustomerDeliveryExceptionData>();
-            database.CreateTableAsync<OrderPhotoData>();
-            database.CreateTableAsync<LocationPickupData>();
-            database.CreateTableAsync<InspectionData>();
-            database.CreateTableAsync<InspectionDetailItemData>();
-            database.CreateTableAsync<AttachmentData>();
-            database.CreateTableAsync<OrderNextStopData>();
-            database.CreateTableAsync<CompliancePhotoData>();
+            }).Result.Wait();
+            database.CreateTableAsync<OrderData>().Wait();
+            database.CreateTableAsync<OrderStopData>().Wait();
+            database.CreateTableAsync<OrderAcceptData>().Wait();
+            database.CreateTableAsync<OrderPickupData>().Wait();
+            database.CreateTableAsync<OrderDeliveryData>().Wait();
+            database.CreateTableAsync<OrderNoDeliveryData>().Wait();
+            database.CreateTableAsync<GeoLocationData>().Wait(); 
+            database.CreateTableAsync<LineItemData>().Wait();
+            database.CreateTableAsync<ContractorData>().Wait();
+            database.CreateTableAsync<MainMenuOptionData>().Wait();
+            database.CreateTableAsync<SettingsData>().Wait();
+            database.CreateTableAsync<NotificationMessageData>().Wait();
+            database.CreateTableAsync<CustomerDeliveryExceptionData>().Wait();
+            database.CreateTableAsync<OrderPhotoData>().Wait();
+            database.CreateTableAsync<LocationPickupData>().Wait();
+            database.CreateTableAsync<InspectionData>().Wait();
+            database.CreateTableAsync<InspectionDetailItemData>().Wait();
+            database.CreateTableAsync<AttachmentData>().Wait();
+            database.CreateTableAsync<OrderNextStopData>().Wait();
+            database.CreateTableAsync<CompliancePhotoData>().Wait();
         }
     }
 }
