@@ -23,18 +23,8 @@ static class Program
 
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "melsaTix.db3");
         var db = new MelsaTixDatabase(file);
-        if (!await Until(() => db.ServerConfigData != null, 15))
-        {
-            Console.Error.WriteLine("the app's settings did not load from " + file);
-            return 1;
-        }
-        // On a first start the row is being inserted while ServerConfigData is already set: update until it is there.
         db.ServerConfigData.PrimaryUrl = args[0];
-        while (await db.Database.UpdateAsync(db.ServerConfigData) == 0)
-        {
-            await Task.Delay(50);
-        }
-        await db.Database.CloseAsync();
+        await db.Database.UpdateAsync(db.ServerConfigData);
         Console.WriteLine("Server address set to " + args[0] + " in " + file);
 
         AndroidHost.Launch(typeof(MelsaTix.Droid.MainActivity).Assembly);

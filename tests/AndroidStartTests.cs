@@ -31,8 +31,9 @@ namespace MelsaTix.Tests
             Assert.Subset(AndroidHost.NotificationChannels.Keys.ToHashSet(),
                 new[] { "melsatix_order_channel", "melsatix_msg_channel", "melsatix_loc_channel" }.ToHashSet());
             var onLogin = HeadlessPlatform.Descendants(login).ToList();
-            Assert.Contains(AndroidHost.Renderers, r => r is BorderLessEntryRenderer && onLogin.Contains(r.Element));
-            Assert.Contains(AndroidHost.Renderers, r => r is BorderLessButtonRenderer && onLogin.Contains(r.Element));
+            // The renderers are made once the page has been shown, just after it comes on top.
+            await Wait.Until(() => AndroidHost.Renderers.Any(r => r is BorderLessEntryRenderer && onLogin.Contains(r.Element)));
+            await Wait.Until(() => AndroidHost.Renderers.Any(r => r is BorderLessButtonRenderer && onLogin.Contains(r.Element)));
             // Background location denied (Android 10): MainActivity explains, asks again, then says what it needs.
             await Wait.Until(() => UserDialogs.Shown.Any(d => d.Title == "Invalid Location Permissions"));
             Assert.Contains(UserDialogs.Shown, d => d.Message.StartsWith("MelsaTix needs to access your current location in the background"));

@@ -12,18 +12,10 @@ namespace MelsaTix.Tests
     {
         static string NewFile() => Path.Combine(Path.GetTempPath(), "melsatix-" + Guid.NewGuid().ToString("N") + ".db3");
 
-        static async Task<MelsaTixDatabase> Open(string file)
-        {
-            var db = new MelsaTixDatabase(file);
-            await Wait.Until(() => db.ServerConfigData != null);
-            await db.Database.CreateTableAsync<OrderData>();
-            return db;
-        }
-
         [Fact]
         public async Task NewFileCreatesTablesAndStoresServerDefaults()
         {
-            var db = await Open(NewFile());
+            var db = new MelsaTixDatabase(NewFile());
             var defaults = new ServerConfig();
             Assert.Equal(defaults.PrimaryUrl, db.ServerConfigData.PrimaryUrl);
             Assert.Equal(defaults.SecondaryUrl, db.ServerConfigData.SecondaryUrl);
@@ -31,7 +23,7 @@ namespace MelsaTix.Tests
             Assert.Single(stored);
             foreach (var table in new[] { "OrderData", "OrderStopData", "LineItemData", "ContractorData", "SettingsData", "CompliancePhotoData" })
             {
-                await Wait.Until(async () => await db.Database.ExecuteScalarAsync<int>("select count(*) from sqlite_master where type='table' and name=?", table) == 1);
+                Assert.Equal(1, await db.Database.ExecuteScalarAsync<int>("select count(*) from sqlite_master where type='table' and name=?", table));
             }
         }
 
@@ -39,15 +31,14 @@ namespace MelsaTix.Tests
         public async Task ReopenedResetsAddressWithoutHttpsAndRefreshesBuildDate()
         {
             var file = NewFile();
-            var first = await Open(file);
+            var first = new MelsaTixDatabase(file);
             var row = first.ServerConfigData;
             row.PrimaryUrl = "http://plain.example";
             row.SecondaryUrl = "https://kept.example";
             row.BuildDate = new DateTime(2001, 1, 1);
             await first.Database.UpdateAsync(row);
-            await first.Database.CloseAsync();
 
-            var second = await Open(file);
+            var second = new MelsaTixDatabase(file);
             var defaults = new ServerConfig();
             Assert.Equal(defaults.PrimaryUrl, second.ServerConfigData.PrimaryUrl);
             Assert.Equal("https://kept.example", second.ServerConfigData.SecondaryUrl);

@@ -15,6 +15,7 @@ namespace MelsaTix.Tests
         public static MelsaTixServer.RunningServer Server { get; private set; }
 
         // A fresh data folder; with a seed, the server stand-in on a free port and the app's address setting pointed at it.
+        // The connection stays open: the app's own MelsaTixDatabase gets the same pooled connection.
         public static async Task Prepare(string seedJson = null)
         {
             DataDir = Path.Combine(Path.GetTempPath(), "melsatix-test-" + Guid.NewGuid().ToString("N"));
@@ -26,10 +27,8 @@ namespace MelsaTix.Tests
                 File.WriteAllText(seed, seedJson);
                 Server = MelsaTixServer.Server.Start(seed, 0, MelsaTixServer.Server.DefaultCertPath);
                 var db = new MelsaTixDatabase(Path.Combine(DataDir, "melsaTix.db3"));
-                await Wait.Until(() => db.ServerConfigData != null);
                 db.ServerConfigData.PrimaryUrl = Server.BaseAddress;
-                await Wait.Until(async () => await db.Database.UpdateAsync(db.ServerConfigData) == 1);
-                await db.Database.CloseAsync();
+                await db.Database.UpdateAsync(db.ServerConfigData);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using DraviLin.DataStore;
@@ -161,19 +162,26 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Launcher.Opened.Contains("https://portal.example/web/contractor/autologin?contractorid=D123&password=pw"));
         });
 
+        // Restart: the second start loads the app afresh on the same data folder, with the server still running.
         [Fact]
-        public Task RestartWhileLoggedInResumesAtDashboard() => Isolated.Run(async () =>
+        public async Task RestartWhileLoggedInResumesAtDashboard()
         {
-            await Driver.StartApp(Seeds.Basic);
-            await LogIn("D123", "pw");
-            await Driver.OnTop<HomePage>();
-            var manifestGets = Driver.Server.Received.Count(r => r.Path.Contains("manifest.json/get", StringComparison.OrdinalIgnoreCase));
-
-            var again = new App();
-            Assert.IsType<HomePage>(await Driver.OnTop<HomePage>());
-            await Wait.Until(() => Driver.Screen.Contains("(Open_Orders.png)"));
-            Assert.Empty(again.MainPage.Navigation.ModalStack);
-            await Wait.Until(() => Driver.Server.Received.Count(r => r.Path.Contains("manifest.json/get", StringComparison.OrdinalIgnoreCase)) > manifestGets);
-        });
+            await Isolated.Run(async () =>
+            {
+                await Driver.StartApp(Seeds.Basic);
+                await LogIn("D123", "pw");
+                await Driver.OnTop<HomePage>();
+                await Wait.Until(() => Driver.Server.Received.Count(r => r.Path.EndsWith("/orderservice/manifest.json/get")) == 1);
+            });
+            await Isolated.Run(async () =>
+            {
+                var app = new App();
+                await Driver.OnTop<HomePage>();
+                await Wait.Until(() => Driver.Screen.Contains("(Open_Orders.png)"));
+                Assert.Empty(app.MainPage.Navigation.ModalStack);
+                var received = App.ServerConfigData.PrimaryUrl + "/_received";
+                await Wait.Until(async () => (await new HttpClient().GetStringAsync(received)).Split("manifest.json/get").Length - 1 == 2);
+            });
+        }
     }
 }

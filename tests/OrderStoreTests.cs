@@ -19,8 +19,9 @@ namespace MelsaTix.Tests
             Driver.Type("Password", "pw");
             Driver.Press("Login");
             await Driver.OnTop<HomePage>();
+            await HomePage.HomePageViewModel.OrderDownloadTask;
 
-            var order = await Driver.WaitFor(() => OrderService.Instance.GetOrder("100000001").Result);
+            var order = await OrderService.Instance.GetOrder("100000001");
             Assert.Equal("ACME", order.CustomerName);
             Assert.Equal("Newark", order.Origin.City);
             Assert.Equal("Elizabeth", order.Dest.City);
