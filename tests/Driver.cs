@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using DraviLin.DataStore;
+using MelsaTix.ViewPages;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -56,5 +57,27 @@ namespace MelsaTix.Tests
         public static void Type(string placeholder, string text) => All<Entry>().Single(e => e.Placeholder == placeholder).Text = text;
 
         public static void Press(string text) => All<Button>().First(b => b.Text == text && b.IsEnabled).SendClicked();
+
+        // Taps a view through its first tap gesture recognizer, as a finger would.
+        public static void Tap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(view);
+
+        // Logs in from the login page on top and waits for the dashboard with its tiles.
+        public static async Task<HomePage> LogIn(string driver = "D123", string password = "pw")
+        {
+            await OnTop<MelsaTix.ViewPages.LoginPage>();
+            Type("Driver #", driver);
+            Type("Password", password);
+            Press("Login");
+            var home = await OnTop<HomePage>();
+            await Wait.Until(() => All<Image>().Any());
+            return home;
+        }
+
+        // Taps the dashboard tile whose image is named so (e.g. "Open_Orders.png"), waiting for it to show.
+        public static async Task TapTile(string image)
+        {
+            await OnTop<HomePage>();
+            Tap(await WaitFor(() => All<Image>().FirstOrDefault(i => (i.Source as FileImageSource)?.File == image)));
+        }
     }
 }
