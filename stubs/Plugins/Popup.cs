@@ -42,6 +42,11 @@ namespace Rg.Plugins.Popup.Services
             }
         }
 
+        public IReadOnlyList<PopupPage> PopupStack
+        {
+            get { lock (stack) { return stack.ToArray(); } }
+        }
+
         public Task PushAsync(PopupPage page, bool animate = true)
         {
             if (page == null)

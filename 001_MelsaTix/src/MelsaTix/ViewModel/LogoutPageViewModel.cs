@@ -63,7 +63,8 @@ namespace MelsaTix.ViewModel
                 UserDialogs.Instance.HideLoading();
             }
 
-            await PopupNavigation.Instance.PopAsync(true);
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+                await PopupNavigation.Instance.PopAsync(true);
         }
 
         public async Task LogoutMethod()
