@@ -181,6 +181,7 @@ namespace MelsaTix.Tests
             using (MelsaTixServer.Server.Start(Path.Combine(Driver.DataDir, "seed.json"), port, MelsaTixServer.Server.DefaultCertPath))
             {
                 await UpdateService.Instance.ProcessQueue();
+                Assert.False(UpdateService.Instance.HasQueue);
                 AndroidHost.PushToTag("D123", "AUTOMATIC LOGOUT at end of shift");
                 await Driver.OnTop<LoginPage>();
             }
