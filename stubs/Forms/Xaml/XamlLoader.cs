@@ -973,10 +973,7 @@ namespace Xamarin.Forms.Xaml
             var local = root.GetType().Assembly;
             yield return local;
             yield return typeof(Element).Assembly;
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                yield return assembly;
-            }
+            // The page's references first: loaded in its own load context, where the domain may hold other copies.
             foreach (var reference in local.GetReferencedAssemblies())
             {
                 var loaded = TryLoad(reference);
@@ -984,6 +981,10 @@ namespace Xamarin.Forms.Xaml
                 {
                     yield return loaded;
                 }
+            }
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                yield return assembly;
             }
         }
 
