@@ -14,7 +14,7 @@ namespace Xamarin.Forms
         public const string iOS = "iOS";
 
         static readonly List<Uri> openedUris = new List<Uri>();
-        static readonly HashSet<Timer> timers = new HashSet<Timer>();
+        static readonly Dictionary<Timer, Action> timers = new Dictionary<Timer, Action>();
 
         public static string RuntimePlatform
         {
@@ -78,7 +78,7 @@ namespace Xamarin.Forms
         public static void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
-            timer = new Timer(_ =>
+            Action tick = () =>
             {
                 bool again;
                 try
@@ -92,7 +92,7 @@ namespace Xamarin.Forms
                 }
                 lock (timers)
                 {
-                    if (again && timers.Contains(timer))
+                    if (again && timers.ContainsKey(timer))
                     {
                         timer.Change(interval, Timeout.InfiniteTimeSpan);
                     }
@@ -102,12 +102,29 @@ namespace Xamarin.Forms
                         timer.Dispose();
                     }
                 }
-            });
+            };
+            timer = new Timer(_ => tick());
             lock (timers)
             {
-                timers.Add(timer);
+                timers.Add(timer, tick);
                 timer.Change(interval, Timeout.InfiniteTimeSpan);
             }
+        }
+
+        // Stub-only: a test runs every started timer's callback now, on its own thread, as if the interval had passed
+        // (a timer whose callback returns false ends as usual). Returns how many timers were running.
+        public static int FireTimers()
+        {
+            Action[] ticks;
+            lock (timers)
+            {
+                ticks = timers.Values.ToArray();
+            }
+            foreach (var tick in ticks)
+            {
+                tick();
+            }
+            return ticks.Length;
         }
 
         public static void OpenUri(Uri uri)

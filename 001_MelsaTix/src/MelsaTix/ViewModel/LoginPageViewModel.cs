@@ -331,6 +331,7 @@ namespace MelsaTix.ViewModel
                             }
                         }
                         await MelsaTixDatabase.Instance.Database.UpdateAsync(ServerConfigData);
+                        BaseService.BaseURL = "";
                         setServerStrings();
                     }
                 }
