@@ -146,7 +146,16 @@ namespace MelsaTix.Tests
             (await new HttpClient().PostAsync(Driver.Server.BaseAddress + "/melsatix10/loginservice/login.xml/ContractorVerification",
                 new StringContent(body, Encoding.UTF8, "application/xml"))).EnsureSuccessStatusCode();
 
-            await Wait.Until(() => Driver.Top is LoginPage || Device.FireTimers() < 0);
+            // Each poll runs the check once more, until it has found the verification and closed the pages.
+            await Wait.Until(() =>
+            {
+                if (Driver.Top is LoginPage)
+                {
+                    return true;
+                }
+                Device.FireTimers();
+                return false;
+            });
             Assert.Contains("Username : " + registration.ContractorId + " ", (await Alerted("Verification Successful.")).Message);
             Assert.Single(Application.Current.MainPage.Navigation.ModalStack);
             Assert.Equal(0, Device.FireTimers());
