@@ -342,6 +342,7 @@ namespace DraviLin.Services
 				}
 			}
 
+			manifest.SetCurrentPosition(loc);
 			manifest.LastRefreshed = lastManifestDownload;
 			return manifest;
 
@@ -368,6 +369,7 @@ namespace DraviLin.Services
 
       }
 
+      manifest.SetCurrentPosition(LocationService.Instance.LastLocation);
       manifest.LastRefreshed = lastManifestDownload;
       return manifest;
     }

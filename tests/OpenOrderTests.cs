@@ -1,0 +1,221 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
+using DraviLin.DataStore;
+using DraviLin.Model;
+using MelsaTix.CustomControl;
+using MelsaTix.ViewPages.CustomViewCell;
+using MelsaTix.ViewPages.Order_Pages;
+using MelsaTix.ViewPages.OrderPages;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Maps;
+using Xunit;
+
+namespace MelsaTix.Tests
+{
+    // The Open Orders tile: the manifest page, order detail, accept, accept all, reject, next stop, resequence, optimize.
+    public class OpenOrderTests
+    {
+        // D123 has an offered, an accepted, an on-board, a confirm-first and a warehouse order; D123CS (his twin) one
+        // offered order; D999 one that dispatch may hand over.
+        const string Seed = @"{
+  ""Settings"": { ""Title"": ""MelsaTix"", ""CacheTimeout"": 60 },
+  ""Contractors"": [ { ""Id"": ""D123"", ""Password"": ""pw"", ""FirstName"": ""Dana"", ""Orders"": [
+    { ""OrderNumber"": ""100000001"", ""StatusDescription"": ""OPN"", ""CustomerName"": ""ACME"", ""CustomerId"": ""C1"",
+      ""Origin"": { ""Id"": ""L1"", ""Name"": ""ACME Warehouse"", ""Addr1"": ""1 Main St"", ""City"": ""Newark"", ""State"": ""NJ"", ""Latitude"": 40.73, ""Longitude"": -74.17 },
+      ""Dest"": { ""Id"": ""L2"", ""Name"": ""City Hospital"", ""Addr1"": ""9 Elm St"", ""City"": ""Elizabeth"", ""State"": ""NJ"", ""Latitude"": 40.66, ""Longitude"": -74.21, ""ScheduledTime"": ""2099-01-01T15:00:00"" },
+      ""LineItems"": [ { ""Barcode"": ""BC1001"", ""Description"": ""Box"" } ] },
+    { ""OrderNumber"": ""100000002"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Beta"", ""CustomerId"": ""C2"",
+      ""Origin"": { ""Id"": ""L3"", ""Name"": ""Beta Plant"", ""City"": ""Trenton"", ""Latitude"": 40.22, ""Longitude"": -74.76 },
+      ""Dest"": { ""Id"": ""L4"", ""Name"": ""Camden Clinic"", ""City"": ""Camden"", ""Latitude"": 39.93, ""Longitude"": -75.12, ""ScheduledTime"": ""2099-01-01T11:00:00"" },
+      ""LineItems"": [ { ""Barcode"": ""BC2001"", ""Description"": ""Bag"" } ] },
+    { ""OrderNumber"": ""100000003"", ""StatusDescription"": ""ONB"", ""CustomerName"": ""Gamma"", ""CustomerId"": ""C3"",
+      ""Origin"": { ""Id"": ""L5"", ""Name"": ""Gamma Depot"", ""City"": ""Princeton"", ""Latitude"": 40.35, ""Longitude"": -74.66 },
+      ""Dest"": { ""Id"": ""L6"", ""Name"": ""Hoboken Lab"", ""City"": ""Hoboken"", ""Latitude"": 40.74, ""Longitude"": -74.03, ""ScheduledTime"": ""2099-01-01T13:00:00"" },
+      ""LineItems"": [ { ""Barcode"": ""BC3001"", ""Description"": ""Tube"" } ] },
+    { ""OrderNumber"": ""100000004"", ""StatusDescription"": ""OPN"", ""CustomerName"": ""Delta"", ""CustomerId"": ""C4"",
+      ""NeedsAcceptConfirmation"": true, ""InstructionsForAccept"": ""Ring the bell"", ""DriverSettlement"": 25,
+      ""Origin"": { ""Id"": ""L7"", ""Name"": ""Delta Dock"", ""City"": ""Bayonne"", ""Latitude"": 40.67, ""Longitude"": -74.11 },
+      ""Dest"": { ""Id"": ""L8"", ""Name"": ""Delta Store"", ""City"": ""Jersey City"", ""Latitude"": 40.72, ""Longitude"": -74.08, ""ScheduledTime"": ""2099-01-01T12:00:00"" } },
+    { ""OrderNumber"": ""100000005"", ""StatusDescription"": ""SAH"", ""CustomerName"": ""Stored"",
+      ""Origin"": { ""Name"": ""Hub"", ""City"": ""Edison"" }, ""Dest"": { ""Name"": ""Shop"", ""City"": ""Edison"" } } ] } ],
+  ""Orders"": [
+    { ""OrderNumber"": ""100000006"", ""ContractorId"": ""D123CS"", ""StatusDescription"": ""OPN"", ""CustomerName"": ""Twin Co"",
+      ""Origin"": { ""Name"": ""Twin Yard"", ""City"": ""Linden"", ""Latitude"": 40.63, ""Longitude"": -74.24 },
+      ""Dest"": { ""Name"": ""Twin Shop"", ""City"": ""Rahway"", ""Latitude"": 40.61, ""Longitude"": -74.27, ""ScheduledTime"": ""2099-01-01T14:00:00"" },
+      ""Stops"": [ { ""Type"": ""P"", ""Sequence"": 2 }, { ""Type"": ""D"", ""Sequence"": 12 } ] },
+    { ""OrderNumber"": ""100000007"", ""ContractorId"": ""D999"", ""StatusDescription"": ""OPN"", ""CustomerName"": ""Later"",
+      ""Origin"": { ""Name"": ""Later Pier"", ""City"": ""Kearny"" }, ""Dest"": { ""Name"": ""Later Mall"", ""City"": ""Paramus"" } } ]
+}";
+
+        // Starts the app, logs in and opens the Open Orders tile; returns once the list shows the manifest.
+        static async Task<OpenOrderDragAndDropPage> OpenOrders(string seed = Seed)
+        {
+            await Driver.StartApp(seed);
+            await Driver.LogIn();
+            await Driver.TapTile("Open_Orders.png");
+            var page = await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => Rows().Length > 0);
+            return page;
+        }
+
+        static InfiniteListView List => Driver.All<InfiniteListView>().Single();
+
+        // The manifest rows as shown: the key (order number or message) of each cell's item, in list order.
+        static string[] Rows() => List.Cells.Select(c => ((IManifestItem)c.BindingContext).KeyValue + (((IManifestItem)c.BindingContext).IsTextMessage ? ((IManifestItem)c.BindingContext).ManifestLine1 : "")).ToArray();
+
+        static string[] Orders() => List.Cells.Select(c => (IManifestItem)c.BindingContext).Where(i => !i.IsTextMessage).Select(i => i.KeyValue).ToArray();
+
+        static void TapLabel(string text) => Driver.Tap(Driver.All<Label>().First(l => l.Text == text && l.GestureRecognizers.Count > 0));
+
+        static Task<T> Received<T>(string path) where T : class =>
+            Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)) as T);
+
+        static Task<MelsaTixServer.ReceivedRequest> Posted(string path) =>
+            Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)));
+
+        static async Task<string> Status(string orderNumber) =>
+            (await MelsaTixDatabase.Instance.Database.Table<OrderData>().Where(o => o.OrderNumber == orderNumber).FirstOrDefaultAsync())?.StatusDescription;
+
+        static Task<OrderDetailPage> OpenOrder(string orderNumber)
+        {
+            List.NotifyItemTapped(List.Cells.Select(c => c.BindingContext).First(i => ((IManifestItem)i).KeyValue == orderNumber));
+            return Driver.OnTop<OrderDetailPage>();
+        }
+
+        [Fact]
+        public Task ShowsTheManifestAndRefreshesIt() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            Assert.Equal(new[] { "100000001", "100000002", "100000003", "100000004", "100000006" }, Orders().OrderBy(o => o));
+            Assert.Contains("Orders (5)", Driver.Screen);
+            Assert.Contains("100000002 Fr: Trenton To: Camden", Driver.Screen);
+            Assert.Contains("ONB", Driver.Screen);
+
+            lock (Driver.Server.State.Sync)
+            {
+                Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
+            }
+            List.BeginRefresh();
+            await Wait.Until(() => Orders().Contains("100000007") && !List.IsRefreshing);
+            Assert.Contains("Orders (6)", Driver.Screen);
+        });
+    
+        [Fact]
+        public Task ViewsByStopsAndLocationsThenResets() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            Driver.Press("Stops");
+            // Offered and accepted orders show both stops, the on-board order only its drop.
+            await Wait.Until(() => List.Cells.All(c => c.BindingContext is OrderStop));
+            Assert.Equal(9, List.Cells.Count);
+            Assert.Contains("Hoboken Lab", Driver.Screen);
+
+            Driver.Press("Locations");
+            await Wait.Until(() => List.Cells.All(c => c.BindingContext is LocationManifestItem));
+            // The accepted pick and the on-board drop are the stops worked by location.
+            Assert.Equal(new[] { "Beta Plant - Trenton", "Hoboken Lab - Hoboken" }, List.Cells.Select(c => ((IManifestItem)c.BindingContext).ManifestLine1).OrderBy(n => n));
+
+            TapLabel("Sort");
+            TapLabel("City");
+            TapLabel("More");
+            Driver.Press("Reset To Default");
+            await Wait.Until(() => List.Cells.Count == 5 && List.Cells.All(c => c.BindingContext is Order));
+            Assert.Contains("Sort By: Stop Number", Driver.Screen);
+        });
+
+        [Fact]
+        public Task MapPlotsTheStopsAndAPinOpensItsOrder() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            Driver.Press("Map");
+            var map = await Driver.WaitFor(() => Driver.All<Map>().FirstOrDefault());
+            await Wait.Until(() => map.Pins.Count == 5);
+            Assert.False(List.IsVisible);
+            Assert.Contains(map.Pins, p => p.Address == "100000003" && p.Position.Latitude == 40.74);
+
+            HeadlessPlatform.AlertAnswers.Enqueue(true);
+            map.Pins.Single(p => p.Address == "100000002").SendClicked();
+            await Driver.OnTop<OrderDetailPage>();
+            Assert.Contains("Camden Clinic", Driver.Screen);
+        });
+    
+        [Fact]
+        public Task SortsAsTheSortPopupOffers() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            // The driver's last fix, as the location service sends it: Bayonne.
+            MessagingCenter.Send(new GeoLocation { Latitude = 40.67M, Longitude = -74.11M, TimeStamp = DateTime.Now }, "");
+            List.BeginRefresh();
+            await Wait.Until(() => !List.IsRefreshing);
+            var sorts = new[]
+            {
+                ("Stop Descend", "Stop Descend", "100000004 100000003 100000002 100000006 100000001"),
+                ("Due Time", "Due Time", "100000002 100000004 100000003 100000006 100000001"),
+                ("City", "", "100000004 100000003 100000006 100000001 100000002"),
+                ("Driver", "Driver", "100000001 100000002 100000003 100000004 100000006"),
+                ("Distance From Driver", "Distance From Driver", "100000004 100000001 100000003 100000006 100000002"),
+                ("Stop Number", "Stop Number", "100000001 100000006 100000002 100000003 100000004"),
+            };
+            foreach (var (choice, label, expected) in sorts)
+            {
+                TapLabel("Sort");
+                await Driver.OnTop<SortPopupPage>();
+                TapLabel(choice);
+                await Driver.OnTop<OpenOrderDragAndDropPage>();
+                Assert.Equal(expected, string.Join(" ", Orders()));
+                Assert.Contains("Sort By: " + label + Environment.NewLine, Driver.Screen);
+            }
+        });
+    
+        [Fact]
+        public Task SearchBoxFiltersAsTheDriverTypes() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            TapLabel("Search");
+            var search = Driver.All<SearchBar>().Single();
+            Assert.True(search.IsVisible);
+            // A person types slower than a scanner: the first letter, then the rest a moment later.
+            search.Text = "c";
+            var typed = DateTime.Now;
+            await Wait.Until(() => DateTime.Now - typed > TimeSpan.FromMilliseconds(150));
+            search.Text = "camden";
+            await Wait.Until(() => Orders().SequenceEqual(new[] { "100000002" }));
+            search.Text = "";
+            await Wait.Until(() => Orders().Length == 5);
+        });
+
+        [Fact]
+        public Task FiltersStopsAndDrivers() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            TapLabel("Search");
+            var picker = Driver.All<Picker>().Single();
+            picker.SelectedIndex = picker.Items.IndexOf("Unaccepted");
+            await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000006", "100000004" }));
+            picker.SelectedIndex = picker.Items.IndexOf("Drops");
+            await Wait.Until(() => Orders().SequenceEqual(new[] { "100000003" }));
+
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue("Picks");
+            Driver.Press("Filter Stops");
+            await Wait.Until(() => Orders().Length == 4 && !Orders().Contains("100000003"));
+            Assert.Contains("Viewing: Picks", Driver.Screen);
+
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue("All Stops");
+            Driver.Press("Filter Stops");
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue("Secondary Only");
+            Driver.Press("Filter Driver");
+            await Wait.Until(() => Orders().SequenceEqual(new[] { "100000006" }));
+            Assert.Contains("Viewing: Secondary Driver", Driver.Screen);
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue("Primary Only");
+            Driver.Press("Filter Driver");
+            await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000002", "100000003", "100000004" }));
+        });
+    }
+}
