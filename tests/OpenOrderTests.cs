@@ -11,6 +11,8 @@ using MelsaTix.ViewPages.OrderPages;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Maps;
+using ZXing;
+using ZXing.Net.Mobile.Forms;
 using Xunit;
 
 namespace MelsaTix.Tests
@@ -30,7 +32,7 @@ namespace MelsaTix.Tests
     { ""OrderNumber"": ""100000002"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Beta"", ""CustomerId"": ""C2"",
       ""Origin"": { ""Id"": ""L3"", ""Name"": ""Beta Plant"", ""City"": ""Trenton"", ""Latitude"": 40.22, ""Longitude"": -74.76 },
       ""Dest"": { ""Id"": ""L4"", ""Name"": ""Camden Clinic"", ""City"": ""Camden"", ""Latitude"": 39.93, ""Longitude"": -75.12, ""ScheduledTime"": ""2099-01-01T11:00:00"" },
-      ""LineItems"": [ { ""Barcode"": ""BC2001"", ""Description"": ""Bag"" } ] },
+      ""LineItems"": [ { ""Barcode"": ""BC2001"", ""Description"": ""Bag"" }, { ""Barcode"": ""BC2002"", ""Description"": ""Case"" } ] },
     { ""OrderNumber"": ""100000003"", ""StatusDescription"": ""ONB"", ""CustomerName"": ""Gamma"", ""CustomerId"": ""C3"",
       ""Origin"": { ""Id"": ""L5"", ""Name"": ""Gamma Depot"", ""City"": ""Princeton"", ""Latitude"": 40.35, ""Longitude"": -74.66 },
       ""Dest"": { ""Id"": ""L6"", ""Name"": ""Hoboken Lab"", ""City"": ""Hoboken"", ""Latitude"": 40.74, ""Longitude"": -74.03, ""ScheduledTime"": ""2099-01-01T13:00:00"" },
@@ -216,6 +218,59 @@ namespace MelsaTix.Tests
             HeadlessPlatform.ActionSheetAnswers.Enqueue("Primary Only");
             Driver.Press("Filter Driver");
             await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000002", "100000003", "100000004" }));
+        });
+    
+        // Holds a Code 39 label before the scanner page's camera.
+        static void ShowCamera(string barcode)
+        {
+            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.CODE_39, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 120 } }.Write(barcode);
+            ZXingScannerPage.Pictures.Enqueue(new RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
+        }
+
+        static LineItemData Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstAsync().Result;
+
+        [Fact]
+        public Task OrderDetailShowsCollapsesAndOpensTheMaps() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await OpenOrder("100000001");
+            Assert.Contains("ACME Warehouse", Driver.Screen);
+            Assert.Contains("City Hospital", Driver.Screen);
+            Assert.Contains("<Accept>", Driver.Screen);
+            Assert.DoesNotContain("<Pickup>", Driver.Screen);
+
+            Driver.Press("[-]");
+            Assert.DoesNotContain("City Hospital", Driver.Screen);
+            Driver.Press("[+]");
+            Assert.Contains("City Hospital", Driver.Screen);
+
+            Driver.Press("Pickup Map");
+            Driver.Press("Delivery Map");
+            Assert.Equal(new[] { "1 Main St, Newark NJ", "9 Elm St, Elizabeth NJ" },
+                Device.OpenedUris.Select(u => Uri.UnescapeDataString(u.OriginalString).Replace("geo:?q=", "").TrimEnd(')')));
+        });
+
+        [Fact]
+        public Task ScansItemsOnTheOrderDetail() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await OpenOrder("100000002");
+            Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
+
+            Driver.Type("Hand Enter Barcode", "BC2001");
+            Driver.Press("Enter");
+            await Wait.Until(() => Driver.Screen.Contains("BC2001 1 of 1 Scanned In"));
+            Assert.Equal(1, Item("BC2001").QuantityScannedAtPick);
+            Driver.Press("Undo Last");
+            Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
+
+            ShowCamera("BC2002");
+            Driver.Press("Scan Item");
+            await Driver.OnTop<ZXingScannerPage>();
+            await Driver.OnTop<OrderDetailPage>();
+            await Wait.Until(() => Driver.Screen.Contains("BC2002 1 of 1 Scanned In"));
+            Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
+            Assert.Equal(1, Item("BC2002").QuantityScannedAtPick);
         });
     }
 }

@@ -823,6 +823,7 @@ namespace MelsaTix.ViewModel
             {
                 order.UndoLastBarcodeDelivered();
             }
+            LineItemText = order.LineItemText;
         }
 
         async Task ProcessReceiveScan(string scantext)
