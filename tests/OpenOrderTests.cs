@@ -59,7 +59,7 @@ namespace MelsaTix.Tests
             await Driver.LogIn();
             await Driver.TapTile("Open_Orders.png");
             var page = await Driver.OnTop<OpenOrderDragAndDropPage>();
-            await Wait.Until(() => Rows().Length > 0);
+            await Wait.Until(() => List.Cells.Count > 0 && List.Cells.Count == ((MelsaTix.ViewModel.OpenOrderPageViewModel)page.BindingContext).OrdersCount);
             return page;
         }
 
@@ -271,6 +271,121 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Driver.Screen.Contains("BC2002 1 of 1 Scanned In"));
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
             Assert.Equal(1, Item("BC2002").QuantityScannedAtPick);
+        });
+    
+        static string Count() => Driver.All<Button>().FirstOrDefault(b => b.BindingContext is MelsaTix.ViewModel.HomePageViewCellViewModel)?.Text;
+
+        [Fact]
+        public Task DashboardCountFollowsTheManifest() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seed);
+            await Driver.LogIn();
+            // Every order the download holds for the driver and his twin, the warehouse one too.
+            await Wait.Until(() => Count() == "6");
+            await Driver.TapTile("Open_Orders.png");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            lock (Driver.Server.State.Sync)
+            {
+                Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
+            }
+            List.BeginRefresh();
+            await Wait.Until(() => Orders().Length == 6);
+            Driver.Press("Home");
+            await Driver.OnTop<MelsaTix.ViewPages.HomePage>();
+            Assert.Equal("7", Count());
+        });
+    
+        static string ServerStatus(string orderNumber)
+        {
+            lock (Driver.Server.State.Sync)
+            {
+                return Driver.Server.State.FindOrder(orderNumber).StatusDescription;
+            }
+        }
+
+        static string ShownStatus(string orderNumber) => List.Cells.Select(c => (IManifestItem)c.BindingContext).Single(i => i.KeyValue == orderNumber).ManifestStatus;
+
+        [Fact]
+        public Task AcceptsStraightFromTheDetailPage() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await OpenOrder("100000001");
+            Driver.Press("Accept");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => ShownStatus("100000001") == "ACC");
+            Assert.Equal("ACC", await Status("100000001"));
+            await Wait.Until(() => ServerStatus("100000001") == "ACC");
+            Assert.Contains("<UserId>D123</UserId>", (await Posted("/orderservice/order.xml/accept")).Body);
+            Assert.Equal(2, Application.Current.MainPage.Navigation.NavigationStack.Count);
+        });
+
+        [Fact]
+        public Task AcceptsThroughTheConfirmationPage() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await OpenOrder("100000004");
+            Driver.Press("Accept");
+            await Driver.OnTop<OrderAcceptPage>();
+            Assert.Contains("Ring the bell", Driver.Screen);
+            Assert.Contains("25.00", Driver.Screen);
+
+            // Nothing happens until both the instructions and the pay are confirmed.
+            Driver.Press("Accept");
+            var switches = Driver.All<Switch>();
+            switches[1].IsToggled = true;
+            Driver.Press("Accept");
+            Assert.IsType<OrderAcceptPage>(Driver.Top);
+            Assert.Equal("OPN", await Status("100000004"));
+
+            switches[0].IsToggled = true;
+            switches[1].IsToggled = true;
+            Driver.Press("Accept");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => ShownStatus("100000004") == "ACC");
+            await Wait.Until(() => ServerStatus("100000004") == "ACC");
+            var body = (await Posted("/orderservice/order.xml/accept")).Body;
+            Assert.Contains("<SpecialInstructionsConfirmed>true</SpecialInstructionsConfirmed>", body);
+            Assert.Contains("<SettlementConfirmed>true</SettlementConfirmed>", body);
+        });
+    
+        [Fact]
+        public Task AcceptsAllOfferedOrders() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            TapLabel("More");
+            Driver.Press("Accept All");
+            await Driver.OnTop<OrderAcceptAllPromptPage>();
+            var offered = Driver.All<ListView>().Single();
+            await Wait.Until(() => offered.Cells.Count == 3);
+            Assert.Contains("100000004", Driver.Screen);
+            Assert.DoesNotContain("100000002", Driver.Screen);
+
+            Driver.Press("Accept All");
+            Assert.Contains(UserDialogs.Shown, d => d.Title == "Confirmation Required");
+            Driver.All<Switch>().Single().IsToggled = true;
+            Driver.Press("Accept All");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => List.Cells.Count == 5 && Orders().All(o => ShownStatus(o) != "OPN"));
+            Assert.Equal(new[] { "ACC", "ACC", "ACC" }, new[] { "100000001", "100000004", "100000006" }.Select(ServerStatus));
+            Assert.Equal(3, System.Xml.Linq.XElement.Parse((await Posted("/orderservice/order.xml/acceptall")).Body).Elements().Count());
+            Assert.Equal("ACC", await Status("100000006"));
+        });
+    
+        [Fact]
+        public Task RejectTellsDispatchAndTheOrderLeavesTheList() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await OpenOrder("100000001");
+            Driver.Press("Reject");
+            await Driver.OnTop<MelsaTix.ViewPages.HomePage>();
+            Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Posted("/messageservice/dispatchmessage.xml")).Body);
+
+            await Driver.TapTile("Open_Orders.png");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => Orders().Length > 0);
+            List.BeginRefresh();
+            await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
+            Assert.Null(await Status("100000001"));
         });
     }
 }
