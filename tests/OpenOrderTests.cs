@@ -387,5 +387,44 @@ namespace MelsaTix.Tests
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
             Assert.Null(await Status("100000001"));
         });
+    
+        static Cell CellOf(string orderNumber) => List.Cells.Single(c => ((IManifestItem)c.BindingContext).KeyValue == orderNumber && !((IManifestItem)c.BindingContext).IsTextMessage);
+
+        [Fact]
+        public Task MarksTheNextStop() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            // Only accepted and on-board rows offer it.
+            Assert.Empty(CellOf("100000001").ContextActions);
+            CellOf("100000003").ContextActions.Single(m => m.Text == "This is my Next Stop").SendClicked();
+            await Wait.Until(() => List.Cells.Count == 5 && ((IManifestItem)CellOf("100000003").BindingContext).NextStop);
+            Assert.Contains("Next" + Environment.NewLine, Driver.Screen);
+            Assert.Contains("<OrderNumber>100000003</OrderNumber>", (await Posted("/orderservice/order.xml/nextstop")).Body);
+            await Wait.Until(() => { lock (Driver.Server.State.Sync) { return Driver.Server.State.FindContractor("D123").NextStop == "100000003"; } });
+        });
+    
+        [Fact]
+        public Task ResequencesByDragAndDrop() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            TapLabel("Sort");
+            TapLabel("Change Order");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            var drag = Driver.All<ListView>().Single(l => l.IsVisible);
+            Assert.False(List.IsVisible);
+            await Wait.Until(() => drag.Cells.Count == 5);
+            // The driver drags the last stop to the top.
+            var rows = (System.Collections.ObjectModel.ObservableCollection<IManifestItem>)drag.ItemsSource;
+            rows.Move(4, 0);
+            Driver.Press("Save Changes");
+
+            var body = System.Xml.Linq.XElement.Parse((await Posted("/orderservice/manifest.xml/resequence")).Body);
+            Assert.Equal(new[] { "1", "1" }, body.Descendants("OrderStop").Where(e => (string)e.Element("OrderNumber") == "100000004").Select(e => (string)e.Element("Sequence")));
+            await Wait.Until(() => List.IsVisible && string.Join(" ", Orders()) == "100000004 100000001 100000006 100000002 100000003");
+            lock (Driver.Server.State.Sync)
+            {
+                Assert.Equal(5, Driver.Server.State.FindOrder("100000003").Stop("D").Sequence);
+            }
+        });
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 using DraviLin;
 using DraviLin.DataStore;
 
@@ -12,26 +13,26 @@ namespace DraviLin.Model
         public string OrderNumber { get; set; }
         public DateTime ArrivalTime { get; set; }
         public int Id { get; set; }
-        public string MasterOrderNumber { get; private set; }
-        public string StatusDescription { get; private set; }
-        public string LocationName { get; private set; }
-        public string LocationId { get; private set; }
-        public string Address1 { get; private set; }
-        public string Address2 { get; private set; }
-        public string City { get; private set; }
-        public string State { get; private set; }
-        public string Zip { get; private set; }
-        public DateTime Ready { get; private set; }
-        public DateTime Due { get; private set; }
-        public string OppositeLocationName { get; private set; }
-        public string ContractorId { get; private set; }
-        public DateTime StartWaiting { get; private set; }
+        [XmlIgnore] public string MasterOrderNumber { get; private set; }
+        [XmlIgnore] public string StatusDescription { get; private set; }
+        [XmlIgnore] public string LocationName { get; private set; }
+        [XmlIgnore] public string LocationId { get; private set; }
+        [XmlIgnore] public string Address1 { get; private set; }
+        [XmlIgnore] public string Address2 { get; private set; }
+        [XmlIgnore] public string City { get; private set; }
+        [XmlIgnore] public string State { get; private set; }
+        [XmlIgnore] public string Zip { get; private set; }
+        [XmlIgnore] public DateTime Ready { get; private set; }
+        [XmlIgnore] public DateTime Due { get; private set; }
+        [XmlIgnore] public string OppositeLocationName { get; private set; }
+        [XmlIgnore] public string ContractorId { get; private set; }
+        [XmlIgnore] public DateTime StartWaiting { get; private set; }
         public string ErrorMessage { get; set; }
-        public string BusinessType { get; private set; }
-        public decimal Latitude { get; private set; }
-        public decimal Longitude { get; private set; }
-        public bool RequirePodOnDelivery { get; private set; }
-        public bool RequireSignatureOnDelivery { get; private set; }
+        [XmlIgnore] public string BusinessType { get; private set; }
+        [XmlIgnore] public decimal Latitude { get; private set; }
+        [XmlIgnore] public decimal Longitude { get; private set; }
+        [XmlIgnore] public bool RequirePodOnDelivery { get; private set; }
+        [XmlIgnore] public bool RequireSignatureOnDelivery { get; private set; }
         public bool IsWaiting { get { return StartWaiting.Year > 1900; } }
         public bool NextStop { get; set; }
         public string ManifestStatus { get { return StatusDescription; } }

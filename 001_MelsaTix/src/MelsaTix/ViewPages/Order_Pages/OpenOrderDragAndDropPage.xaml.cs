@@ -573,7 +573,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                 // now that we have updated the data, call  if we retrieve a new manifest
                 // it will overwrite the sequences :(
-            await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadResequence);
+            objOpenOrderPageView.UpdateOrderList(await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadResequence));
             }
             catch (Exception ex)
             {
