@@ -24,7 +24,8 @@ namespace MelsaTix.Tests
         // offered order; D999 one that dispatch may hand over.
         const string Seed = @"{
   ""Settings"": { ""Title"": ""MelsaTix"", ""CacheTimeout"": 60 },
-  ""Contractors"": [ { ""Id"": ""D123"", ""Password"": ""pw"", ""FirstName"": ""Dana"", ""Orders"": [
+  ""Contractors"": [ { ""Id"": ""D123"", ""Password"": ""pw"", ""FirstName"": ""Dana"",
+    ""Notifications"": [ ""Zenmetia: new loads near you"", ""Compliance: send your insurance card"", ""Call dispatch please"" ], ""Orders"": [
     { ""OrderNumber"": ""100000001"", ""StatusDescription"": ""OPN"", ""CustomerName"": ""ACME"", ""CustomerId"": ""C1"",
       ""Origin"": { ""Id"": ""L1"", ""Name"": ""ACME Warehouse"", ""Addr1"": ""1 Main St"", ""City"": ""Newark"", ""State"": ""NJ"", ""Latitude"": 40.73, ""Longitude"": -74.17 },
       ""Dest"": { ""Id"": ""L2"", ""Name"": ""City Hospital"", ""Addr1"": ""9 Elm St"", ""City"": ""Elizabeth"", ""State"": ""NJ"", ""Latitude"": 40.66, ""Longitude"": -74.21, ""ScheduledTime"": ""2099-01-01T15:00:00"" },
@@ -425,6 +426,108 @@ namespace MelsaTix.Tests
             {
                 Assert.Equal(5, Driver.Server.State.FindOrder("100000003").Stop("D").Sequence);
             }
+        });
+    
+        [Fact]
+        public Task OptimizesFromTheLastFix() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            MessagingCenter.Send(new GeoLocation { Latitude = 40.67M, Longitude = -74.11M, TimeStamp = DateTime.Now }, "");
+            TapLabel("More");
+            Driver.Press("Optimize Route");
+            var get = await Posted("/orderservice/manifest.json/optimizestops/get");
+            Assert.Contains("startLat=40.67&startLon=-74.11", get.Query);
+            // The server's route from Bayonne: its pick, its drop, Hoboken, Newark, Linden, then Trenton.
+            await Wait.Until(() => string.Join(" ", Orders()) == "100000004 100000003 100000001 100000006 100000002");
+        });
+    
+        // What the Android head's location-service timer does every minute: fetch the messages queued for the driver.
+        static Task Poll() => DraviLin.Services.MessageService.Instance.DownloadMessagesNotReceived();
+
+        static async Task TapMessage(string text, string option)
+        {
+            await Wait.Until(() => List.Cells.Any(c => ((IManifestItem)c.BindingContext).ManifestLine3 == text));
+            HeadlessPlatform.ActionSheetAnswers.Enqueue(option);
+            List.NotifyItemTapped(List.Cells.Select(c => c.BindingContext).First(i => ((IManifestItem)i).ManifestLine3 == text));
+        }
+
+        [Fact]
+        public Task MessageRowsDeleteRespondAndGoToTheLoadBoard() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await Poll();
+            await Wait.Until(() => Rows().Count(r => r.Contains("Text: ")) == 3);
+            Assert.Contains("Text: Call dispatch please", Driver.Screen);
+
+            await TapMessage("Call dispatch please", "Delete");
+            await Wait.Until(() => !Driver.Screen.Contains("Call dispatch please"));
+            Assert.Equal(2, (await MessageService().GetAllNotifications()).Count);
+
+            await TapMessage("Zenmetia: new loads near you", "Respond");
+            await Driver.OnTop<MelsaTix.ViewPages.SendMessageToDispatchPage>();
+            Driver.Press("Back");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+
+            await TapMessage("Zenmetia: new loads near you", "Go To Zenmetia");
+            await Driver.OnTop<MelsaTix.ViewPages.ZenmeTiaViewPage>();
+            Assert.Equal(2, Application.Current.MainPage.Navigation.NavigationStack.Count);
+        });
+
+        static DraviLin.Services.MessageService MessageService() => DraviLin.Services.MessageService.Instance;
+
+        [Fact]
+        public Task ComplianceMessageSendsAPhoto() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            await Poll();
+            var empty = System.IO.Path.Combine(Driver.DataDir, "empty.jpg");
+            var card = System.IO.Path.Combine(Driver.DataDir, "card.jpg");
+            System.IO.File.WriteAllBytes(empty, new byte[0]);
+            System.IO.File.WriteAllBytes(card, new byte[] { 0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9 });
+
+            // The server answers NOK for a picture it cannot use: the driver is told, the message stays.
+            Plugin.Media.CrossMedia.Pictures.Enqueue(empty);
+            await TapMessage("Compliance: send your insurance card", "Attach Document");
+            await Wait.Until(() => UserDialogs.Shown.Any(d => d.Kind == "Prompt" && d.Title == "Error"));
+            Assert.Contains("Compliance: send your insurance card", Driver.Screen);
+
+            Plugin.Media.CrossMedia.Pictures.Enqueue(card);
+            await TapMessage("Compliance: send your insurance card", "Attach Document");
+            await Wait.Until(() => UserDialogs.Shown.Any(d => d.Kind == "Prompt" && d.Title == "File Sent"));
+            lock (Driver.Server.State.Sync)
+            {
+                var photo = Driver.Server.State.CompliancePhotos.Single();
+                Assert.Equal(new byte[] { 0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9 }, photo.Photo);
+                Assert.Equal("Text: Compliance: send your insurance card", photo.MessageText);
+                Assert.Equal("D123", photo.UserId);
+            }
+            await Wait.Until(() => !Driver.Screen.Contains("Compliance: send your insurance card"));
+        });
+    
+        [Fact]
+        public Task LiveUpdatesWhileThePageIsOpen() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            // Dispatch hands an order over and writes to the driver.
+            lock (Driver.Server.State.Sync)
+            {
+                Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
+            }
+            Driver.Server.State.QueueNotification("D123", "New Order: 100000007");
+            Driver.Server.State.QueueNotification("D123", "Pick up the keys at the desk");
+            await Poll();
+            await Wait.Until(() => Orders().Contains("100000007") && Driver.Screen.Contains("Text: Pick up the keys at the desk"));
+            Assert.Contains("Later Pier", Driver.Screen);
+
+            // Dispatch takes back the order the driver is looking at.
+            await OpenOrder("100000002");
+            Driver.Server.State.QueueNotification("D123", "Removed Order: 100000002");
+            await Poll();
+            await Wait.Until(() => Driver.Screen.Contains("Order Has Been Removed"));
+            Assert.Equal("UND", await Status("100000002"));
+            Driver.Press("Back");
+            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            Assert.Contains("Text: Removed Order: 100000002", Driver.Screen);
         });
     }
 }

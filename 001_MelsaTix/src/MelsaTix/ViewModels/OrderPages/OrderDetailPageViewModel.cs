@@ -520,7 +520,7 @@ namespace MelsaTix.ViewModel
                     DocumentButtonText = "View Document (Modified)";
                 }
 
-                MessagingCenter.Subscribe<NotificationMessage>(this, "NEW", msg => {
+                MessagingCenter.Subscribe<NotificationMessage>(this, "DELORDER", msg => {
                     if (msg.Message.ToUpper().StartsWith("REMOVED ORDER") && msg.OrderNumber.Equals(this.order.OrderNumber))
                     {
                         this.OrderValid = false;
