@@ -59,6 +59,11 @@ namespace MelsaTix.Tests
             await Driver.StartApp(seed);
             await Driver.LogIn();
             await Driver.TapTile("Open_Orders.png");
+            return await Loaded();
+        }
+
+        static async Task<OpenOrderDragAndDropPage> Loaded()
+        {
             var page = await Driver.OnTop<OpenOrderDragAndDropPage>();
             await Wait.Until(() => List.Cells.Count > 0 && List.Cells.Count == ((MelsaTix.ViewModel.OpenOrderPageViewModel)page.BindingContext).OrdersCount);
             return page;
@@ -112,12 +117,11 @@ namespace MelsaTix.Tests
             await OpenOrders();
             Driver.Press("Stops");
             // Offered and accepted orders show both stops, the on-board order only its drop.
-            await Wait.Until(() => List.Cells.All(c => c.BindingContext is OrderStop));
-            Assert.Equal(9, List.Cells.Count);
+            await Wait.Until(() => List.Cells.Count == 9 && List.Cells.All(c => c.BindingContext is OrderStop));
             Assert.Contains("Hoboken Lab", Driver.Screen);
 
             Driver.Press("Locations");
-            await Wait.Until(() => List.Cells.All(c => c.BindingContext is LocationManifestItem));
+            await Wait.Until(() => List.Cells.Count == 2 && List.Cells.All(c => c.BindingContext is LocationManifestItem));
             // The accepted pick and the on-board drop are the stops worked by location.
             Assert.Equal(new[] { "Beta Plant - Trenton", "Hoboken Lab - Hoboken" }, List.Cells.Select(c => ((IManifestItem)c.BindingContext).ManifestLine1).OrderBy(n => n));
 
@@ -284,7 +288,7 @@ namespace MelsaTix.Tests
             // Every order the download holds for the driver and his twin, the warehouse one too.
             await Wait.Until(() => Count() == "6");
             await Driver.TapTile("Open_Orders.png");
-            await Driver.OnTop<OpenOrderDragAndDropPage>();
+            await Loaded();
             lock (Driver.Server.State.Sync)
             {
                 Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
@@ -382,8 +386,7 @@ namespace MelsaTix.Tests
             Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Posted("/messageservice/dispatchmessage.xml")).Body);
 
             await Driver.TapTile("Open_Orders.png");
-            await Driver.OnTop<OpenOrderDragAndDropPage>();
-            await Wait.Until(() => Orders().Length > 0);
+            await Loaded();
             List.BeginRefresh();
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
             Assert.Null(await Status("100000001"));
@@ -528,6 +531,36 @@ namespace MelsaTix.Tests
             Driver.Press("Back");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             Assert.Contains("Text: Removed Order: 100000002", Driver.Screen);
+        });
+    
+        [Fact]
+        public Task WedgeScanInTheSearchBoxOpensTheOrder() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            TapLabel("Search");
+            var search = Driver.All<SearchBar>().Single();
+            // A wedge scanner types the whole barcode at once, faster than a person could.
+            foreach (var typed in Enumerable.Range(1, 9).Select(n => "100000002".Substring(0, n)))
+            {
+                search.Text = typed;
+            }
+            Device.FireTimers();
+            await Driver.OnTop<OrderDetailPage>();
+            Assert.Contains("Camden Clinic", Driver.Screen);
+            Assert.Equal("", search.Text);
+        });
+
+        [Fact]
+        public Task CameraScanOpensTheOrderOfTheItem() => Isolated.Run(async () =>
+        {
+            await OpenOrders();
+            ShowCamera("BC3001");
+            Driver.Press("Scan");
+            await Driver.OnTop<ZXingScannerPage>();
+            await Driver.OnTop<OrderDetailPage>();
+            Assert.Contains("Hoboken Lab", Driver.Screen);
+            // The scan counts as the item delivered.
+            Assert.Equal(1, Item("BC3001").QuantityScannedAtDrop);
         });
     }
 }

@@ -110,6 +110,18 @@ namespace Xamarin.Forms
             }
         }
 
+        // Stub-only: every pending StartTimer callback runs now, as if its interval had passed (a test need not wait it out).
+        public static void FireTimers()
+        {
+            lock (timers)
+            {
+                foreach (var timer in timers)
+                {
+                    timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                }
+            }
+        }
+
         public static void OpenUri(Uri uri)
         {
             lock (openedUris)
