@@ -5,7 +5,6 @@ using Acr.UserDialogs;
 using DraviLin.DataStore;
 using DraviLin.Model;
 using MelsaTix.CustomControl;
-using MelsaTix.ViewPages.CustomViewCell;
 using MelsaTix.ViewPages.Order_Pages;
 using MelsaTix.ViewPages.OrderPages;
 using Xamarin.Forms;
@@ -54,9 +53,9 @@ namespace MelsaTix.Tests
 }";
 
         // Starts the app, logs in and opens the Open Orders tile; returns once the list shows the manifest.
-        static async Task<OpenOrderDragAndDropPage> OpenOrders(string seed = Seed)
+        static async Task<OpenOrderDragAndDropPage> OpenOrders()
         {
-            await Driver.StartApp(seed);
+            await Driver.StartApp(Seed);
             await Driver.LogIn();
             await Driver.TapTile("Open_Orders.png");
             return await Loaded();
@@ -71,15 +70,12 @@ namespace MelsaTix.Tests
 
         static InfiniteListView List => Driver.All<InfiniteListView>().Single();
 
-        // The manifest rows as shown: the key (order number or message) of each cell's item, in list order.
-        static string[] Rows() => List.Cells.Select(c => ((IManifestItem)c.BindingContext).KeyValue + (((IManifestItem)c.BindingContext).IsTextMessage ? ((IManifestItem)c.BindingContext).ManifestLine1 : "")).ToArray();
+        // The items of the manifest rows, in list order, and the order numbers among them.
+        static IManifestItem[] Items() => List.Cells.Select(c => (IManifestItem)c.BindingContext).ToArray();
 
-        static string[] Orders() => List.Cells.Select(c => (IManifestItem)c.BindingContext).Where(i => !i.IsTextMessage).Select(i => i.KeyValue).ToArray();
+        static string[] Orders() => Items().Where(i => !i.IsTextMessage).Select(i => i.KeyValue).ToArray();
 
         static void TapLabel(string text) => Driver.Tap(Driver.All<Label>().First(l => l.Text == text && l.GestureRecognizers.Count > 0));
-
-        static Task<T> Received<T>(string path) where T : class =>
-            Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)) as T);
 
         static Task<MelsaTixServer.ReceivedRequest> Posted(string path) =>
             Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)));
@@ -110,7 +106,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Orders().Contains("100000007") && !List.IsRefreshing);
             Assert.Contains("Orders (6)", Driver.Screen);
         });
-    
+
         [Fact]
         public Task ViewsByStopsAndLocationsThenResets() => Isolated.Run(async () =>
         {
@@ -148,7 +144,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OrderDetailPage>();
             Assert.Contains("Camden Clinic", Driver.Screen);
         });
-    
+
         [Fact]
         public Task SortsAsTheSortPopupOffers() => Isolated.Run(async () =>
         {
@@ -176,7 +172,7 @@ namespace MelsaTix.Tests
                 Assert.Contains("Sort By: " + label + Environment.NewLine, Driver.Screen);
             }
         });
-    
+
         [Fact]
         public Task SearchBoxFiltersAsTheDriverTypes() => Isolated.Run(async () =>
         {
@@ -224,7 +220,7 @@ namespace MelsaTix.Tests
             Driver.Press("Filter Driver");
             await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000002", "100000003", "100000004" }));
         });
-    
+
         // Holds a Code 39 label before the scanner page's camera.
         static void ShowCamera(string barcode)
         {
@@ -232,7 +228,7 @@ namespace MelsaTix.Tests
             ZXingScannerPage.Pictures.Enqueue(new RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
         }
 
-        static LineItemData Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstAsync().Result;
+        static Task<LineItemData> Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstAsync();
 
         [Fact]
         public Task OrderDetailShowsCollapsesAndOpensTheMaps() => Isolated.Run(async () =>
@@ -265,7 +261,7 @@ namespace MelsaTix.Tests
             Driver.Type("Hand Enter Barcode", "BC2001");
             Driver.Press("Enter");
             await Wait.Until(() => Driver.Screen.Contains("BC2001 1 of 1 Scanned In"));
-            Assert.Equal(1, Item("BC2001").QuantityScannedAtPick);
+            Assert.Equal(1, (await Item("BC2001")).QuantityScannedAtPick);
             Driver.Press("Undo Last");
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
 
@@ -275,9 +271,9 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OrderDetailPage>();
             await Wait.Until(() => Driver.Screen.Contains("BC2002 1 of 1 Scanned In"));
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
-            Assert.Equal(1, Item("BC2002").QuantityScannedAtPick);
+            Assert.Equal(1, (await Item("BC2002")).QuantityScannedAtPick);
         });
-    
+
         static string Count() => Driver.All<Button>().FirstOrDefault(b => b.BindingContext is MelsaTix.ViewModel.HomePageViewCellViewModel)?.Text;
 
         [Fact]
@@ -299,7 +295,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<MelsaTix.ViewPages.HomePage>();
             Assert.Equal("7", Count());
         });
-    
+
         static string ServerStatus(string orderNumber)
         {
             lock (Driver.Server.State.Sync)
@@ -308,7 +304,7 @@ namespace MelsaTix.Tests
             }
         }
 
-        static string ShownStatus(string orderNumber) => List.Cells.Select(c => (IManifestItem)c.BindingContext).Single(i => i.KeyValue == orderNumber).ManifestStatus;
+        static string ShownStatus(string orderNumber) => Items().Single(i => i.KeyValue == orderNumber).ManifestStatus;
 
         [Fact]
         public Task AcceptsStraightFromTheDetailPage() => Isolated.Run(async () =>
@@ -352,7 +348,7 @@ namespace MelsaTix.Tests
             Assert.Contains("<SpecialInstructionsConfirmed>true</SpecialInstructionsConfirmed>", body);
             Assert.Contains("<SettlementConfirmed>true</SettlementConfirmed>", body);
         });
-    
+
         [Fact]
         public Task AcceptsAllOfferedOrders() => Isolated.Run(async () =>
         {
@@ -375,7 +371,7 @@ namespace MelsaTix.Tests
             Assert.Equal(3, System.Xml.Linq.XElement.Parse((await Posted("/orderservice/order.xml/acceptall")).Body).Elements().Count());
             Assert.Equal("ACC", await Status("100000006"));
         });
-    
+
         [Fact]
         public Task RejectTellsDispatchAndTheOrderLeavesTheList() => Isolated.Run(async () =>
         {
@@ -391,8 +387,8 @@ namespace MelsaTix.Tests
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
             Assert.Null(await Status("100000001"));
         });
-    
-        static Cell CellOf(string orderNumber) => List.Cells.Single(c => ((IManifestItem)c.BindingContext).KeyValue == orderNumber && !((IManifestItem)c.BindingContext).IsTextMessage);
+
+        static Cell CellOf(string orderNumber) => List.Cells.Single(c => c.BindingContext is Order order && order.OrderNumber == orderNumber);
 
         [Fact]
         public Task MarksTheNextStop() => Isolated.Run(async () =>
@@ -406,7 +402,7 @@ namespace MelsaTix.Tests
             Assert.Contains("<OrderNumber>100000003</OrderNumber>", (await Posted("/orderservice/order.xml/nextstop")).Body);
             await Wait.Until(() => { lock (Driver.Server.State.Sync) { return Driver.Server.State.FindContractor("D123").NextStop == "100000003"; } });
         });
-    
+
         [Fact]
         public Task ResequencesByDragAndDrop() => Isolated.Run(async () =>
         {
@@ -430,7 +426,7 @@ namespace MelsaTix.Tests
                 Assert.Equal(5, Driver.Server.State.FindOrder("100000003").Stop("D").Sequence);
             }
         });
-    
+
         [Fact]
         public Task OptimizesFromTheLastFix() => Isolated.Run(async () =>
         {
@@ -443,7 +439,7 @@ namespace MelsaTix.Tests
             // The server's route from Bayonne: its pick, its drop, Hoboken, Newark, Linden, then Trenton.
             await Wait.Until(() => string.Join(" ", Orders()) == "100000004 100000003 100000001 100000006 100000002");
         });
-    
+
         // What the Android head's location-service timer does every minute: fetch the messages queued for the driver.
         static Task Poll() => DraviLin.Services.MessageService.Instance.DownloadMessagesNotReceived();
 
@@ -459,12 +455,12 @@ namespace MelsaTix.Tests
         {
             await OpenOrders();
             await Poll();
-            await Wait.Until(() => Rows().Count(r => r.Contains("Text: ")) == 3);
+            await Wait.Until(() => Items().Count(i => i.IsTextMessage) == 3);
             Assert.Contains("Text: Call dispatch please", Driver.Screen);
 
             await TapMessage("Call dispatch please", "Delete");
             await Wait.Until(() => !Driver.Screen.Contains("Call dispatch please"));
-            Assert.Equal(2, (await MessageService().GetAllNotifications()).Count);
+            Assert.Equal(2, (await DraviLin.Services.MessageService.Instance.GetAllNotifications()).Count);
 
             await TapMessage("Zenmetia: new loads near you", "Respond");
             await Driver.OnTop<MelsaTix.ViewPages.SendMessageToDispatchPage>();
@@ -475,8 +471,6 @@ namespace MelsaTix.Tests
             await Driver.OnTop<MelsaTix.ViewPages.ZenmeTiaViewPage>();
             Assert.Equal(2, Application.Current.MainPage.Navigation.NavigationStack.Count);
         });
-
-        static DraviLin.Services.MessageService MessageService() => DraviLin.Services.MessageService.Instance;
 
         [Fact]
         public Task ComplianceMessageSendsAPhoto() => Isolated.Run(async () =>
@@ -506,7 +500,7 @@ namespace MelsaTix.Tests
             }
             await Wait.Until(() => !Driver.Screen.Contains("Compliance: send your insurance card"));
         });
-    
+
         [Fact]
         public Task LiveUpdatesWhileThePageIsOpen() => Isolated.Run(async () =>
         {
@@ -532,7 +526,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             Assert.Contains("Text: Removed Order: 100000002", Driver.Screen);
         });
-    
+
         [Fact]
         public Task WedgeScanInTheSearchBoxOpensTheOrder() => Isolated.Run(async () =>
         {
@@ -560,7 +554,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OrderDetailPage>();
             Assert.Contains("Hoboken Lab", Driver.Screen);
             // The scan counts as the item delivered.
-            Assert.Equal(1, Item("BC3001").QuantityScannedAtDrop);
+            Assert.Equal(1, (await Item("BC3001")).QuantityScannedAtDrop);
         });
     }
 }
