@@ -139,15 +139,14 @@ namespace MelsaTix.Tests
             await Driver.TapTile("Logout.png");
             await Driver.OnTop<UpdateQueuePage>();
             Driver.Press("Process Queue");
-            await Wait.Until(() => Driver.Screen.Contains("Processed:\n0\n"));
-            var failures = Driver.All<ListView>().Single().ItemsSource.Cast<string>().ToList();
-            foreach (var kind in new[] { "UPDATEQUEUE 200000001 ACC", "UPDATEQUEUE 200000002 ONB", "UPDATEQUEUE 200000003 CLS", "UPDATEQUEUE 200000004 UND",
-                "UPDATEQUEUE PHOTO 200000002", "UDPATEQUEUE ATTACH 200000003", "Inspection", "UPDATEQUEUE GPS" })
-            {
-                Assert.Contains(failures, m => m.StartsWith(kind) && m.Contains("Connection refused"));
-            }
-            Driver.All<ListView>().Single().NotifyItemTapped(failures[0]);
-            Assert.Contains("[Alert] Error: " + failures[0] + " [OK]", HeadlessPlatform.Dialogs);
+            var failures = Driver.All<ListView>().Single();
+            var kinds = new[] { "UPDATEQUEUE 200000001 ACC", "UPDATEQUEUE 200000002 ONB", "UPDATEQUEUE 200000003 CLS", "UPDATEQUEUE 200000004 UND",
+                "UPDATEQUEUE PHOTO 200000002", "UDPATEQUEUE ATTACH 200000003", "Inspection", "UPDATEQUEUE GPS" };
+            await Wait.Until(() => kinds.All(k => failures.ItemsSource.Cast<string>().ToList().Any(m => m.StartsWith(k) && m.Contains("Connection refused"))));
+            Assert.Contains("Processed:\n0\n", Driver.Screen);
+            var first = failures.ItemsSource.Cast<string>().First();
+            failures.NotifyItemTapped(first);
+            Assert.Contains("[Alert] Error: " + first + " [OK]", HeadlessPlatform.Dialogs);
 
             using (var server = Restart())
             {

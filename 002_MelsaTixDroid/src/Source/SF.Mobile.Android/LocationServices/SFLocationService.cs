@@ -158,6 +158,7 @@ namespace MelsaTix.Droid.LocationServices
 
             if (locManager != null)
             {
+                locManager.RemoveUpdates(this);
                 locManager.Dispose();
                 locManager = null;
             }
