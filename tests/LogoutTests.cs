@@ -113,6 +113,7 @@ namespace MelsaTix.Tests
             await Wait.Until(async () => await MelsaTixDatabase.Instance.Database.Table<OrderData>().CountAsync() == 4);
             await os.GetOrderAttachments("200000003");
             var delivered = await os.GetOrder("200000003");
+            // The server's login answer, for a login whose on-duty post then fails.
             var login = await DraviLin.Services.LoginService.Instance.WSLoginServiceCall(new DraviLin.Model.Request.LoginRequest
                 { UserName = "D123", SecondaryUserName = "D123CS", DeviceInformation = new DraviLin.Model.Request.LoginRequest.DeviceInfo() });
             Driver.Server.Stop();
@@ -123,7 +124,7 @@ namespace MelsaTix.Tests
             photo.SetPhotoBytes(new byte[] { 1, 2, 3 });
             pickup.Photos.Add(photo);
             await os.PickupOrder(pickup);
-            delivered.Attachments[0].MarkedUp = true;
+            delivered.Attachments[0].MarkedUp = true; // as the driver's markup of the document leaves it
             await os.DeliverOrder(await os.SetDeliveryRequest(delivered), delivered.Attachments);
             var nodelivery = await os.GetOrder("200000004");
             nodelivery.CreateNoDeliveryRequest(null);
@@ -132,6 +133,7 @@ namespace MelsaTix.Tests
                 { ContractorId = "D123", VehicleId = "V1", InspectionType = DraviLin.Model.InspectionType.PreTrip, TimeStamp = DateTime.Now });
             AndroidHost.SupplyLocation(40.7, -74.1);
             await DraviLin.Services.LoginService.Instance.Login(login, true);
+            // The order posts run in the background (OrderTasks); the fix and the on-duty post too.
             await Task.WhenAll(os.OrderTasks.ToList()).WaitAsync(TimeSpan.FromSeconds(30));
             await Wait.Until(async () => await MelsaTixDatabase.Instance.Database.Table<GeoLocationData>().CountAsync() == 1
                 && DraviLin.Services.UpdateService.Instance.PostOnDuty.Count == 1);
