@@ -93,6 +93,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => LocationService.Instance.LastLocation?.Latitude == 41.5m);
             Assert.Equal("D123", LocationService.Instance.LastLocation.ContractorId);
             Assert.Equal(2, LocationService.Instance.LastLocation.Accuracy);
+            await Posted(41.5m);
             AndroidHost.Reset();
         });
 

@@ -588,6 +588,7 @@ namespace MelsaTix.Droid.LocationServices
         {
             this.activity = activity;
             this.contractorId = contractorId;
+            database = DraviLin.DataStore.MelsaTixDatabase.Instance;
         }
 
         public override void OnLocationAvailability(LocationAvailability locationAvailability)
@@ -672,7 +673,8 @@ namespace MelsaTix.Droid.LocationServices
 
         private async Task<string> getFullUrl()
         {
-            return "https://www.tracking-host.example/melsatix28";
+            DraviLin.Services.LocationService.Instance.SetBaseUrl();
+            return DraviLin.Services.BaseService.BaseURL;
         }
     }
 
