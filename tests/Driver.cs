@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using DraviLin.DataStore;
 using MelsaTix.ViewPages;
+using MelsaTix.ViewPages.Order_Pages;
+using MelsaTix.ViewPages.OrderPages;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -78,6 +80,24 @@ namespace MelsaTix.Tests
         {
             await OnTop<HomePage>();
             Tap(await WaitFor(() => All<Image>().FirstOrDefault(i => (i.Source as FileImageSource)?.File == image)));
+        }
+
+        // The Open Orders list of the manifest page on top.
+        public static MelsaTix.CustomControl.InfiniteListView Manifest => All<MelsaTix.CustomControl.InfiniteListView>().Single();
+
+        // Waits until the manifest page is on top and its list shows every row the page counts.
+        public static async Task<OpenOrderDragAndDropPage> ManifestLoaded()
+        {
+            var page = await OnTop<OpenOrderDragAndDropPage>();
+            await Wait.Until(() => Manifest.Cells.Count > 0 && Manifest.Cells.Count == ((MelsaTix.ViewModel.OpenOrderPageViewModel)page.BindingContext).OrdersCount);
+            return page;
+        }
+
+        // Taps the manifest row of this order and waits for its detail page.
+        public static Task<OrderDetailPage> OpenOrder(string orderNumber)
+        {
+            Manifest.NotifyItemTapped(Manifest.Cells.Select(c => c.BindingContext).First(i => ((DraviLin.Model.IManifestItem)i).KeyValue == orderNumber));
+            return OnTop<OrderDetailPage>();
         }
     }
 }

@@ -58,17 +58,10 @@ namespace MelsaTix.Tests
             await Driver.StartApp(Seed);
             await Driver.LogIn();
             await Driver.TapTile("Open_Orders.png");
-            return await Loaded();
+            return await Driver.ManifestLoaded();
         }
 
-        static async Task<OpenOrderDragAndDropPage> Loaded()
-        {
-            var page = await Driver.OnTop<OpenOrderDragAndDropPage>();
-            await Wait.Until(() => List.Cells.Count > 0 && List.Cells.Count == ((MelsaTix.ViewModel.OpenOrderPageViewModel)page.BindingContext).OrdersCount);
-            return page;
-        }
-
-        static InfiniteListView List => Driver.All<InfiniteListView>().Single();
+        static InfiniteListView List => Driver.Manifest;
 
         // The items of the manifest rows, in list order, and the order numbers among them.
         static IManifestItem[] Items() => List.Cells.Select(c => (IManifestItem)c.BindingContext).ToArray();
@@ -83,11 +76,7 @@ namespace MelsaTix.Tests
         static async Task<string> Status(string orderNumber) =>
             (await MelsaTixDatabase.Instance.Database.Table<OrderData>().Where(o => o.OrderNumber == orderNumber).FirstOrDefaultAsync())?.StatusDescription;
 
-        static Task<OrderDetailPage> OpenOrder(string orderNumber)
-        {
-            List.NotifyItemTapped(List.Cells.Select(c => c.BindingContext).First(i => ((IManifestItem)i).KeyValue == orderNumber));
-            return Driver.OnTop<OrderDetailPage>();
-        }
+        static Task<OrderDetailPage> OpenOrder(string orderNumber) => Driver.OpenOrder(orderNumber);
 
         [Fact]
         public Task ShowsTheManifestAndRefreshesIt() => Isolated.Run(async () =>
@@ -284,7 +273,7 @@ namespace MelsaTix.Tests
             // Every order the download holds for the driver and his twin, the warehouse one too.
             await Wait.Until(() => Count() == "6");
             await Driver.TapTile("Open_Orders.png");
-            await Loaded();
+            await Driver.ManifestLoaded();
             lock (Driver.Server.State.Sync)
             {
                 Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
@@ -382,7 +371,7 @@ namespace MelsaTix.Tests
             Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Posted("/messageservice/dispatchmessage.xml")).Body);
 
             await Driver.TapTile("Open_Orders.png");
-            await Loaded();
+            await Driver.ManifestLoaded();
             List.BeginRefresh();
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
             Assert.Null(await Status("100000001"));
