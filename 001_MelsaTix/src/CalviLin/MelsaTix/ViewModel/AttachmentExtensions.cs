@@ -63,7 +63,7 @@ namespace MelsaTix.ViewModel
             {
                 doc.Blob = fileHandler.GetBinaryData();
                 doc.MarkedUp = true;
-                vm.DocumentButtonText = "View Button (Modified)";
+                vm.DocumentButtonText = "View Document (Modified)";
                 await MelsaTixDatabase.Instance.Database.UpdateAsync(doc.ToAttachmentData());
             }
 

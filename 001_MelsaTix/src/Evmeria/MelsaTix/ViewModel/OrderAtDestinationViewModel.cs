@@ -801,6 +801,7 @@ namespace MelsaTix.ViewModel
             del.WaitTime = (decimal)(DateTime.Now - orderData.DeliveryRequest.StartWaiting).TotalMinutes;
             if (SignatureStream != null)
             {
+                SignatureStream.Position = 0;
                 orderData.DeliveryRequest.Signature = OrderAtDestinationViewModel.ReadFully(SignatureStream);
             }
 

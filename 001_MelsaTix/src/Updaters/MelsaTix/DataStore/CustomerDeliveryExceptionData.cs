@@ -14,7 +14,7 @@ namespace DraviLin.DataStore
 
         public int SystemPkey { get; set; }
 
-        public string Description { get; set; }
+        public string Description { get; set; } = "";
 
         public string Category { get; set; }
 
