@@ -754,6 +754,7 @@ namespace MelsaTix.ViewModel
 			{
 				order.UndoLastBarcodeDelivered();
 			}
+			LineItemText = order.LineItemText;
 		}
 
 		void SetOrder(Order thisorder)
@@ -881,7 +882,7 @@ namespace MelsaTix.ViewModel
 
 			foreach (var item in order.LineItems)
 			{
-				if (item.LoadKey == 0)
+				if (item.LoadKey == 0 && !item2Update.ItemsToAdd.Contains(item))
 				{
 					item2Update.ItemsToAdd.Add(item);
 				}
