@@ -306,6 +306,7 @@ namespace MelsaTix.Tests
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
             Assert.Equal("true", (string)(await Posted("/orderservice/order.xml/pickup")).Element("ShortException"));
+            Assert.Single(Driver.Server.Received, r => r.Path.EndsWith("/order.xml/pickup"));
             await Wait.Until(() => OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
             Assert.Equal(0, OnServer(s => s.FindOrder("300000001").LineItems.Single(i => i.Barcode == "BC1002").QuantityScannedAtPick));
         });
