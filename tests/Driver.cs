@@ -82,6 +82,14 @@ namespace MelsaTix.Tests
             Tap(await WaitFor(() => All<Image>().FirstOrDefault(i => (i.Source as FileImageSource)?.File == image)));
         }
 
+        // What a System.Timers.Timer of the app does when its interval has passed, without waiting it out.
+        public static void Fire(System.Timers.Timer timer) =>
+            ((System.Timers.ElapsedEventHandler)typeof(System.Timers.Timer).GetField("_onIntervalElapsed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(timer))(timer, null);
+
+        // The timer an object of the app keeps in this private field, once it is set.
+        public static Task<System.Timers.Timer> TimerOf(object owner, string field) =>
+            WaitFor(() => owner.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner) as System.Timers.Timer);
+
         // The Open Orders list of the manifest page on top.
         public static MelsaTix.CustomControl.InfiniteListView Manifest => All<MelsaTix.CustomControl.InfiniteListView>().Single();
 

@@ -37,11 +37,9 @@ namespace MelsaTix.Tests
         // What the service's 60 s timer does when its interval has passed.
         static async Task Fire(object service)
         {
-            var field = service.GetType().GetField("backgroundTimer", BindingFlags.Instance | BindingFlags.NonPublic);
-            var timer = await Driver.WaitFor(() => field.GetValue(service) as System.Timers.Timer);
+            var timer = await Driver.TimerOf(service, "backgroundTimer");
             Assert.Equal(60000, timer.Interval);
-            var elapsed = (System.Timers.ElapsedEventHandler)typeof(System.Timers.Timer).GetField("_onIntervalElapsed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(timer);
-            elapsed(timer, null);
+            Driver.Fire(timer);
         }
 
         // Android 8 and 9: the bound LocationUpdatesService is started with GPS; each fix (at most one per 30 s) is posted

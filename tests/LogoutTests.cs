@@ -88,7 +88,7 @@ namespace MelsaTix.Tests
 
             using (var server = Restart())
             {
-                Fire(timer);
+                Driver.Fire(timer);
                 await Wait.Until(() => OffDutyIn(server) && !timer.Enabled);
             }
             AndroidHost.Reset();
@@ -170,11 +170,5 @@ namespace MelsaTix.Tests
             AndroidHost.Reset();
         });
 
-        // What the timer does when its interval has passed.
-        static void Fire(System.Timers.Timer timer)
-        {
-            var elapsed = (System.Timers.ElapsedEventHandler)typeof(System.Timers.Timer).GetField("_onIntervalElapsed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(timer);
-            elapsed(timer, null);
-        }
     }
 }

@@ -211,7 +211,8 @@ namespace MelsaTix.Tests
 
             // The driver counts only 10 of them, says why and when he will be at the drop.
             Driver.Type("Reset Wait Minutes", "10");
-            await Wait.Until(() => Driver.Screen.Contains("Waiting at Pick: 10.0 Minutes"), 10);
+            Driver.Fire(await Driver.TimerOf(Driver.Top.BindingContext, "waitResetTimer"));
+            await Wait.Until(() => Driver.Screen.Contains("Waiting at Pick: 10.0 Minutes"));
             Driver.Type("Notes", "Dock was closed");
             Driver.Type("ETA", "14:30");
             Driver.Press("Pickup");
