@@ -63,7 +63,7 @@ namespace MelsaTix.Tests
         // Taps a view through its first tap gesture recognizer, as a finger would.
         public static void Tap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(view);
 
-        // Logs in from the login page on top and waits for the dashboard with its tiles.
+        // Logs in from the login page on top and waits for the dashboard with its tiles and the manifest login downloads.
         public static async Task<HomePage> LogIn(string driver = "D123", string password = "pw")
         {
             await OnTop<MelsaTix.ViewPages.LoginPage>();
@@ -72,6 +72,8 @@ namespace MelsaTix.Tests
             Press("Login");
             var home = await OnTop<HomePage>();
             await Wait.Until(() => All<Image>().Any());
+            // The manifest download that login starts saves in the background; the tests go on once it is saved.
+            await Wait.Until(() => HomePage.HomePageViewModel.OrderDownloadTask?.IsCompleted == true);
             return home;
         }
 
