@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Android;
-using Android.Bluetooth;
 using DraviLin.DataStore;
 using MelsaTix.Droid;
 using MelsaTix.ViewPages.Order_Pages;
