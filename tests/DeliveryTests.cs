@@ -64,19 +64,8 @@ namespace MelsaTix.Tests
             return await Open<T>(orderNumber, button);
         }
 
-        static Task<MelsaTixServer.ReceivedRequest> Posted(string path) =>
-            Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)));
-
-        static T OnServer<T>(Func<MelsaTixServer.Data.State, T> read)
-        {
-            lock (Driver.Server.State.Sync)
-            {
-                return read(Driver.Server.State);
-            }
-        }
-
         // Waits for the server to hold the order in this status (the posts run in the background).
-        static Task ServerHas(string orderNumber, string status) => Wait.Until(() => OnServer(s => s.FindOrder(orderNumber).StatusDescription) == status);
+        static Task ServerHas(string orderNumber, string status) => Wait.Until(() => Driver.OnServer(s => s.FindOrder(orderNumber).StatusDescription) == status);
 
         static async Task<T> Row<T>(string orderNumber) where T : new() =>
             (await MelsaTixDatabase.Instance.Database.QueryAsync<T>($"select * from {typeof(T).Name} where OrderNumber = ?", orderNumber)).FirstOrDefault();
@@ -85,36 +74,13 @@ namespace MelsaTix.Tests
         // scanned out.
         static async Task CameraScan(string barcode)
         {
-            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.CODE_128, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 120 } }.Write(barcode);
-            ZXingScannerPage.Pictures.Enqueue(new RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
+            Driver.ShowCamera(barcode);
             var page = Driver.Top;
             Driver.Press("Scan Item");
             await Wait.Until(() => Driver.Top == page && Driver.Screen.Contains(barcode + " 1 of 1 Scanned Out"));
         }
 
-        // Draws a stroke on the signature pad of the page on top.
-        static void Sign() => Driver.All<SignaturePadView>().Single().Draw((1, 1), (20, 8));
-
         static Picker Picker() => Driver.All<Picker>().Single();
-
-        // A picture file for the camera stand-in to hand over.
-        static void SupplyPicture(string name)
-        {
-            var path = Path.Combine(Driver.DataDir, name);
-            File.WriteAllBytes(path, new byte[] { 0xFF, 0xD8, (byte)name.Length, 0xFF, 0xD9 });
-            Plugin.Media.CrossMedia.Pictures.Enqueue(path);
-        }
-
-        // The driver's position, as the location service hands it to the app.
-        static void Fix(decimal latitude, decimal longitude) =>
-            MessagingCenter.Send(new GeoLocation { Latitude = latitude, Longitude = longitude, TimeStamp = DateTime.Now }, "");
-
-        static async Task<string> AlertAfter(string button)
-        {
-            UserDialogs.ClearShown();
-            Driver.Press(button);
-            return await Driver.WaitFor(() => UserDialogs.Shown.LastOrDefault(d => d.Kind == "Alert")?.Message);
-        }
 
         [Fact]
         public Task ScansTheItemsAtTheDrop() => Isolated.Run(async () =>
@@ -136,14 +102,14 @@ namespace MelsaTix.Tests
         public Task SignatureAndPodGoWithTheDelivery() => Isolated.Run(async () =>
         {
             await StartAt<OrderAtDestinationPage>("300000001", "At Destination");
-            Sign();
+            Driver.Sign();
             Driver.Type("POD", "John Smith");
             await CameraScan("BC1");
             await CameraScan("BC2");
             Driver.Press("Complete Delivery");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
 
-            var sent = System.Xml.Linq.XElement.Parse((await Posted("/orderservice/order.xml/deliver")).Body);
+            var sent = System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/order.xml/deliver")).Body);
             Assert.Equal("John Smith", sent.Element("Pod").Value);
             var png = Convert.FromBase64String(sent.Element("Signature").Value);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
@@ -156,16 +122,16 @@ namespace MelsaTix.Tests
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
-            Fix(40.66m, -74.21m);
+            Driver.Fix(40.66m, -74.21m);
             await Open<OrderAtDestinationPage>("300000001", "At Destination");
             Driver.Type("Hand Enter Barcode", "BC1");
             Driver.Press("Enter");
-            Assert.Equal("Signature is required", await AlertAfter("Complete Delivery"));
+            Assert.Equal("Signature is required", await Driver.AlertAfter("Complete Delivery"));
 
             Driver.Press("Signature");
             await Driver.OnTop<SignaturePage>();
             Assert.Contains("Signing For: 2 Pieces", Driver.Screen);
-            Sign();
+            Driver.Sign();
             Driver.Press("Save");
             await Driver.OnTop<OrderAtDestinationPage>();
 
@@ -174,7 +140,7 @@ namespace MelsaTix.Tests
             Driver.Press("Complete Delivery");
             await Wait.Until(() => HeadlessPlatform.Dialogs.Any(d => d.Contains("Missing Scans") && d.Contains("Expected: 2  Actual: 1")));
             Assert.IsType<OrderAtDestinationPage>(Driver.Top);
-            Fix(40.67m, -74.22m);
+            Driver.Fix(40.67m, -74.22m);
             HeadlessPlatform.AlertAnswers.Enqueue(true);
             Driver.Press("Complete Delivery");
             await Driver.ManifestLoaded();
@@ -183,7 +149,7 @@ namespace MelsaTix.Tests
             Assert.Equal("CLS", (await Row<OrderData>("300000001")).StatusDescription);
 
             await ServerHas("300000001", "CLS");
-            var sent = System.Xml.Linq.XElement.Parse((await Posted("/orderservice/order.xml/deliver")).Body);
+            var sent = System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/order.xml/deliver")).Body);
             Assert.NotEmpty(sent.Element("Signature").Value);
             Assert.Equal("true", sent.Element("ShortException").Value);
             Assert.Equal(new[] { "BC1" }, sent.Descendants("ItemScanned").Select(i => i.Element("Barcode").Value));
@@ -210,23 +176,23 @@ namespace MelsaTix.Tests
             Assert.Contains("Bill of Lading Photo Required", Driver.Screen);
             // The general photo is offered once the BOL and COD photos are taken.
             Assert.DoesNotContain("<Photo>", Driver.Screen);
-            Assert.Equal("You need to collect and attach picture of the COD photo", await AlertAfter("Complete Delivery"));
+            Assert.Equal("You need to collect and attach picture of the COD photo", await Driver.AlertAfter("Complete Delivery"));
 
-            SupplyPicture("bol.jpg");
+            Driver.Photo("bol.jpg");
             Driver.Press("BOL Photo");
             await Wait.Until(() => Driver.Screen.Contains("300000002") && Driver.All<Label>().Any(l => l.Text?.EndsWith(".jpg") == true));
-            SupplyPicture("cod.jpg");
+            Driver.Photo("cod.jpg");
             Driver.Press("COD Photo");
             await Wait.Until(() => Driver.Screen.Contains("<Photo>"));
-            SupplyPicture("drop.jpg");
+            Driver.Photo("drop.jpg");
             Driver.Press("Photo");
             await Wait.Until(() => Driver.All<Image>().Length == 1);
 
             Driver.Press("Complete Delivery");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
-            await Wait.Until(() => OnServer(s => s.Photos.Count(p => p.OrderNumber == "300000002")) == 3);
+            await Wait.Until(() => Driver.OnServer(s => s.Photos.Count(p => p.OrderNumber == "300000002")) == 3);
             Assert.Equal(new[] { "DeliveryBolPhoto", "DeliveryCodPhoto", "DeliveryPhoto" },
-                OnServer(s => s.Photos.Where(p => p.StopType == "D").Select(p => p.ImageType).OrderBy(t => t).ToArray()));
+                Driver.OnServer(s => s.Photos.Where(p => p.StopType == "D").Select(p => p.ImageType).OrderBy(t => t).ToArray()));
         });
 
         // The customer's drop exceptions are offered; one copies itself to the POD, another wants notes.
@@ -236,14 +202,14 @@ namespace MelsaTix.Tests
             await StartAt<OrderAtDestinationPage>("300000003", "At Destination");
             Assert.Equal(new[] { "(None)", "Damaged", "Left at door" }, Picker().Items);
             Picker().SelectedItem = "Damaged";
-            Assert.Equal("You need to enter notes explaining the delivery exception", await AlertAfter("Complete Delivery"));
+            Assert.Equal("You need to enter notes explaining the delivery exception", await Driver.AlertAfter("Complete Delivery"));
 
             Picker().SelectedItem = "Left at door";
             Assert.Contains("[Left at door]", Driver.Screen);
             Driver.Press("Complete Delivery");
             await ServerHas("300000003", "CLS");
-            Assert.Equal(11, OnServer(s => s.FindOrder("300000003").DeliveryExceptionPkey));
-            Assert.Equal("Left at door", OnServer(s => s.FindOrder("300000003").DeliveryPod));
+            Assert.Equal(11, Driver.OnServer(s => s.FindOrder("300000003").DeliveryExceptionPkey));
+            Assert.Equal("Left at door", Driver.OnServer(s => s.FindOrder("300000003").DeliveryPod));
         });
 
         [Fact]
@@ -279,20 +245,20 @@ namespace MelsaTix.Tests
 
             Driver.Press("At Destination");
             await Driver.OnTop<OrderAtDestinationPage>();
-            Assert.Equal("You need to Tap on the Attachment and Make Changes Required", await AlertAfter("Complete Delivery"));
+            Assert.Equal("You need to Tap on the Attachment and Make Changes Required", await Driver.AlertAfter("Complete Delivery"));
             Driver.Press("View Document");
             await Wait.Until(() => AndroidHost.ExternalIntents.Count(i => i.Type == "application/pdf") == 2);
             File.AppendAllText(form, "%signed by Ann\n");
             Driver.Press("Signature");
             await Driver.OnTop<SignaturePage>();
-            Sign();
+            Driver.Sign();
             Driver.Press("Save");
             await Wait.Until(() => Driver.Screen.Contains("<View Document (Modified)>"));
 
             Driver.Press("Complete Delivery");
             await ServerHas("300000004", "CLS");
-            await Wait.Until(() => OnServer(s => s.FindOrder("300000004").Attachments.Single().MarkedUp));
-            Assert.Equal("%PDF-1.4\n%signed by Ann\n", OnServer(s => System.Text.Encoding.ASCII.GetString(s.FindOrder("300000004").Attachments.Single().Blob)));
+            await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000004").Attachments.Single().MarkedUp));
+            Assert.Equal("%PDF-1.4\n%signed by Ann\n", Driver.OnServer(s => System.Text.Encoding.ASCII.GetString(s.FindOrder("300000004").Attachments.Single().Blob)));
             AndroidHost.Reset();
         });
 
@@ -302,21 +268,21 @@ namespace MelsaTix.Tests
         {
             await StartAt<OrderNonDeliverPage>("300000003", "No Delivery");
             Assert.Equal(new[] { "(None)", "Closed", "Refused" }, Picker().Items);
-            Assert.Equal("Please select a No Delivery Reason", await AlertAfter("No Delivery"));
+            Assert.Equal("Please select a No Delivery Reason", await Driver.AlertAfter("No Delivery"));
             Picker().SelectedItem = "Refused";
-            Assert.Equal("Please enter notes to explain this exception", await AlertAfter("No Delivery"));
+            Assert.Equal("Please enter notes to explain this exception", await Driver.AlertAfter("No Delivery"));
             Driver.Type("Notes", "Customer refused");
-            Assert.Equal("Please take a picture to explain this exception", await AlertAfter("No Delivery"));
-            SupplyPicture("refused.jpg");
+            Assert.Equal("Please take a picture to explain this exception", await Driver.AlertAfter("No Delivery"));
+            Driver.Photo("refused.jpg");
             Driver.Press("Photo");
             await Wait.Until(() => Driver.All<Image>().Length == 1);
 
             Driver.Press("No Delivery");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             await ServerHas("300000003", "UND");
-            Assert.Equal(13, OnServer(s => s.FindOrder("300000003").NoDeliveryReasonPkey));
-            Assert.Equal("Customer refused", OnServer(s => s.FindOrder("300000003").NoDeliveryNotes));
-            await Wait.Until(() => OnServer(s => s.Photos.Any(p => p.OrderNumber == "300000003" && p.ImageType == "NoDeliveryPhoto")));
+            Assert.Equal(13, Driver.OnServer(s => s.FindOrder("300000003").NoDeliveryReasonPkey));
+            Assert.Equal("Customer refused", Driver.OnServer(s => s.FindOrder("300000003").NoDeliveryNotes));
+            await Wait.Until(() => Driver.OnServer(s => s.Photos.Any(p => p.OrderNumber == "300000003" && p.ImageType == "NoDeliveryPhoto")));
             Assert.Equal("UND", (await Row<OrderData>("300000003")).StatusDescription);
         });
     }

@@ -84,6 +84,58 @@ namespace MelsaTix.Tests
             Tap(await WaitFor(() => All<Image>().FirstOrDefault(i => (i.Source as FileImageSource)?.File == image)));
         }
 
+        // Reads the server stand-in's state under its lock.
+        public static T OnServer<T>(Func<MelsaTixServer.Data.State, T> read)
+        {
+            lock (Server.State.Sync)
+            {
+                return read(Server.State);
+            }
+        }
+
+        // The last request the server received on this path, once one has come.
+        public static Task<MelsaTixServer.ReceivedRequest> Posted(string path) =>
+            WaitFor(() => Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)));
+
+        // What SQLite holds of an order's status and of a line item.
+        public static async Task<string> Status(string orderNumber) =>
+            (await MelsaTixDatabase.Instance.Database.Table<OrderData>().Where(o => o.OrderNumber == orderNumber).FirstOrDefaultAsync())?.StatusDescription;
+
+        public static Task<LineItemData> Item(string barcode) =>
+            MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstOrDefaultAsync();
+
+        // The driver's position, as the location service hands it to the app.
+        public static void Fix(decimal latitude, decimal longitude) =>
+            MessagingCenter.Send(new DraviLin.Model.GeoLocation { Latitude = latitude, Longitude = longitude, TimeStamp = DateTime.Now }, "");
+
+        // Holds a Code 39 label with this barcode before the scanner page's camera.
+        public static void ShowCamera(string barcode)
+        {
+            var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.CODE_39, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 120 } }.Write(barcode);
+            ZXing.Net.Mobile.Forms.ZXingScannerPage.Pictures.Enqueue(new ZXing.RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, ZXing.RGBLuminanceSource.BitmapFormat.BGRA32));
+        }
+
+        // A picture file for the camera stand-in to hand over next; returns its bytes.
+        public static byte[] Photo(string name)
+        {
+            var bytes = new byte[] { 0xFF, 0xD8, (byte)name.Length, 7, 0xFF, 0xD9 };
+            var path = Path.Combine(DataDir, name);
+            File.WriteAllBytes(path, bytes);
+            Plugin.Media.CrossMedia.Pictures.Enqueue(path);
+            return bytes;
+        }
+
+        // Draws a stroke on the signature pad of the page on top.
+        public static void Sign() => All<SignaturePad.Forms.SignaturePadView>().Single().Draw((1, 1), (20, 8));
+
+        // Presses a button and returns the message of the alert it brings.
+        public static Task<string> AlertAfter(string button)
+        {
+            Acr.UserDialogs.UserDialogs.ClearShown();
+            Press(button);
+            return WaitFor(() => Acr.UserDialogs.UserDialogs.Shown.LastOrDefault(d => d.Kind == "Alert")?.Message);
+        }
+
         // What a System.Timers.Timer of the app does when its interval has passed, without waiting it out.
         public static void Fire(System.Timers.Timer timer) =>
             ((System.Timers.ElapsedEventHandler)typeof(System.Timers.Timer).GetField("_onIntervalElapsed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(timer))(timer, null);

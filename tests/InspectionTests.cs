@@ -54,15 +54,8 @@ namespace MelsaTix.Tests
         static async Task Sign()
         {
             await Driver.OnTop<SignaturePage>();
-            Driver.All<SignaturePadView>().Single().Draw((1, 1), (20, 8));
+            Driver.Sign();
             Driver.Press("Save");
-        }
-
-        static Task<string> AlertAfter(string button)
-        {
-            UserDialogs.ClearShown();
-            Driver.Press(button);
-            return Driver.WaitFor(() => UserDialogs.Shown.LastOrDefault(d => d.Kind == "Alert")?.Message);
         }
 
         static Switch ItemSwitch(string item) => Driver.All<Switch>(Driver.All<ViewCell>().Single(c => (c.BindingContext as InspectionDetailItem)?.ItemName == item)).Single();
@@ -82,7 +75,7 @@ namespace MelsaTix.Tests
             await OpenInspections("D500");
             Driver.Press("Start Pre Trip");
             await Driver.OnTop<InspectionLayerPage>();
-            Assert.Equal("You need to view last post inspection", await AlertAfter("Next"));
+            Assert.Equal("You need to view last post inspection", await Driver.AlertAfter("Next"));
 
             Driver.Press("View Last Post Trip Inspection");
             await Driver.OnTop<ViewInspections>();
@@ -91,7 +84,7 @@ namespace MelsaTix.Tests
             Driver.Press("OK");
             await Driver.OnTop<InspectionLayerPage>();
             await Wait.Until(() => Driver.All<Switch>().Single().IsToggled);
-            Assert.Equal("Please tap the pencil and sign your name", await AlertAfter("Next"));
+            Assert.Equal("Please tap the pencil and sign your name", await Driver.AlertAfter("Next"));
 
             Driver.Press("Sign");
             await Sign();
@@ -155,9 +148,9 @@ namespace MelsaTix.Tests
             await OpenInspections("D600");
             Driver.Press("Start Post Trip");
             await Driver.OnTop<ViewInspections>();
-            Assert.Equal("Please enter your odometer miles", await AlertAfter("Complete"));
+            Assert.Equal("Please enter your odometer miles", await Driver.AlertAfter("Complete"));
             Driver.Type("Odometer", "1450");
-            Assert.Equal("Please tap the pencil and sign your name", await AlertAfter("Complete"));
+            Assert.Equal("Please tap the pencil and sign your name", await Driver.AlertAfter("Complete"));
 
             Driver.Press("Sign");
             await Sign();

@@ -34,7 +34,7 @@ namespace MelsaTix.Tests
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
-            MessagingCenter.Send(new GeoLocation { Latitude = 40.0m, Longitude = -74.0m, TimeStamp = DateTime.Now }, "");
+            Driver.Fix(40.0m, -74.0m);
             await Driver.TapTile("Run_Bidder.png");
             var page = await Driver.OnTop<ZenmeTiaViewPage>();
             await Wait.Until(() => Rows().Length == 3);

@@ -70,12 +70,6 @@ namespace MelsaTix.Tests
 
         static void TapLabel(string text) => Driver.Tap(Driver.All<Label>().First(l => l.Text == text && l.GestureRecognizers.Count > 0));
 
-        static Task<MelsaTixServer.ReceivedRequest> Posted(string path) =>
-            Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)));
-
-        static async Task<string> Status(string orderNumber) =>
-            (await MelsaTixDatabase.Instance.Database.Table<OrderData>().Where(o => o.OrderNumber == orderNumber).FirstOrDefaultAsync())?.StatusDescription;
-
         static Task<OrderDetailPage> OpenOrder(string orderNumber) => Driver.OpenOrder(orderNumber);
 
         [Fact]
@@ -139,7 +133,7 @@ namespace MelsaTix.Tests
         {
             await OpenOrders();
             // The driver's last fix, as the location service sends it: Bayonne.
-            MessagingCenter.Send(new GeoLocation { Latitude = 40.67M, Longitude = -74.11M, TimeStamp = DateTime.Now }, "");
+            Driver.Fix(40.67M, -74.11M);
             List.BeginRefresh();
             await Wait.Until(() => !List.IsRefreshing);
             var sorts = new[]
@@ -210,15 +204,6 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000002", "100000003", "100000004" }));
         });
 
-        // Holds a Code 39 label before the scanner page's camera.
-        static void ShowCamera(string barcode)
-        {
-            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.CODE_39, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 120 } }.Write(barcode);
-            ZXingScannerPage.Pictures.Enqueue(new RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
-        }
-
-        static Task<LineItemData> Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstAsync();
-
         [Fact]
         public Task OrderDetailShowsCollapsesAndOpensTheMaps() => Isolated.Run(async () =>
         {
@@ -250,17 +235,17 @@ namespace MelsaTix.Tests
             Driver.Type("Hand Enter Barcode", "BC2001");
             Driver.Press("Enter");
             await Wait.Until(() => Driver.Screen.Contains("BC2001 1 of 1 Scanned In"));
-            Assert.Equal(1, (await Item("BC2001")).QuantityScannedAtPick);
+            Assert.Equal(1, (await Driver.Item("BC2001")).QuantityScannedAtPick);
             Driver.Press("Undo Last");
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
 
-            ShowCamera("BC2002");
+            Driver.ShowCamera("BC2002");
             Driver.Press("Scan Item");
             await Driver.OnTop<ZXingScannerPage>();
             await Driver.OnTop<OrderDetailPage>();
             await Wait.Until(() => Driver.Screen.Contains("BC2002 1 of 1 Scanned In"));
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
-            Assert.Equal(1, (await Item("BC2002")).QuantityScannedAtPick);
+            Assert.Equal(1, (await Driver.Item("BC2002")).QuantityScannedAtPick);
         });
 
         static string Count() => Driver.All<Button>().FirstOrDefault(b => b.BindingContext is MelsaTix.ViewModel.HomePageViewCellViewModel)?.Text;
@@ -303,9 +288,9 @@ namespace MelsaTix.Tests
             Driver.Press("Accept");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             await Wait.Until(() => ShownStatus("100000001") == "ACC");
-            Assert.Equal("ACC", await Status("100000001"));
+            Assert.Equal("ACC", await Driver.Status("100000001"));
             await Wait.Until(() => ServerStatus("100000001") == "ACC");
-            Assert.Contains("<UserId>D123</UserId>", (await Posted("/orderservice/order.xml/accept")).Body);
+            Assert.Contains("<UserId>D123</UserId>", (await Driver.Posted("/orderservice/order.xml/accept")).Body);
             Assert.Equal(2, Application.Current.MainPage.Navigation.NavigationStack.Count);
         });
 
@@ -325,7 +310,7 @@ namespace MelsaTix.Tests
             switches[1].IsToggled = true;
             Driver.Press("Accept");
             Assert.IsType<OrderAcceptPage>(Driver.Top);
-            Assert.Equal("OPN", await Status("100000004"));
+            Assert.Equal("OPN", await Driver.Status("100000004"));
 
             switches[0].IsToggled = true;
             switches[1].IsToggled = true;
@@ -333,7 +318,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             await Wait.Until(() => ShownStatus("100000004") == "ACC");
             await Wait.Until(() => ServerStatus("100000004") == "ACC");
-            var body = (await Posted("/orderservice/order.xml/accept")).Body;
+            var body = (await Driver.Posted("/orderservice/order.xml/accept")).Body;
             Assert.Contains("<SpecialInstructionsConfirmed>true</SpecialInstructionsConfirmed>", body);
             Assert.Contains("<SettlementConfirmed>true</SettlementConfirmed>", body);
         });
@@ -357,8 +342,8 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             await Wait.Until(() => List.Cells.Count == 5 && Orders().All(o => ShownStatus(o) != "OPN"));
             Assert.Equal(new[] { "ACC", "ACC", "ACC" }, new[] { "100000001", "100000004", "100000006" }.Select(ServerStatus));
-            Assert.Equal(3, System.Xml.Linq.XElement.Parse((await Posted("/orderservice/order.xml/acceptall")).Body).Elements().Count());
-            Assert.Equal("ACC", await Status("100000006"));
+            Assert.Equal(3, System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/order.xml/acceptall")).Body).Elements().Count());
+            Assert.Equal("ACC", await Driver.Status("100000006"));
         });
 
         [Fact]
@@ -368,13 +353,13 @@ namespace MelsaTix.Tests
             await OpenOrder("100000001");
             Driver.Press("Reject");
             await Driver.OnTop<MelsaTix.ViewPages.HomePage>();
-            Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Posted("/messageservice/dispatchmessage.xml")).Body);
+            Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Driver.Posted("/messageservice/dispatchmessage.xml")).Body);
 
             await Driver.TapTile("Open_Orders.png");
             await Driver.ManifestLoaded();
             List.BeginRefresh();
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
-            Assert.Null(await Status("100000001"));
+            Assert.Null(await Driver.Status("100000001"));
         });
 
         static Cell CellOf(string orderNumber) => List.Cells.Single(c => c.BindingContext is Order order && order.OrderNumber == orderNumber);
@@ -388,7 +373,7 @@ namespace MelsaTix.Tests
             CellOf("100000003").ContextActions.Single(m => m.Text == "This is my Next Stop").SendClicked();
             await Wait.Until(() => List.Cells.Count == 5 && ((IManifestItem)CellOf("100000003").BindingContext).NextStop);
             Assert.Contains("Next" + Environment.NewLine, Driver.Screen);
-            Assert.Contains("<OrderNumber>100000003</OrderNumber>", (await Posted("/orderservice/order.xml/nextstop")).Body);
+            Assert.Contains("<OrderNumber>100000003</OrderNumber>", (await Driver.Posted("/orderservice/order.xml/nextstop")).Body);
             await Wait.Until(() => { lock (Driver.Server.State.Sync) { return Driver.Server.State.FindContractor("D123").NextStop == "100000003"; } });
         });
 
@@ -407,7 +392,7 @@ namespace MelsaTix.Tests
             rows.Move(4, 0);
             Driver.Press("Save Changes");
 
-            var body = System.Xml.Linq.XElement.Parse((await Posted("/orderservice/manifest.xml/resequence")).Body);
+            var body = System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/manifest.xml/resequence")).Body);
             Assert.Equal(new[] { "1", "1" }, body.Descendants("OrderStop").Where(e => (string)e.Element("OrderNumber") == "100000004").Select(e => (string)e.Element("Sequence")));
             await Wait.Until(() => List.IsVisible && string.Join(" ", Orders()) == "100000004 100000001 100000006 100000002 100000003");
             lock (Driver.Server.State.Sync)
@@ -420,10 +405,10 @@ namespace MelsaTix.Tests
         public Task OptimizesFromTheLastFix() => Isolated.Run(async () =>
         {
             await OpenOrders();
-            MessagingCenter.Send(new GeoLocation { Latitude = 40.67M, Longitude = -74.11M, TimeStamp = DateTime.Now }, "");
+            Driver.Fix(40.67M, -74.11M);
             TapLabel("More");
             Driver.Press("Optimize Route");
-            var get = await Posted("/orderservice/manifest.json/optimizestops/get");
+            var get = await Driver.Posted("/orderservice/manifest.json/optimizestops/get");
             Assert.Contains("startLat=40.67&startLon=-74.11", get.Query);
             // The server's route from Bayonne: its pick, its drop, Hoboken, Newark, Linden, then Trenton.
             await Wait.Until(() => string.Join(" ", Orders()) == "100000004 100000003 100000001 100000006 100000002");
@@ -510,7 +495,7 @@ namespace MelsaTix.Tests
             Driver.Server.State.QueueNotification("D123", "Removed Order: 100000002");
             await Poll();
             await Wait.Until(() => Driver.Screen.Contains("Order Has Been Removed"));
-            Assert.Equal("UND", await Status("100000002"));
+            Assert.Equal("UND", await Driver.Status("100000002"));
             Driver.Press("Back");
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             Assert.Contains("Text: Removed Order: 100000002", Driver.Screen);
@@ -537,13 +522,13 @@ namespace MelsaTix.Tests
         public Task CameraScanOpensTheOrderOfTheItem() => Isolated.Run(async () =>
         {
             await OpenOrders();
-            ShowCamera("BC3001");
+            Driver.ShowCamera("BC3001");
             Driver.Press("Scan");
             await Driver.OnTop<ZXingScannerPage>();
             await Driver.OnTop<OrderDetailPage>();
             Assert.Contains("Hoboken Lab", Driver.Screen);
             // The scan counts as the item delivered.
-            Assert.Equal(1, (await Item("BC3001")).QuantityScannedAtDrop);
+            Assert.Equal(1, (await Driver.Item("BC3001")).QuantityScannedAtDrop);
         });
     }
 }

@@ -75,38 +75,7 @@ namespace MelsaTix.Tests
             Driver.Press("Enter");
         }
 
-        // Holds a picture of the barcode before the scanner page's camera.
-        static void ShowCamera(string barcode)
-        {
-            var pixels = new BarcodeWriterPixelData { Format = BarcodeFormat.CODE_128, Options = new ZXing.Common.EncodingOptions { Width = 400, Height = 120 } }.Write(barcode);
-            ZXingScannerPage.Pictures.Enqueue(new RGBLuminanceSource(pixels.Pixels, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
-        }
-
-        // A picture file for the camera stand-in; returns its bytes.
-        static byte[] Picture(string name)
-        {
-            var bytes = new byte[] { 0xFF, 0xD8, (byte)name.Length, 7, 0xFF, 0xD9 };
-            var path = System.IO.Path.Combine(Driver.DataDir, name);
-            System.IO.File.WriteAllBytes(path, bytes);
-            Plugin.Media.CrossMedia.Pictures.Enqueue(path);
-            return bytes;
-        }
-
-        static Task<XElement> Posted(string path) => Driver.WaitFor(() => Driver.Server.Received.LastOrDefault(r => r.Path.EndsWith(path, StringComparison.OrdinalIgnoreCase)))
-            .ContinueWith(t => XElement.Parse(t.Result.Body));
-
-        static T OnServer<T>(Func<MelsaTixServer.Data.State, T> read)
-        {
-            lock (Driver.Server.State.Sync)
-            {
-                return read(Driver.Server.State);
-            }
-        }
-
-        static Task<LineItemData> Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstOrDefaultAsync();
-
-        static async Task<string> Status(string orderNumber) =>
-            (await MelsaTixDatabase.Instance.Database.Table<OrderData>().Where(o => o.OrderNumber == orderNumber).FirstAsync()).StatusDescription;
+        static async Task<XElement> Posted(string path) => XElement.Parse((await Driver.Posted(path)).Body);
 
         static Task<OrderPickupData> Draft(string orderNumber) =>
             MelsaTixDatabase.Instance.Database.Table<OrderPickupData>().Where(p => p.OrderNumber == orderNumber).FirstOrDefaultAsync();
@@ -123,16 +92,16 @@ namespace MelsaTix.Tests
 
             Scan("BC1001");
             await Wait.Until(() => Driver.Screen.Contains("BC1001 1 of 1 Scanned In"));
-            Assert.Equal(1, (await Item("BC1001")).QuantityScannedAtPick);
+            Assert.Equal(1, (await Driver.Item("BC1001")).QuantityScannedAtPick);
             Driver.Press("Undo Last");
             Assert.Contains("BC1001 0 of 1 Scanned In", Driver.Screen);
 
-            ShowCamera("BC1002");
+            Driver.ShowCamera("BC1002");
             Driver.Press("Scan Item");
             await Driver.OnTop<ZXingScannerPage>();
             await Driver.OnTop<PickUpOrderPage>();
             await Wait.Until(() => Driver.Screen.Contains("BC1002 1 of 1 Scanned In"));
-            Assert.Equal(1, (await Item("BC1002")).QuantityScannedAtPick);
+            Assert.Equal(1, (await Driver.Item("BC1002")).QuantityScannedAtPick);
         });
 
         [Fact]
@@ -145,18 +114,18 @@ namespace MelsaTix.Tests
             await Wait.Until(() => UserDialogs.Shown.Any(d => d.Title == "XX0001" && d.Message == "Barcode not found"));
             Scan("BC1001");
             await Wait.Until(() => UserDialogs.Shown.Any(d => d.Title == "Barcode on a different job"));
-            Assert.Null(await Item("XX0001"));
+            Assert.Null(await Driver.Item("XX0001"));
             await BackToManifest();
 
             // Prompt: "No" leaves it out, "Yes" adds it to the order.
             await AtPickup("300000001");
             Scan("XX0001");
             await Wait.Until(() => HeadlessPlatform.Dialogs.Any(d => d.Contains("Add new barcode?")));
-            Assert.Null(await Item("XX0001"));
+            Assert.Null(await Driver.Item("XX0001"));
             HeadlessPlatform.AlertAnswers.Enqueue(true);
             Scan("XX0001");
             await Wait.Until(() => Driver.Screen.Contains("XX0001 1 of 1 Scanned In"));
-            var added = await Item("XX0001");
+            var added = await Driver.Item("XX0001");
             Assert.Equal(("300000001", 0, 1), (added.OrderNumber, added.LoadKey, added.QuantityScannedAtPick));
             await BackToManifest();
 
@@ -165,7 +134,7 @@ namespace MelsaTix.Tests
             var asked = HeadlessPlatform.Dialogs.Count(d => d.Contains("Add new barcode?"));
             Scan("XX0003");
             await Wait.Until(() => Driver.Screen.Contains("XX0003 1 of 1 Scanned In"));
-            Assert.Equal("300000003", (await Item("XX0003")).OrderNumber);
+            Assert.Equal("300000003", (await Driver.Item("XX0003")).OrderNumber);
             Assert.Equal(asked, HeadlessPlatform.Dialogs.Count(d => d.Contains("Add new barcode?")));
         });
 
@@ -185,8 +154,8 @@ namespace MelsaTix.Tests
 
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
-            await Wait.Until(() => OnServer(s => s.FindOrder("300000002").StatusDescription) == "ONB");
-            Assert.Equal((5, 55), OnServer(s => (s.FindOrder("300000002").Pieces, s.FindOrder("300000002").Weight)));
+            await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000002").StatusDescription) == "ONB");
+            Assert.Equal((5, 55), Driver.OnServer(s => (s.FindOrder("300000002").Pieces, s.FindOrder("300000002").Weight)));
             Assert.Equal("7 Pine St Camden", (string)(await Posted("/orderservice/order.xml/pickup")).Element("NewDeliveryAddress"));
         });
 
@@ -236,18 +205,18 @@ namespace MelsaTix.Tests
             Driver.Press("Pickup");
             await Wait.Until(() => UserDialogs.Shown.Any(d => d.Message == "You need to collect and attach picture of BOL"));
 
-            var bol = Picture("bol.jpg");
+            var bol = Driver.Photo("bol.jpg");
             Driver.Press("BOL Photo");
             await Wait.Until(() => Driver.Screen.Contains("<Photo>"));
             Assert.Contains("300000003", Driver.Screen.Split(Environment.NewLine).Single(l => l.EndsWith(".jpg")));
-            var photo = Picture("photo12.jpg");
+            var photo = Driver.Photo("photo12.jpg");
             Driver.Press("Photo");
             await Wait.Until(() => Driver.All<Image>().Count(i => i.Source is FileImageSource f && f.File.Contains("300000003")) == 1);
 
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
             await Wait.Until(() => Driver.Server.Received.Count(r => r.Path.EndsWith("/addphoto")) == 2);
-            var sent = OnServer(s => s.Photos.Where(p => p.OrderNumber == "300000003").ToDictionary(p => p.ImageType));
+            var sent = Driver.OnServer(s => s.Photos.Where(p => p.OrderNumber == "300000003").ToDictionary(p => p.ImageType));
             Assert.Equal(bol, sent["PickupBolPhoto"].Photo);
             Assert.Equal(photo, sent["PickupPhoto"].Photo);
             Assert.All(sent.Values, p => Assert.Equal("P", p.StopType));
@@ -266,7 +235,7 @@ namespace MelsaTix.Tests
             HeadlessPlatform.AlertAnswers.Enqueue(true);
             Scan("XX0001");
             await Wait.Until(() => Driver.Screen.Contains("XX0001 1 of 1 Scanned In"));
-            ShowCamera("BC1002");
+            Driver.ShowCamera("BC1002");
             Driver.Press("Scan Item");
             await Driver.OnTop<ZXingScannerPage>();
             await Driver.OnTop<PickUpOrderPage>();
@@ -277,13 +246,13 @@ namespace MelsaTix.Tests
             await Driver.ManifestLoaded();
             Assert.Contains(UserDialogs.Shown, d => d.Title == "Instructions" && d.Message.Contains("Use the side door"));
             await Wait.Until(() => ShownStatus("300000001") == "ONB");
-            Assert.Equal("ONB", await Status("300000001"));
+            Assert.Equal("ONB", await Driver.Status("300000001"));
 
             var body = await Posted("/orderservice/order.xml/pickup");
             Assert.Equal(new[] { "XX0001" }, body.Element("ItemsToAdd").Elements().Select(e => (string)e.Element("Barcode")));
             Assert.Equal("false", (string)body.Element("ShortException"));
-            await Wait.Until(() => OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
-            var items = OnServer(s => s.FindOrder("300000001").LineItems.ToDictionary(i => i.Barcode, i => (i.QuantityScannedAtPick, i.LoadKey)));
+            await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
+            var items = Driver.OnServer(s => s.FindOrder("300000001").LineItems.ToDictionary(i => i.Barcode, i => (i.QuantityScannedAtPick, i.LoadKey)));
             Assert.Equal(new[] { 1, 1, 1 }, new[] { "BC1001", "BC1002", "XX0001" }.Select(b => items[b].QuantityScannedAtPick));
             Assert.NotEqual(0, items["XX0001"].LoadKey);
         });
@@ -308,8 +277,8 @@ namespace MelsaTix.Tests
             await Driver.ManifestLoaded();
             Assert.Equal("true", (string)(await Posted("/orderservice/order.xml/pickup")).Element("ShortException"));
             Assert.Single(Driver.Server.Received, r => r.Path.EndsWith("/order.xml/pickup"));
-            await Wait.Until(() => OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
-            Assert.Equal(0, OnServer(s => s.FindOrder("300000001").LineItems.Single(i => i.Barcode == "BC1002").QuantityScannedAtPick));
+            await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
+            Assert.Equal(0, Driver.OnServer(s => s.FindOrder("300000001").LineItems.Single(i => i.Barcode == "BC1002").QuantityScannedAtPick));
         });
 
         [Fact]
@@ -322,7 +291,7 @@ namespace MelsaTix.Tests
             await Driver.ManifestLoaded();
             await Wait.Until(() => ShownStatus("300000002") == "ONB");
             await Wait.Until(async () => (await Draft("300000002"))?.WebServiceError?.Length > 0);
-            Assert.Equal("ONB", await Status("300000002"));
+            Assert.Equal("ONB", await Driver.Status("300000002"));
         });
 
         [Fact]
@@ -333,7 +302,7 @@ namespace MelsaTix.Tests
             UserDialogs.Answers.Enqueue("6");
             Driver.Press("Change Pieces");
             Driver.Type("Notes", "Back at three");
-            Picture("draft.jpg");
+            Driver.Photo("draft.jpg");
             Driver.Press("Photo");
             await Wait.Until(() => Plugin.Media.CrossMedia.Taken.Count == 1);
             await BackToManifest();
@@ -346,7 +315,7 @@ namespace MelsaTix.Tests
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
             Assert.Equal("Back at three", (string)(await Posted("/orderservice/order.xml/pickup")).Element("Notes"));
-            await Wait.Until(() => OnServer(s => s.Photos.Count(p => p.OrderNumber == "300000002" && p.ImageType == "PickupPhoto")) == 1);
+            await Wait.Until(() => Driver.OnServer(s => s.Photos.Count(p => p.OrderNumber == "300000002" && p.ImageType == "PickupPhoto")) == 1);
         });
 
         [Fact]
@@ -365,7 +334,7 @@ namespace MelsaTix.Tests
             Driver.Press("Undo Last");
             Assert.Contains("BC5001 0 of 1 Scanned In", Driver.Screen);
             Scan("BC5001");
-            ShowCamera("BC6001");
+            Driver.ShowCamera("BC6001");
             Driver.Tap(Driver.All<Image>().Single(i => (i.Source as FileImageSource)?.File == "barcodeWhite.png"));
             await Driver.OnTop<ZXingScannerPage>();
             await Driver.OnTop<LocationManifestItemPage>();
@@ -375,9 +344,9 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OpenOrderDragAndDropPage>();
             var body = await Posted("/routeservice/routeservice.xml/pickup");
             Assert.Equal(new[] { "300000005", "300000006" }, body.Element("OrderNumbersToPickup").Elements().Select(e => e.Value).OrderBy(n => n));
-            await Wait.Until(() => OnServer(s => new[] { "300000005", "300000006" }.All(n => s.FindOrder(n).StatusDescription == "ONB")));
-            Assert.Equal(new[] { 1, 1 }, OnServer(s => new[] { "300000005", "300000006" }.Select(n => s.FindOrder(n).LineItems.Single().QuantityScannedAtPick).ToArray()));
-            Assert.Equal(new[] { "ONB", "ONB" }, new[] { await Status("300000005"), await Status("300000006") });
+            await Wait.Until(() => Driver.OnServer(s => new[] { "300000005", "300000006" }.All(n => s.FindOrder(n).StatusDescription == "ONB")));
+            Assert.Equal(new[] { 1, 1 }, Driver.OnServer(s => new[] { "300000005", "300000006" }.Select(n => s.FindOrder(n).LineItems.Single().QuantityScannedAtPick).ToArray()));
+            Assert.Equal(new[] { "ONB", "ONB" }, new[] { await Driver.Status("300000005"), await Driver.Status("300000006") });
         });
     }
 }

@@ -59,8 +59,6 @@ namespace MelsaTix.Tests
         // Opens the manifest's "More" menu.
         static void More() => Driver.Tap(Driver.All<Label>().First(l => l.Text == "More" && l.GestureRecognizers.Count > 0));
 
-        static Task<LineItemData> Item(string barcode) => MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(i => i.Barcode == barcode).FirstAsync();
-
         static Task Said(string text) => Wait.Until(() => TextToSpeech.Spoken.Contains(text));
 
         static Task Sent(string message) => Wait.Until(() =>
@@ -105,7 +103,7 @@ namespace MelsaTix.Tests
             await Shown<PickUpOrderPage>();
             scanner.Supply("BC2001\r");
             await Wait.Until(() => Driver.Screen.Contains("BC2001 1 of 1 Scanned In"));
-            Assert.Equal(1, (await Item("BC2001")).QuantityScannedAtPick);
+            Assert.Equal(1, (await Driver.Item("BC2001")).QuantityScannedAtPick);
 
             HeadlessPlatform.SendBackButtonPressed();
             HeadlessPlatform.SendBackButtonPressed();
@@ -121,7 +119,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => scanner.IsConnected);
             scanner.Supply("BC3001\r");
             await Wait.Until(() => Driver.Screen.Contains("BC3001 1 of 1 Scanned Out"));
-            Assert.Equal(1, (await Item("BC3001")).QuantityScannedAtDrop);
+            Assert.Equal(1, (await Driver.Item("BC3001")).QuantityScannedAtDrop);
             AndroidHost.Reset();
         });
 
