@@ -147,6 +147,13 @@ namespace MelsaTix.Tests
         // The Open Orders list of the manifest page on top.
         public static MelsaTix.CustomControl.InfiniteListView Manifest => All<MelsaTix.CustomControl.InfiniteListView>().Single();
 
+        // Taps the dashboard's Open Orders tile and waits for the manifest it shows.
+        public static async Task<OpenOrderDragAndDropPage> OpenManifest()
+        {
+            await TapTile("Open_Orders.png");
+            return await ManifestLoaded();
+        }
+
         // Waits until the manifest page is on top and its list shows every row the page counts.
         public static async Task<OpenOrderDragAndDropPage> ManifestLoaded()
         {

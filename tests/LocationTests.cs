@@ -32,7 +32,7 @@ namespace MelsaTix.Tests
             await Driver.LogIn();
         }
 
-        static Task Posted(decimal latitude) => Wait.Until(() => Driver.Server.State.Locations.Any(l => l.Latitude == latitude && l.ContractorId == "D123"));
+        static Task Posted(decimal latitude) => Wait.Until(() => Driver.OnServer(s => s.Locations.Any(l => l.Latitude == latitude && l.ContractorId == "D123")));
 
         // What the service's 60 s timer does when its interval has passed.
         static async Task Fire(object service)

@@ -43,7 +43,7 @@ namespace MelsaTix.Tests
 
             await Driver.OnTop<LoginPage>();
             await Wait.Until(() => OffDutyIn(Driver.Server));
-            Assert.False(Driver.Server.State.Contractors.Single(c => c.Id == "D123").OnDuty);
+            Assert.False(Driver.OnServer(s => s.FindContractor("D123").OnDuty));
             var db = MelsaTixDatabase.Instance.Database;
             Assert.Equal(0, await db.Table<OrderData>().CountAsync());
             Assert.Equal(0, await db.Table<LineItemData>().CountAsync());

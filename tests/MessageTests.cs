@@ -32,13 +32,7 @@ namespace MelsaTix.Tests
         static async Task Queue(string message) => (await new HttpClient().PostAsync(Driver.Server.BaseAddress + "/_push",
             new StringContent("{\"ContractorId\": \"D123\", \"Message\": \"" + message + "\"}"))).EnsureSuccessStatusCode();
 
-        static string[] Sent()
-        {
-            lock (Driver.Server.State.Sync)
-            {
-                return Driver.Server.State.DispatchMessages.Select(m => m.ContractorId + ": " + m.Message).ToArray();
-            }
-        }
+        static string[] Sent() => Driver.OnServer(s => s.DispatchMessages.Select(m => m.ContractorId + ": " + m.Message).ToArray());
 
         static async Task<string[]> Stored() =>
             (await MelsaTixDatabase.Instance.Database.Table<NotificationMessageData>().ToListAsync()).Select(n => n.Message).ToArray();

@@ -57,8 +57,7 @@ namespace MelsaTix.Tests
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
-            await Driver.TapTile("Open_Orders.png");
-            return await Driver.ManifestLoaded();
+            return await Driver.OpenManifest();
         }
 
         static InfiniteListView List => Driver.Manifest;
@@ -257,8 +256,7 @@ namespace MelsaTix.Tests
             await Driver.LogIn();
             // Every order the download holds for the driver and his twin, the warehouse one too.
             await Wait.Until(() => Count() == "6");
-            await Driver.TapTile("Open_Orders.png");
-            await Driver.ManifestLoaded();
+            await Driver.OpenManifest();
             lock (Driver.Server.State.Sync)
             {
                 Driver.Server.State.FindOrder("100000007").ContractorId = "D123";
@@ -270,13 +268,7 @@ namespace MelsaTix.Tests
             Assert.Equal("7", Count());
         });
 
-        static string ServerStatus(string orderNumber)
-        {
-            lock (Driver.Server.State.Sync)
-            {
-                return Driver.Server.State.FindOrder(orderNumber).StatusDescription;
-            }
-        }
+        static string ServerStatus(string orderNumber) => Driver.OnServer(s => s.FindOrder(orderNumber).StatusDescription);
 
         static string ShownStatus(string orderNumber) => Items().Single(i => i.KeyValue == orderNumber).ManifestStatus;
 
@@ -355,8 +347,7 @@ namespace MelsaTix.Tests
             await Driver.OnTop<MelsaTix.ViewPages.HomePage>();
             Assert.Contains("<Message>Order 100000001 is REJECTED by D123</Message>", (await Driver.Posted("/messageservice/dispatchmessage.xml")).Body);
 
-            await Driver.TapTile("Open_Orders.png");
-            await Driver.ManifestLoaded();
+            await Driver.OpenManifest();
             List.BeginRefresh();
             await Wait.Until(() => !Orders().Contains("100000001") && Orders().Length == 4);
             Assert.Null(await Driver.Status("100000001"));
@@ -374,7 +365,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => List.Cells.Count == 5 && ((IManifestItem)CellOf("100000003").BindingContext).NextStop);
             Assert.Contains("Next" + Environment.NewLine, Driver.Screen);
             Assert.Contains("<OrderNumber>100000003</OrderNumber>", (await Driver.Posted("/orderservice/order.xml/nextstop")).Body);
-            await Wait.Until(() => { lock (Driver.Server.State.Sync) { return Driver.Server.State.FindContractor("D123").NextStop == "100000003"; } });
+            await Wait.Until(() => Driver.OnServer(s => s.FindContractor("D123").NextStop) == "100000003");
         });
 
         [Fact]
@@ -395,10 +386,7 @@ namespace MelsaTix.Tests
             var body = System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/manifest.xml/resequence")).Body);
             Assert.Equal(new[] { "1", "1" }, body.Descendants("OrderStop").Where(e => (string)e.Element("OrderNumber") == "100000004").Select(e => (string)e.Element("Sequence")));
             await Wait.Until(() => List.IsVisible && string.Join(" ", Orders()) == "100000004 100000001 100000006 100000002 100000003");
-            lock (Driver.Server.State.Sync)
-            {
-                Assert.Equal(5, Driver.Server.State.FindOrder("100000003").Stop("D").Sequence);
-            }
+            Assert.Equal(5, Driver.OnServer(s => s.FindOrder("100000003").Stop("D").Sequence));
         });
 
         [Fact]

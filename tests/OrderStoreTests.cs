@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DraviLin.Model;
 using DraviLin.Services;
-using MelsaTix.ViewPages;
 using Xunit;
 
 namespace MelsaTix.Tests
@@ -14,12 +13,7 @@ namespace MelsaTix.Tests
         public Task DownloadedOrderComesBackFromItsRows() => Isolated.Run(async () =>
         {
             await Driver.StartApp(Seeds.Basic);
-            await Driver.OnTop<LoginPage>();
-            Driver.Type("Driver #", "D123");
-            Driver.Type("Password", "pw");
-            Driver.Press("Login");
-            await Driver.OnTop<HomePage>();
-            await HomePage.HomePageViewModel.OrderDownloadTask;
+            await Driver.LogIn();
 
             var order = await OrderService.Instance.GetOrder("100000001");
             Assert.Equal("ACME", order.CustomerName);

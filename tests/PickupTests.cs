@@ -48,8 +48,7 @@ namespace MelsaTix.Tests
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
-            await Driver.TapTile("Open_Orders.png");
-            await Driver.ManifestLoaded();
+            await Driver.OpenManifest();
         }
 
         // From the manifest: the order's detail page, then "Pickup" on it.

@@ -44,8 +44,7 @@ namespace MelsaTix.Tests
             AndroidHost.Launch(typeof(MainActivity).Assembly);
             await Driver.LogIn();
             await Wait.Until(() => WindowsAzure.Messaging.NotificationHub.Registrations.Any());
-            await Driver.TapTile("Open_Orders.png");
-            return await Driver.ManifestLoaded();
+            return await Driver.OpenManifest();
         }
 
         // Waits until this page is on top and has been shown (its renderers are made after its OnAppearing ran).
@@ -61,13 +60,7 @@ namespace MelsaTix.Tests
 
         static Task Said(string text) => Wait.Until(() => TextToSpeech.Spoken.Contains(text));
 
-        static Task Sent(string message) => Wait.Until(() =>
-        {
-            lock (Driver.Server.State.Sync)
-            {
-                return Driver.Server.State.DispatchMessages.Any(m => m.Message == message);
-            }
-        });
+        static Task Sent(string message) => Wait.Until(() => Driver.OnServer(s => s.DispatchMessages.Any(m => m.Message == message)));
 
         [Fact]
         public Task ScannerOpensTheOrderOfAScanOnTheManifest() => Isolated.Run(async () =>
