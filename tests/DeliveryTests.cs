@@ -90,6 +90,11 @@ namespace MelsaTix.Tests
             Driver.Type("Hand Enter Barcode", "BC1");
             Driver.Press("Enter");
             await Wait.Until(() => Driver.Screen.Contains("BC1 1 of 1 Scanned Out"));
+            Driver.Press("Undo Last");
+            Assert.Contains("BC1 0 of 1 Scanned Out", Driver.Screen);
+            await Wait.Until(async () => (await Driver.Item("BC1")).QuantityScannedAtDrop == 0);
+            Driver.Type("Hand Enter Barcode", "BC1");
+            Driver.Press("Enter");
 
             await CameraScan("BC2");
             await Wait.Until(async () => (await MelsaTixDatabase.Instance.Database.Table<LineItemData>()
@@ -218,6 +223,9 @@ namespace MelsaTix.Tests
             await StartAt<OrderAtDestinationPage>("300000003", "At Destination");
             Driver.Type("POD", "Ann Lee");
             Driver.Type("Notes", "Side door");
+            Driver.Photo("side.jpg");
+            Driver.Press("Photo");
+            await Wait.Until(() => Driver.All<Image>().Length == 1);
             Driver.Press("Back");
             await Driver.OnTop<OrderDetailPage>();
             await Wait.Until(async () => (await Row<OrderDeliveryData>("300000003")).Notes == "Side door");
@@ -227,6 +235,8 @@ namespace MelsaTix.Tests
             Assert.Contains("[Ann Lee]", Driver.Screen);
             Assert.Contains("[Side door]", Driver.Screen);
             Assert.DoesNotContain(Driver.Server.Received, r => r.Path.EndsWith("/deliver"));
+            // Back and leaving the page each store the draft: its photo is one row.
+            Assert.Equal(1, await MelsaTixDatabase.Instance.Database.Table<OrderPhotoData>().Where(p => p.OrderNumber == "300000003").CountAsync());
         });
 
         // Through the Android head, whose attachment handler writes the document to Downloads and opens it. The driver

@@ -105,9 +105,12 @@ namespace MelsaTix.Tests
 
             TapLabel("Sort");
             TapLabel("City");
+            Driver.Press("Map");
+            await Wait.Until(() => !List.IsVisible);
             TapLabel("More");
             Driver.Press("Reset To Default");
             await Wait.Until(() => List.Cells.Count == 5 && List.Cells.All(c => c.BindingContext is Order));
+            Assert.True(List.IsVisible);
             Assert.Contains("Sort By: Stop Number", Driver.Screen);
         });
 
@@ -221,7 +224,7 @@ namespace MelsaTix.Tests
             Driver.Press("Pickup Map");
             Driver.Press("Delivery Map");
             Assert.Equal(new[] { "1 Main St, Newark NJ", "9 Elm St, Elizabeth NJ" },
-                Device.OpenedUris.Select(u => Uri.UnescapeDataString(u.OriginalString).Replace("geo:?q=", "").TrimEnd(')')));
+                Device.OpenedUris.Select(u => Uri.UnescapeDataString(u.OriginalString).Replace("geo:?q=", "")));
         });
 
         [Fact]
@@ -237,6 +240,7 @@ namespace MelsaTix.Tests
             Assert.Equal(1, (await Driver.Item("BC2001")).QuantityScannedAtPick);
             Driver.Press("Undo Last");
             Assert.Contains("BC2001 0 of 1 Scanned In", Driver.Screen);
+            await Wait.Until(async () => (await Driver.Item("BC2001")).QuantityScannedAtPick == 0);
 
             Driver.ShowCamera("BC2002");
             Driver.Press("Scan Item");

@@ -94,6 +94,7 @@ namespace MelsaTix.Tests
             Assert.Equal(1, (await Driver.Item("BC1001")).QuantityScannedAtPick);
             Driver.Press("Undo Last");
             Assert.Contains("BC1001 0 of 1 Scanned In", Driver.Screen);
+            await Wait.Until(async () => (await Driver.Item("BC1001")).QuantityScannedAtPick == 0);
 
             Driver.ShowCamera("BC1002");
             Driver.Press("Scan Item");
@@ -285,12 +286,18 @@ namespace MelsaTix.Tests
         {
             await Manifest();
             await AtPickup("300000002");
+            Driver.Photo("queued.jpg");
+            Driver.Press("Photo");
+            await Wait.Until(() => Plugin.Media.CrossMedia.Taken.Count == 1);
             Driver.Server.Stop();
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
             await Wait.Until(() => ShownStatus("300000002") == "ONB");
             await Wait.Until(async () => (await Draft("300000002"))?.WebServiceError?.Length > 0);
             Assert.Equal("ONB", await Driver.Status("300000002"));
+            // The page's draft, the failed pickup and the failed photo post each store the photo: it stays one row.
+            await Task.WhenAll(DraviLin.Services.OrderService.Instance.OrderTasks.ToList());
+            Assert.Equal(1, await MelsaTixDatabase.Instance.Database.Table<OrderPhotoData>().Where(p => p.OrderNumber == "300000002").CountAsync());
         });
 
         [Fact]

@@ -744,7 +744,7 @@ namespace MelsaTix.ViewModel
 			BluetoothExtensions.StaticScannerRelease(App.BluetoothProvider, BluetoothScannerDelegate);
 		}
 
-		public void UndoLastScan()
+		public async void UndoLastScan()
 		{
 			if (order.IsPick)
 			{
@@ -755,6 +755,8 @@ namespace MelsaTix.ViewModel
 				order.UndoLastBarcodeDelivered();
 			}
 			LineItemText = order.LineItemText;
+			foreach (LineItem lineitem in order.LineItems)
+				await MelsaTixDatabase.Instance.Database.UpdateAsync(lineitem.ToLineItemData());
 		}
 
 		void SetOrder(Order thisorder)

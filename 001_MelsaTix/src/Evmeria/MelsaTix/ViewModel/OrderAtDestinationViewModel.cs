@@ -312,6 +312,7 @@ namespace MelsaTix.ViewModel
                 SignatureCommand = new Command(async () => { await GetSignature(); });
                 ScanItemCommand = new Command(CameraScanItem);
                 ManualBarcodeCommand = new Command(ProcessManualScan);
+                UndoLastScanCommand = new Command(UndoLastScan);
                 ViewDocumentCommand = new Command(ViewAttachmentMethod);
 
                 IsVisibleGenDeliveryPhotoRequired = true;
@@ -739,7 +740,7 @@ namespace MelsaTix.ViewModel
             }
         }
 
-        public void UndoLastScan()
+        public async void UndoLastScan()
         {
             if (orderData.IsPick)
             {
@@ -749,6 +750,9 @@ namespace MelsaTix.ViewModel
             {
                 orderData.UndoLastBarcodeDelivered();
             }
+            LineItemText = orderData.LineItemText;
+            foreach (LineItem item in orderData.LineItems)
+                await MelsaTixDatabase.Instance.Database.UpdateAsync(item.ToLineItemData());
         }
 
         public async Task ProcessDeliveryScan(string scantext)

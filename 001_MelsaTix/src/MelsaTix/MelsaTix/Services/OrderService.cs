@@ -725,6 +725,7 @@ namespace DraviLin.Services
           if (photo.Id == 0)
           {
             tran.Insert(photo);
+            item.Id = photo.Id;
           }
           else
           {
@@ -735,15 +736,19 @@ namespace DraviLin.Services
     }
     public async Task SaveOrderPhoto(OrderPhoto photo)
     {
-      var photodata = photo.ToOrderPhotoData();
-      if (photo.Id == 0)
+      await Database.RunInTransactionAsync((tran) =>
       {
-        await Database.InsertAsync(photodata);
-      }
-      else
-      {
-        await Database.UpdateAsync(photodata);
-      }
+        var photodata = photo.ToOrderPhotoData();
+        if (photo.Id == 0)
+        {
+          tran.Insert(photodata);
+          photo.Id = photodata.Id;
+        }
+        else
+        {
+          tran.Update(photodata);
+        }
+      });
     }
     public async Task SaveDeliveryRequest(OrderDelivery deliveryRequest)
     {
@@ -760,6 +765,7 @@ namespace DraviLin.Services
           if (photo.Id == 0)
           {
             tran.Insert(photo);
+            item.Id = photo.Id;
           }
           else
           {

@@ -701,7 +701,7 @@ namespace MelsaTix.ViewModel
 				string geoUri = string.Format("{0},{1}", order.Origin.Latitude, order.Origin.Longitude);
 				string android_address = Uri.EscapeDataString(order.Origin.Addr1.Trim() + ", " + order.Origin.City.Trim() + " " + order.Origin.State.Trim());
 				string map_uri="";
-                map_uri = string.Format("geo:?q={0})",Uri.EscapeDataString(order.Origin.Addr1.Trim() + ", " + order.Origin.City.Trim() + " " + order.Origin.State.Trim()));
+                map_uri = string.Format("geo:?q={0}",Uri.EscapeDataString(order.Origin.Addr1.Trim() + ", " + order.Origin.City.Trim() + " " + order.Origin.State.Trim()));
 
 				if (Device.RuntimePlatform.ToUpper() == "IOS")
 				{
@@ -722,7 +722,7 @@ namespace MelsaTix.ViewModel
 				string geoUri = string.Format("{0},{1}", order.Dest.Latitude, order.Dest.Longitude);
 				string android_address = Uri.EscapeDataString(order.Dest.Addr1.Trim() + ", " + order.Dest.City.Trim() + " " + order.Dest.State.Trim());
 				string map_uri="";
-				map_uri = string.Format("geo:?q={0})", Uri.EscapeDataString(order.Dest.Addr1.Trim() + ", " + order.Dest.City.Trim() + " " + order.Dest.State.Trim()));
+				map_uri = string.Format("geo:?q={0}", Uri.EscapeDataString(order.Dest.Addr1.Trim() + ", " + order.Dest.City.Trim() + " " + order.Dest.State.Trim()));
 
 				if (Device.RuntimePlatform.ToUpper() == "IOS")
 				{
@@ -813,7 +813,7 @@ namespace MelsaTix.ViewModel
             }
         }
 
-        public void UndoLastScan()
+        public async void UndoLastScan()
         {
             if (order.IsPick)
             {
@@ -824,6 +824,8 @@ namespace MelsaTix.ViewModel
                 order.UndoLastBarcodeDelivered();
             }
             LineItemText = order.LineItemText;
+            foreach (LineItem item in order.LineItems)
+                await MelsaTixDatabase.Instance.Database.UpdateAsync(item.ToLineItemData());
         }
 
         async Task ProcessReceiveScan(string scantext)

@@ -166,6 +166,7 @@ namespace MelsaTix.ViewPages.Order_Pages
             BindingContext = objOpenOrderPageView = new ViewModel.OpenOrderPageViewModel();
 
             searchBar.WidthRequest = App.ScreenWidth - 160;
+            OrderListview.IsVisible = true;
             MapLayout.IsVisible = false;
             AlternateView.IsVisible = false;
             DefaultView.IsVisible = true;
