@@ -339,6 +339,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Driver.Screen.Contains("BC5001 1 of 1 Scanned In"));
             Driver.Press("Undo Last");
             Assert.Contains("BC5001 0 of 1 Scanned In", Driver.Screen);
+            await Wait.Until(async () => (await Driver.Item("BC5001")).QuantityScannedAtPick == 0);
             Scan("BC5001");
             Driver.ShowCamera("BC6001");
             Driver.Tap(Driver.All<Image>().Single(i => (i.Source as FileImageSource)?.File == "barcodeWhite.png"));

@@ -169,13 +169,15 @@ namespace MelsaTix.ViewModel
             ManualBarcode = "";
         }
 
-        public void UndoLastScanFunction()
+        public async void UndoLastScanFunction()
         {
             if (locationItem.IsPick)
             {
                 locationItem.UndoLastBarcodeReceived();
             }
             LineItemText = locationItem.LineItemText;
+            foreach (LineItem li in locationItem.LineItems)
+                await MelsaTixDatabase.Instance.Database.UpdateAsync(li.ToLineItemData());
         }
 
 
