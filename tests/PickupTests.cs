@@ -127,6 +127,9 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Driver.Screen.Contains("XX0001 1 of 1 Scanned In"));
             var added = await Driver.Item("XX0001");
             Assert.Equal(("300000001", 0, 1), (added.OrderNumber, added.LoadKey, added.QuantityScannedAtPick));
+            Driver.Press("Undo Last");
+            Assert.Contains("XX0001 0 of 1 Scanned In", Driver.Screen);
+            await Wait.Until(async () => (await Driver.Item("XX0001")).QuantityScannedAtPick == 0);
             await BackToManifest();
 
             // No prompt: added at once.

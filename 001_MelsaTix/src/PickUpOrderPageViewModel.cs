@@ -687,14 +687,18 @@ namespace MelsaTix.ViewModel
 					{
 						LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
 						order.PickupRequest.Pieces = order.PickupRequest.Pieces + 1;
-						await MelsaTixDatabase.Instance.Database.InsertAsync(new_item.ToLineItemData());
+						var new_row = new_item.ToLineItemData();
+						await MelsaTixDatabase.Instance.Database.InsertAsync(new_row);
+						new_item.Id = new_row.Id;
 					}
 				}
 				else if (order.AddOnScanRules == AddOnScanRules.NoPrompt)
 				{
 					LineItem new_item = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
 					order.PickupRequest.Pieces = order.PickupRequest.Pieces + 1;
-					await MelsaTixDatabase.Instance.Database.InsertAsync(new_item.ToLineItemData());
+					var new_row = new_item.ToLineItemData();
+					await MelsaTixDatabase.Instance.Database.InsertAsync(new_row);
+					new_item.Id = new_row.Id;
 				}
 			}
 			LineItemText = order.LineItemText;

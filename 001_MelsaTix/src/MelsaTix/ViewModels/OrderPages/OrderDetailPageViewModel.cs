@@ -866,7 +866,9 @@ namespace MelsaTix.ViewModel
                         var newItem = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
 						order.PickupRequest.Pieces++;
 
-						await MelsaTixDatabase.Instance.Database.InsertAsync(newItem.ToLineItemData());
+						var newRow = newItem.ToLineItemData();
+						await MelsaTixDatabase.Instance.Database.InsertAsync(newRow);
+						newItem.Id = newRow.Id;
 
                         
 					}
@@ -876,7 +878,9 @@ namespace MelsaTix.ViewModel
 					var newItem = ModelWithLineItemFunctions.ModelAddBarCode(order, scantext, order.OrderNumber, false);
                     order.PickupRequest.Pieces++;
 
-					await MelsaTixDatabase.Instance.Database.InsertAsync(newItem.ToLineItemData());
+					var newRow = newItem.ToLineItemData();
+					await MelsaTixDatabase.Instance.Database.InsertAsync(newRow);
+					newItem.Id = newRow.Id;
 				}
             }
             LineItemText = order.LineItemText;
