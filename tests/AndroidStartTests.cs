@@ -52,7 +52,7 @@ namespace MelsaTix.Tests
             Driver.Type("Driver #", "D123");
             Driver.Type("Password", "pw");
             Driver.Press("Login");
-            await Wait.Until(() => Driver.Server.Received.Any(r => r.Path.EndsWith("/loginservice/login.json/get") && r.Query.Contains("deviceid=+15555550123")));
+            await Wait.Until(() => Driver.Server.Received.Any(r => r.Path.EndsWith("/loginservice/login.json/get") && r.Query.Contains("deviceid=%2B15555550123")));
             AndroidHost.Reset();
         });
     }

@@ -21,6 +21,13 @@ namespace MelsaTix.Tests
             Driver.Press("Login");
         }
 
+        // Whether the progress dialog the login page opened has been closed again.
+        static bool ProgressClosed()
+        {
+            var dialog = typeof(MelsaTix.ViewModel.LoginPageViewModel).GetField("updateDialog", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Driver.Top.BindingContext);
+            return (bool)dialog.GetType().GetField("closed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dialog);
+        }
+
         static Task<string> Alerted() => Driver.WaitFor(() => UserDialogs.Shown.LastOrDefault(d => d.Kind == "Alert")?.Title);
 
         [Fact]
@@ -67,6 +74,9 @@ namespace MelsaTix.Tests
         {
             await Driver.StartApp(Seeds.Basic);
             await LogIn("D123", "wrong");
+            Assert.Equal("Error", await Alerted());
+            UserDialogs.ClearShown();
+            await LogIn("D123", "PW");
             Assert.Equal("Error", await Alerted());
             UserDialogs.ClearShown();
             Driver.Type("Driver #", "");
@@ -116,6 +126,7 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Launcher.Opened.Any());
             Assert.Equal(Driver.Server.BaseAddress + "/appinstall/android", Launcher.Opened.Single());
             Assert.IsType<LoginPage>(Driver.Top);
+            await Wait.Until(() => ProgressClosed());
 
             UserDialogs.Answers.Enqueue(false);
             Driver.Press("Login");
@@ -150,16 +161,16 @@ namespace MelsaTix.Tests
         [Fact]
         public Task OpensPrivacyPolicyAndPortal() => Isolated.Run(async () =>
         {
-            await Driver.StartApp(Seeds.Basic);
+            await Driver.StartApp(Seeds.Basic.Replace(@"""Password"": ""pw"", ""FirstName""", @"""Password"": ""p&w 1"", ""FirstName"""));
             await Driver.OnTop<LoginPage>();
             Driver.Press("Privacy Policy");
             await Wait.Until(() => Launcher.Opened.Contains("https://www.mobileapp.example/mobileprivacypolicy"));
 
-            await LogIn("D123", "pw");
+            await LogIn("D123", "p&w 1");
             await Driver.OnTop<HomePage>();
             var portal = await Driver.WaitFor(() => Driver.All<Image>().FirstOrDefault(i => i.Source?.ToString() == "File: contractor_portal.png"));
             ((TapGestureRecognizer)portal.GestureRecognizers[0]).SendTapped(portal);
-            await Wait.Until(() => Launcher.Opened.Contains("https://portal.example/web/contractor/autologin?contractorid=D123&password=pw"));
+            await Wait.Until(() => Launcher.Opened.Contains("https://portal.example/web/contractor/autologin?contractorid=D123&password=p%26w%201"));
         });
 
         // Restart: the second start loads the app afresh on the same data folder, with the server still running.

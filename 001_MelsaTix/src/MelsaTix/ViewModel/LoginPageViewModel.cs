@@ -191,6 +191,7 @@ namespace MelsaTix.ViewModel
                     {
                         updateDialog = dialogs.Progress("Downloading...", cancelUpdate, null);
                         await handleUpdate(result.LoginResponse, updateDialog);
+                        updateDialog.Dispose();
                     }
                     else
                     {
@@ -438,7 +439,7 @@ namespace MelsaTix.ViewModel
                     else if (contractors.Count == 1)
                     {
                         var c1 = contractors.First();
-                        if (!c1.Password.Equals(Password, StringComparison.CurrentCultureIgnoreCase))
+                        if (!c1.Password.Equals(Password, StringComparison.Ordinal))
                         {
                             return result.ReturnError("Enter Password", "The password you entered was incorrect.  Please Re-enter your password");
                         }
@@ -447,7 +448,7 @@ namespace MelsaTix.ViewModel
                     {
                         var c1 = contractors.First();
                         var c2 = contractors.Last();
-                        if (!c1.Password.Equals(Password, StringComparison.CurrentCultureIgnoreCase) || !c2.Password.Equals(Password, StringComparison.CurrentCultureIgnoreCase))
+                        if (!c1.Password.Equals(Password, StringComparison.Ordinal) || !c2.Password.Equals(Password, StringComparison.Ordinal))
                         {
                             return result.ReturnError("Error", "Incorrect Password on one of the Contractor Numbers");
                         }

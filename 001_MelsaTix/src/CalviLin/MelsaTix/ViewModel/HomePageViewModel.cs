@@ -288,7 +288,7 @@ namespace MelsaTix.ViewModel
                         var user = LoginService.Instance.CurrentUser;
                         if (user != null)
                         {
-                            var address = string.Format("https://portal.example/web/contractor/autologin?contractorid={0}&password={1}", user.Id, user.Password);
+                            var address = string.Format("https://portal.example/web/contractor/autologin?contractorid={0}&password={1}", Uri.EscapeDataString(user.Id), Uri.EscapeDataString(user.Password));
                             Uri uri = new Uri(address);
                             await Launcher.OpenAsync(uri);
                         }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using DraviLin.DataStore;
 using DraviLin.Model.Request;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
@@ -239,7 +240,8 @@ namespace DraviLin.Services
 			var osVersion = _loginUser.DeviceInformation.Version;
 
 			string uriPath = string.Format("/loginservice/login.json/get?contractor1={0}&contractor2={1}&time={2}&deviceid={3}&appid={4}&model={5}&mfgr={6}&appversion={7}&version={8}",
-				contractor1, contractor2, time, deviceId, deviceAppId, model, manufacturer, Version, osVersion);
+				WebUtility.UrlEncode(contractor1), WebUtility.UrlEncode(contractor2), time, WebUtility.UrlEncode(deviceId), WebUtility.UrlEncode(deviceAppId),
+				WebUtility.UrlEncode(model), WebUtility.UrlEncode(manufacturer), WebUtility.UrlEncode(Version), WebUtility.UrlEncode(osVersion));
 			return await HttpGet<LoginResponse>(uriPath);
 		}
 
