@@ -1,9 +1,11 @@
 using System;
+using System.Linq;
 using System.Windows.Input;
 using Acr.UserDialogs;
 using MelsaTix.Helper;
 using MelsaTix.Model;
 using MelsaTix.Services;
+using MelsaTix.ViewPages;
 using Xamarin.Forms;
 
 namespace MelsaTix.ViewModel
@@ -57,7 +59,7 @@ namespace MelsaTix.ViewModel
                 {
                     if (newContractorVerifired.Verified)
                     {
-                        for (int i = 0; i <= Application.Current.MainPage.Navigation.NavigationStack.Count; i++)
+                        while (Application.Current.MainPage.Navigation.ModalStack.Count > 0 && !(Application.Current.MainPage.Navigation.ModalStack.Last() is LoginPage))
                         {
                             await Application.Current.MainPage.Navigation.PopModalAsync(true);
                         }

@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using MelsaTix.Model;
 using MelsaTix.Services;
+using MelsaTix.ViewPages;
 using Xamarin.Forms;
 
 namespace MelsaTix.Helper
@@ -85,7 +87,7 @@ namespace MelsaTix.Helper
 
         private static async Task SendBackToLoginPage()
         {
-            for (int i = 0; i <= Application.Current.MainPage.Navigation.NavigationStack.Count; i++)
+            while (Application.Current.MainPage.Navigation.ModalStack.Count > 0 && !(Application.Current.MainPage.Navigation.ModalStack.Last() is LoginPage))
             {
                 
                 await Application.Current.MainPage.Navigation.PopModalAsync();
