@@ -95,6 +95,30 @@ namespace MelsaTix.Tests
             Assert.Equal(new[] { "D123: Keys collected", "D123: Running late", "D123: Truck broke down", "D123: Back at 5" }, Sent());
         });
 
+        // Dismissing the action sheet leaves the message; a response that cannot be sent is reported on the page.
+        [Fact]
+        public Task DismissKeepsAMessageAndAFailedResponseIsReported() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seed);
+            await Driver.LogIn();
+            await Queue("Call dispatch please");
+            await MessageService.Instance.DownloadMessagesNotReceived();
+            await Driver.TapTile("Messages.png");
+            await Driver.OnTop<MessagingPage>();
+            Driver.Press("Incoming");
+            await Wait.Until(() => Driver.Screen.Contains("Call dispatch please"));
+            TapRow("Call dispatch please");
+
+            Driver.Server.Stop();
+            UserDialogs.ClearShown();
+            HeadlessPlatform.ActionSheetAnswers.Enqueue("Respond");
+            UserDialogs.Answers.Enqueue("Keys collected");
+            TapRow("Call dispatch please");
+            Assert.Equal("Could not send messages to the Web Service", await Driver.WaitFor(() => UserDialogs.Shown.LastOrDefault(d => d.Kind == "Alert")?.Message));
+            Assert.IsType<MessagingPage>(Driver.Top);
+            Assert.Equal(new[] { "Call dispatch please" }, await Stored());
+        });
+
         [Fact]
         public Task SendsToDispatchFromTheInspectionDashboard() => Isolated.Run(async () =>
         {

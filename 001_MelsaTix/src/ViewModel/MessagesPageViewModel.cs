@@ -90,7 +90,7 @@ namespace MelsaTix.ViewModel
                 var model = obj as NotificationMessageData;
                 if (model != null)
                 {
-                    var option = await Application.Current.MainPage.DisplayActionSheet("Do you want to: ", "Delete", "Respond");
+                    var option = await Application.Current.MainPage.DisplayActionSheet("Do you want to: ", "Cancel", "Delete", "Respond");
                     if (option != null)
                     {
                         if (option.Contains("Respond"))
@@ -134,9 +134,12 @@ namespace MelsaTix.ViewModel
                     foreach (NotificationMessageData model in deleteList)
                     {
                         tran.Delete(model);
-                        MessageList.Remove(model);
                     }
                 });
+                foreach (NotificationMessageData model in deleteList)
+                {
+                    MessageList.Remove(model);
+                }
             }
             catch (Exception e)
             {

@@ -118,7 +118,7 @@ namespace MelsaTix.ViewModel
 
                 if (item != null)
                 {
-                    var nextFunction = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Do you want to: ", "Delete", "Respond");
+                    var nextFunction = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Do you want to: ", "Cancel", "Delete", "Respond");
 
                     if (nextFunction != null)
                     {
@@ -126,10 +126,17 @@ namespace MelsaTix.ViewModel
                         {
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                var result = await UserDialogs.Instance.PromptAsync("Enter your message:", "Send Message", "Send", "Cancel");
-                                if (result.Ok)
+                                try
                                 {
-                                    await SendTextFunction(result.Text);
+                                    var result = await UserDialogs.Instance.PromptAsync("Enter your message:", "Send Message", "Send", "Cancel");
+                                    if (result.Ok)
+                                    {
+                                        await SendTextFunction(result.Text);
+                                    }
+                                }
+                                catch (Exception)
+                                {
+                                    await UserDialogs.Instance.AlertAsync("Could not send messages to the Web Service");
                                 }
                             });
                         }
@@ -171,9 +178,12 @@ namespace MelsaTix.ViewModel
                     foreach (var item in deleteList)
                     {
                         tran.Delete(item);
-                        IncomingMessageList.Remove(item);
                     }
                 });
+                foreach (var item in deleteList)
+                {
+                    IncomingMessageList.Remove(item);
+                }
                 
             }
             catch (Exception ex)

@@ -64,11 +64,18 @@ namespace MelsaTix.ViewModel.Deprecated
 
         private async void getCannedMessages()
         {
-            var messages = await MessageService.Instance.GetCannedDispatchMessages();
-            MessageList.Clear();
-            foreach (var msg in messages)
+            try
             {
-                MessageList.Add(new CannedDispatchMessageModel(msg));
+                var messages = await MessageService.Instance.GetCannedDispatchMessages();
+                MessageList.Clear();
+                foreach (var msg in messages)
+                {
+                    MessageList.Add(new CannedDispatchMessageModel(msg));
+                }
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.Alert(ex.Message, "Unhandled Exception", "Ok");
             }
 
 

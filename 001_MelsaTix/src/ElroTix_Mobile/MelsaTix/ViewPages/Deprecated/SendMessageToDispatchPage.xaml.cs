@@ -1,3 +1,4 @@
+using Acr.UserDialogs;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using System;
@@ -24,7 +25,7 @@ namespace MelsaTix.ViewPages
             }
             catch (Exception ex)
             {
-             
+                UserDialogs.Instance.Alert(ex.Message, "Unhandled Exception", "Ok");
             }
         }
     }

@@ -65,7 +65,7 @@ namespace DraviLin.Model
 
         public override int GetHashCode()
         {
-            return this.Pkey;
+            return this.Message.GetHashCode();
         }
 
         public NotificationMessageData ToNotificationMessageData()
