@@ -21,7 +21,7 @@ namespace MelsaTix.ViewModel
         private NewContractorRegistration newContractorRegistration;
 
         private string emailRegex = @"^(?(\"")(\"".+?(?<!\\)\""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$";
-        private string mobileRegex = @"\(?\d{3}\)?-? *\d{3}-? *-?\d{4}";
+        private string mobileRegex = @"^\(?\d{3}\)?-? *\d{3}-? *-?\d{4}$";
         public string FirstName
         {
             set
