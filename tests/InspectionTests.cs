@@ -63,7 +63,20 @@ namespace MelsaTix.Tests
         [Fact]
         public Task ListsTheHistoryAndFetchesTheForm() => Isolated.Run(async () =>
         {
-            await OpenInspections("D500");
+            await Driver.StartApp(Seed);
+            await Driver.LogIn("D500");
+            // The driver taps the start button (still blank) while the history is being read.
+            var reading = new TaskCompletionSource<bool>();
+            var held = new TaskCompletionSource<bool>();
+            var hold = MelsaTixDatabase.Instance.Database.RunInTransactionAsync(_ => { held.SetResult(true); reading.Task.Wait(); });
+            await held.Task;
+            await Driver.TapTile("inspection.png");
+            await Driver.OnTop<Inspections>();
+            Driver.All<Button>()[0].SendClicked();
+            reading.SetResult(true);
+            await hold;
+            await Wait.Until(() => FormRequests() > 0);
+            Assert.DoesNotContain(UserDialogs.Shown, d => d.Title == "Network Error");
             Assert.Contains("<Start Pre Trip>", Driver.Screen);
             Assert.Contains("01/01 Pre-Trip ( 08:00 )\n           Post-Trip ( 17:30 )\n", Driver.Screen);
             Assert.Contains("contractorid=D500", Driver.Server.Received.Single(r => r.Path.EndsWith("/getinspectionform")).Query);
@@ -119,11 +132,13 @@ namespace MelsaTix.Tests
         [Fact]
         public Task PostTripChecklistIsStoredWithTheServersId() => Isolated.Run(async () =>
         {
-            await OpenInspections("D600");
+            // The first item's name holds the second's.
+            await OpenInspections("D600", Seed.Replace(@"""ItemName"": ""Brakes"" }", @"""ItemName"": ""Brake Lights"" }"));
+            Assert.EndsWith("typeid=2", Driver.Server.Received.Single(r => r.Path.EndsWith("/getinspectionform")).Query);
             Driver.Press("Start Post Trip");
             await Driver.OnTop<ViewInspections>();
             Assert.Contains("I inspected this vehicle", Driver.Screen);
-            ItemSwitch("Brakes").IsToggled = true;
+            ItemSwitch("Brake Lights").IsToggled = true;
             ItemSwitch("Lights").IsToggled = true;
             ItemSwitch("Lights").IsToggled = false;
             Driver.Type("Odometer", "1450");
@@ -135,10 +150,10 @@ namespace MelsaTix.Tests
 
             var sent = Driver.Server.State.Inspections.Last();
             Assert.Equal(("PostTrip", "1450", 9), (sent.InspectionType, sent.Odometer, sent.InspectionLinkId));
-            Assert.Equal("Brakes True, Lights False", string.Join(", ", sent.InspectionDetailItems.Select(d => d.ItemName + " " + d.Passed)));
+            Assert.Equal("Brake Lights True, Lights False", string.Join(", ", sent.InspectionDetailItems.Select(d => d.ItemName + " " + d.Passed)));
             var kept = (await InspectionService.Instance.getInspectionsAsync()).Last();
             Assert.Equal((sent.InspectionId, sent.InspectionId, ""), (kept.InspectionId, kept.ExternalId, kept.ErrorMessage));
-            Assert.Equal("Brakes, True , Lights, False ", string.Join(", ", kept.InspectionDetailItems));
+            Assert.Equal("Brake Lights, True , Lights, False ", string.Join(", ", kept.InspectionDetailItems));
             Assert.Equal(sent.Signature, kept.Signature);
         });
 

@@ -8,6 +8,7 @@ namespace DraviLin.Model
     public class Inspection
     {        
         private bool inProgress;
+        private readonly object inProgressLock = new object();
 
         public Inspection()
         {
@@ -27,12 +28,24 @@ namespace DraviLin.Model
 
         public Inspection(Inspection inspection)
         {
+            this.Id = inspection.Id;
             this.InspectionId = inspection.InspectionId;
+            this.ContractorId = inspection.ContractorId;
+            this.VehicleId = inspection.VehicleId;
+            this.VINLast6 = inspection.VINLast6;
+            this.MakeModel = inspection.MakeModel;
             this.TimeStamp = inspection.TimeStamp;
+            this.InspectionType = inspection.InspectionType;
+            this.SignatureVerification = inspection.SignatureVerification;
+            this.Odometer = inspection.Odometer;
             this.Downloaded = inspection.Downloaded;
             this.Signature = inspection.Signature;
-            this.InspectionDetailItems = inspection.InspectionDetailItems;
+            this.InspectionDetailItems = inspection.InspectionDetailItems.Select(x => new InspectionDetailItem(x)).ToList();
             ErrorMessage = "";
+            this.LastPostTripRepairsVerified = inspection.LastPostTripRepairsVerified;
+            this.LastPostTripReviewedSignature = inspection.LastPostTripReviewedSignature;
+            this.ExternalId = inspection.ExternalId;
+            this.InspectionLinkId = inspection.InspectionLinkId;
         }
 
         public List<DraviLin.Model.InspectionDetailItem> InspectionDetailItems { get; set; }
@@ -97,10 +110,13 @@ namespace DraviLin.Model
         public bool CanSetInprogress()
         {
             bool setInProgress = false;
-            if (!inProgress)
+            lock (inProgressLock)
             {
-                inProgress = true;
-                setInProgress = true;
+                if (!inProgress)
+                {
+                    inProgress = true;
+                    setInProgress = true;
+                }
             }
             return setInProgress;
         }

@@ -14,7 +14,9 @@ namespace DraviLin.Model
         public InspectionDetailItem(InspectionDetailItem other)
         {
             Id = other.Id;
+            InspectionDetailId = other.InspectionDetailId;
             InspectionId = other.InspectionId;
+            InspectionItemId = other.InspectionItemId;
             ItemName = other.ItemName;
             Passed = other.Passed;
         }

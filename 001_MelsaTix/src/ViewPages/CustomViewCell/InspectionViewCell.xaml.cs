@@ -15,6 +15,10 @@ namespace MelsaTix.ViewPages.CustomViewCell
         protected override void OnBindingContextChanged()
         {
             var inspection = this.BindingContext as Inspection;
+            if (inspection == null)
+            {
+                return;
+            }
             string text = string.Empty;
             var type = inspection.InspectionType == InspectionType.PreTrip ? "Pre-Trip" : "Post-Trip";
             if (inspection.InspectionType == InspectionType.PreTrip)

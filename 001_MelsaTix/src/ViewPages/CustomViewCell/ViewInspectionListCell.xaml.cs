@@ -10,6 +10,7 @@ using Xamarin.Forms.Xaml;
 namespace MelsaTix.ViewPages.CustomViewCell {
     [XamlCompilation(XamlCompilationOptions.Compile)]	
     public partial class ViewInspectionListCell : ViewCell{
+        System.ComponentModel.PropertyChangedEventHandler switchChanged;
         public ViewInspectionListCell () {
             InitializeComponent ();
             this.CheckSwitch.IsEnabled = ViewInspectionsViewModel.Instance.ListViewEnabled ? true : false;
@@ -18,21 +19,25 @@ namespace MelsaTix.ViewPages.CustomViewCell {
 		protected override void OnBindingContextChanged() {
             try {
                 var item = BindingContext as InspectionDetailItem;
+                CheckSwitch.PropertyChanged -= switchChanged;
+                if (item == null) {
+                    return;
+                }
                 this.ItemName.Text = item.ItemName;
                 this.CheckSwitch.IsToggled = item.Passed;
                 //call back if there is a change
        
-                CheckSwitch.PropertyChanged += (sender, e) => {
+                switchChanged = (sender, e) => {
                     if (sender != null) {
-                        string ItemString = (((sender as Switch).Parent as StackLayout).Children[0] as Label).Text;
                         if ((sender as Switch).IsToggled) {
-                            ViewInspectionsViewModel.Instance.CurrentInspectionData.InspectionDetailItems.Where(x => x.ItemName.Contains(ItemString)).FirstOrDefault().Passed = true;
+                            item.Passed = true;
                         } else {
-                            ViewInspectionsViewModel.Instance.CurrentInspectionData.InspectionDetailItems.Where(x => x.ItemName.Contains(ItemString)).FirstOrDefault().Passed = false;
+                            item.Passed = false;
                         }
                     }
 
                 };
+                CheckSwitch.PropertyChanged += switchChanged;
             } catch (Exception ex) {
                 UserDialogs.Instance.Alert(ex.Message, "Unhandeled Exception InspectionView", "Ok");
             }

@@ -86,6 +86,7 @@ namespace MelsaTix.ViewModel
         {
             this.TripInspectionFormLocal = TripInspectionForm;
             this.CreateInspectionLocal = CreateInspection;
+            LastPostTripRepairsVerifiedLocal = false;
             GetPageReady();
             BackCommand = new Command(async () => { await BackMethod(); });
             NextCommand = new Command(async () => { await NextMethod(); });

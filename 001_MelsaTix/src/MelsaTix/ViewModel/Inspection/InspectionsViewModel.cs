@@ -102,6 +102,10 @@ namespace MelsaTix.ViewModel
         private async Task TripCommandMethodAsync()
         {
             Inspection inspectionForCurrentEntry = null;
+            if (inspectionDownloadTask == null)
+            {
+                return;
+            }
 
             //// when downloaded page and button click happns together
             //// or if there is an error pre downloading the inspection

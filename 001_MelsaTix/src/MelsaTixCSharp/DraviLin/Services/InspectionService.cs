@@ -161,7 +161,7 @@ namespace DraviLin.Services
         //WebService: Create pretrip inspection from cloud and insert new inspection to cloud
         public async Task<Inspection> WSGetInspectionFormAsync(InspectionType inspectionType)
         {
-            var typeid = 1; // default pretrip  | post trip set typeid = 2
+            var typeid = inspectionType == InspectionType.PostTrip ? 2 : 1; // default pretrip  | post trip set typeid = 2
             var contractorId = LoginService.Instance.CurrentUser.Id;
             string uriPath = string.Format("/contractorservice/inspections.json/getinspectionform?contractorid={0}&typeid={1}", contractorId, typeid);
             return await HttpGet<Inspection>(uriPath);
@@ -177,8 +177,7 @@ namespace DraviLin.Services
 
         public async Task<Inspection> WSGetLatestInspectionAsync(string contractorId, int inspectionTypeId)
         {
-            var id = LoginService.Instance.CurrentUser.Id;
-            string uriPath = "/contractorservice/inspections.json/getLatest?contractorid=" + id;
+            string uriPath = string.Format("/contractorservice/inspections.json/getLatest?contractorid={0}&typeid={1}", contractorId, inspectionTypeId);
             return await HttpGet<Inspection>(uriPath);
         }
     }
