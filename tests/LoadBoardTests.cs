@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -50,6 +51,14 @@ namespace MelsaTix.Tests
 
         static int Downloads() => Driver.Server.Received.Count(r => r.Path.EndsWith("/zenmetiaservice/zenmetia.json/get"));
 
+        // The view model's timer refreshes 30 s after the last download: those 30 s are made to have passed.
+        static void RefreshDue(ZenmeTiaViewPage page) =>
+            typeof(ZenmetiaViewModel).GetField("lastRefresh", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page.BindingContext, DateTime.Now.AddSeconds(-30));
+
+        // The server fails the load-board download until it is given its loads back.
+        static System.Collections.Generic.List<MelsaTixServer.Data.Load> FailDownloads() =>
+            Driver.OnServer(s => { var loads = s.LoadBoard.Loads; s.LoadBoard.Loads = null; return loads; });
+
         static void AddLoad(int key, string pickupCity)
         {
             var state = Driver.Server.State;
@@ -62,6 +71,7 @@ namespace MelsaTix.Tests
         [Fact]
         public Task ListsTheLoadsNearestFirst() => Isolated.Run(async () =>
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // the phone writes 40,0
             await OpenLoadBoard();
             Assert.Equal(new[] { "Princeton - Trenton", "Newark - Albany", "Camden - Boston" }, Rows());
             var query = Driver.Server.Received.Last(r => r.Path.EndsWith("/zenmetiaservice/zenmetia.json/get")).Query;
@@ -82,10 +92,21 @@ namespace MelsaTix.Tests
             // (well before the 30 s would have passed on their own).
             AddLoad(61, "Dover");
             int downloads = Downloads();
-            typeof(ZenmetiaViewModel).GetField("lastRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(page.BindingContext, DateTime.Now.AddSeconds(-30));
+            RefreshDue(page);
             await Wait.Until(() => Rows().Contains("Dover - Dover"), 15);
             Assert.Equal(downloads + 1, Downloads());
+
+            // A timed refresh that fails is tried again on the timer.
+            Acr.UserDialogs.UserDialogs.ClearShown();
+            var loads = FailDownloads();
+            RefreshDue(page);
+            await Driver.WaitFor(() => Acr.UserDialogs.UserDialogs.Shown.LastOrDefault(d => d.Title == "Web Service Error"));
+            Driver.OnServer(s => s.LoadBoard.Loads = loads);
+            AddLoad(62, "Trenton");
+            var timer = await Driver.TimerOf(page.BindingContext, "refreshTimer");
+            await Wait.Until(() => timer.Enabled);
+            RefreshDue(page);
+            await Wait.Until(() => Rows().Contains("Trenton - Dover"), 15);
         });
 
         [Fact]
@@ -102,6 +123,26 @@ namespace MelsaTix.Tests
             Assert.Equal(new[] { "Princeton - Trenton", "Newark - Albany" }, Rows());
             picker.SelectedIndex = 0;
             Assert.Equal(3, Rows().Length);
+        });
+
+        [Fact]
+        public Task SortsBeforeTheLoadsHaveComeAndKeepsTheSortOnRefresh() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seed);
+            await Driver.LogIn();
+            Driver.Fix(40.0m, -74.0m);
+            var loads = FailDownloads();
+            await Driver.TapTile("Run_Bidder.png");
+            await Driver.OnTop<ZenmeTiaViewPage>();
+            await Driver.WaitFor(() => Acr.UserDialogs.UserDialogs.Shown.LastOrDefault(d => d.Title == "Web Service Error"));
+            Driver.Press("Ready");
+            Assert.Empty(Rows());
+
+            Driver.OnServer(s => s.LoadBoard.Loads = loads);
+            List.BeginRefresh();
+            await Wait.Until(() => Rows().Length == 3 && !List.IsRefreshing);
+            Assert.Equal(new[] { "Princeton - Trenton", "Camden - Boston", "Newark - Albany" }, Rows());
+            Assert.Equal(Color.Red, Driver.All<Button>().Single(b => b.Text == "Ready").TextColor);
         });
 
         [Fact]

@@ -14,12 +14,13 @@ namespace MelsaTix.ViewModel
 {
     public class ZenmetiaViewModel : BaseViewModel
     {
-        private ZenmetiaManifestDownload download;
+        private ZenmetiaManifestDownload download = new ZenmetiaManifestDownload();
         private ZenmetiaService zenmetiaService = ZenmetiaService.Instance;
         private LoginService loginService = LoginService.Instance;
         private Timer refreshTimer;
         private DateTime lastRefresh;
         private int secondsUntilRefresh = 30;
+        private string sortOrder = "Distance";
         private Color distanceColor;
         private Color readyColor;
         private Color dueColor;
@@ -182,22 +183,9 @@ namespace MelsaTix.ViewModel
             {
                 UserDialogs.Instance.ShowLoading("Loading Zenmetia...");
                 download = await zenmetiaService.WSDownloadZenmetiaManifest();
-                IList<OrderBid> bids;
-                
-                // select by distance, default & when no vehicle type selected
-                if(!string.IsNullOrEmpty(SelectedVehicleType))
-                {
-                    bids = filterBySelectedVehType();
-                }
-                else
-                {
-                    bids = download.OrderBids.OrderBy(x => x.DistanceToDriver).ToList();
-                }
-                OrderBidList.Clear();
-                foreach (OrderBid bid in bids)
-                {
-                    OrderBidList.Add(new OrderBidLineDisplay(bid));
-                }
+
+                // in the chosen order (by distance by default), of the selected vehicle type if one is selected
+                sortBy(sortOrder);
 
                 download.VehicleTypeDescriptions.Insert(0, "All Vehicle Types");
                 // add data to dropdown only the first time
@@ -215,6 +203,8 @@ namespace MelsaTix.ViewModel
             catch (Exception ex)
             {
                 await UserDialogs.Instance.AlertAsync(ex.Message, "Web Service Error");
+                lastRefresh = DateTime.Now;
+                refreshTimer.Start();
             }
             finally
             {
@@ -304,6 +294,7 @@ namespace MelsaTix.ViewModel
         private void sortBy(String sort)
         {
             List<OrderBid> bids = new List<OrderBid>();
+            sortOrder = sort;
             var tempbids = filterBySelectedVehType();
             switch (sort)
             {

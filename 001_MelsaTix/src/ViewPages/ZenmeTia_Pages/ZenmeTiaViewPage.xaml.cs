@@ -34,7 +34,7 @@ namespace MelsaTix.ViewPages
         }
         void Picker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            viewModel.FilterVehicleTypeFunction();
+            viewModel?.FilterVehicleTypeFunction();
         }
         private void ListView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
@@ -63,7 +63,7 @@ namespace MelsaTix.ViewPages
 
         protected override void OnDisappearing()
         {
-            viewModel.StopTimer();
+            viewModel?.StopTimer();
         }
         protected override void OnAppearing()
         {

@@ -42,7 +42,7 @@ namespace DraviLin.Services
                 currLon = locData.Longitude;
             }
 
-            var url = $"/zenmetiaservice/zenmetia.json/get?contractor1={contractor1}&contractor2={contractor2}&currentLat={currLat}&currentLon={currLon}";
+            var url = System.FormattableString.Invariant($"/zenmetiaservice/zenmetia.json/get?contractor1={contractor1}&contractor2={contractor2}&currentLat={currLat}&currentLon={currLon}");
             return await HttpGet<ZenmetiaManifestDownload>(url);
         }
         public async Task WSZenmetiaMakeBid(OrderBidRequest bidRequest)
