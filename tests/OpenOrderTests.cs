@@ -97,6 +97,8 @@ namespace MelsaTix.Tests
             // Offered and accepted orders show both stops, the on-board order only its drop.
             await Wait.Until(() => List.Cells.Count == 9 && List.Cells.All(c => c.BindingContext is OrderStop));
             Assert.Contains("Hoboken Lab", Driver.Screen);
+            Driver.Press("Map");
+            await Wait.Until(() => Driver.All<Map>().SingleOrDefault()?.Pins.Count == 9);
 
             Driver.Press("Locations");
             await Wait.Until(() => List.Cells.Count == 2 && List.Cells.All(c => c.BindingContext is LocationManifestItem));
@@ -138,6 +140,8 @@ namespace MelsaTix.Tests
             Driver.Fix(40.67M, -74.11M);
             List.BeginRefresh();
             await Wait.Until(() => !List.IsRefreshing);
+            await Poll();
+            await Wait.Until(() => Items().Count(i => i.IsTextMessage) == 3);
             var sorts = new[]
             {
                 ("Stop Descend", "Stop Descend", "100000004 100000003 100000002 100000006 100000001"),
@@ -153,9 +157,12 @@ namespace MelsaTix.Tests
                 await Driver.OnTop<SortPopupPage>();
                 TapLabel(choice);
                 await Driver.OnTop<OpenOrderDragAndDropPage>();
-                Assert.Equal(expected, string.Join(" ", Orders()));
+                // The message rows stay above the sorted orders.
+                await Wait.Until(() => string.Join(" ", Orders()) == expected && Items().Count(i => i.IsTextMessage) == 3);
                 Assert.Contains("Sort By: " + label + Environment.NewLine, Driver.Screen);
             }
+            var bayonne = new GeoLocation { Latitude = 40.67M, Longitude = -74.11M };
+            Assert.Equal(Math.Round(bayonne.DistanceTo(40.73M, -74.17M, "Meters") / 1000, 6), Math.Round(bayonne.DistanceTo(40.73M, -74.17M, "Kilometers"), 6));
         });
 
         [Fact]
@@ -204,6 +211,20 @@ namespace MelsaTix.Tests
             HeadlessPlatform.ActionSheetAnswers.Enqueue("Primary Only");
             Driver.Press("Filter Driver");
             await Wait.Until(() => Orders().SequenceEqual(new[] { "100000001", "100000002", "100000003", "100000004" }));
+            Assert.DoesNotContain(UserDialogs.Shown, d => d.Title == "Main Thread");
+
+            // A sheet dismissed by tapping outside it answers nothing: the list stays as it is.
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue(null);
+            Driver.Press("Filter Driver");
+            TapLabel("More");
+            HeadlessPlatform.ActionSheetAnswers.Enqueue(null);
+            Driver.Press("Filter Stops");
+            Assert.Equal(new[] { "100000001", "100000002", "100000003", "100000004" }, Orders());
+
+            // The driver's own stops: both of the offered and accepted orders, the drop of the on-board one.
+            Driver.Press("Stops");
+            await Wait.Until(() => List.Cells.Count == 7 && List.Cells.All(c => c.BindingContext is OrderStop));
         });
 
         [Fact]

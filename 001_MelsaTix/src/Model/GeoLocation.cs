@@ -43,6 +43,10 @@ namespace DraviLin.Model
                 // multiply by 1000
                 R *= 1000;
             }
+            else if (measure.ToUpper().Equals("KILOMETERS"))
+            {
+                R = 6376.5;
+            }
 
 
             return (decimal)(R * c);

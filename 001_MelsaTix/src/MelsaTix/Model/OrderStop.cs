@@ -44,6 +44,7 @@ namespace DraviLin.Model
             Type = "";
             OrderNumber = "";
             ArrivalTime = noDate;
+            StatusDescription = "";
             LocationName = "";
             LocationId = "";
             Address1 = "";
@@ -54,6 +55,7 @@ namespace DraviLin.Model
             Ready = noDate;
             Due = noDate;
             OppositeLocationName = "";
+            ContractorId = "";
             AlmostDueMinutes = 10;
             BusinessType = "";
         }
@@ -66,6 +68,7 @@ namespace DraviLin.Model
             Type = stop.Type;
             Id = stop.Id;
             StatusDescription = order.StatusDescription;
+            ContractorId = order.ContractorId;
             RequirePodOnDelivery = order.RequirePodOnDelivery;
             RequireSignatureOnDelivery = order.RequireSignatureOnDelivery;
             if (Type.Equals("P"))
@@ -82,6 +85,8 @@ namespace DraviLin.Model
                 Ready = order.OriginScheduledTime;
                 Due = order.DestScheduledTime;
                 OppositeLocationName = order.DestName;
+                Latitude = order.OriginLatitude;
+                Longitude = order.OriginLongitude;
             }
             else
             {
@@ -97,6 +102,8 @@ namespace DraviLin.Model
                 Ready = order.OriginScheduledTime;
                 Due = order.DestScheduledTime;
                 OppositeLocationName = order.OriginName;
+                Latitude = order.DestLatitude;
+                Longitude = order.DestLongitude;
             }
         }
 
@@ -206,7 +213,7 @@ namespace DraviLin.Model
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (OrderNumber + Type).GetHashCode();
         }
 
         public IModelWithLineItems ConvertToModelWithLineItems { get { return null; } }

@@ -820,10 +820,9 @@ namespace MelsaTix.ViewModel
             }
         }
 
-        public void ChangeSort(ManifestSort sort)
+        public async Task ChangeSort(ManifestSort sort)
         {
             manifestSort = sort;
-            List<IManifestItem> items = manifest.GetManifestList(sort);
 
             SortLabel = "Sort By: ";
             if (sort == ManifestSort.StopAsc)
@@ -847,11 +846,7 @@ namespace MelsaTix.ViewModel
                 SortLabel += "Due Time";
             }
 
-            OrdersList.Clear();
-            foreach (IManifestItem item in items)
-            {
-                OrdersList.Add(item);
-            }
+            UpdateOrderList(await GetManifest(ManifestDownLoadTask.DonwnloadNone));
 
 
         }
@@ -897,8 +892,8 @@ namespace MelsaTix.ViewModel
                     var order = await OrderService.Instance.GetOrder(orderNumber);
 
                     if (order != null &&
-                        order.ContractorId.Trim().StartsWith(LoginService.Instance.CurrentUser.Id.Trim(),
-                                StringComparison.CurrentCultureIgnoreCase))
+                        (order.ContractorId.Trim().Equals(LoginService.Instance.CurrentUser.Id.Trim(), StringComparison.CurrentCultureIgnoreCase) ||
+                         order.ContractorId.Trim().Equals(LoginService.Instance.CurrentUser.SecondaryId?.Trim(), StringComparison.CurrentCultureIgnoreCase)))
                     {
                         Log("Manifest", "...downloaded");
 

@@ -427,6 +427,10 @@ namespace MelsaTix.ViewPages.Order_Pages
                         }
                         await UserDialogs.Instance.AlertAsync(sb.ToString(), "Task Download Exception");
                     }
+                    catch (Exception ex)
+                    {
+                        await UserDialogs.Instance.AlertAsync(ex.Message, "Task Download Exception");
+                    }
                 }
                 finally
                 {
@@ -734,7 +738,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
             if (MainThread.IsMainThread)
             {
-                UserDialogs.Instance.Alert("Main Threjad", "Main Thread", "OK");
+                Console.WriteLine("Main Thread");
             }
         }
 
@@ -880,7 +884,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
         async void HandsFree_Clicked(object sender, EventArgs e)
         {
-            var result = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Set Hands Free To: ", "Cancel", "", "Always On", "When Driving", "Off", "Test");
+            var result = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Set Hands Free To: ", "Cancel", "", "Always On", "When Driving", "Off", "Test") ?? "Cancel";
             if (result.Equals("Always On"))
             {
                 handsFree = HandsFreeSetting.AlwaysOn;
@@ -940,7 +944,7 @@ namespace MelsaTix.ViewPages.Order_Pages
             AlternateView.IsVisible = false;
             DefaultView.IsVisible = true;
 
-            var result = await DisplayActionSheet("Filter Driver To Display: ", "Cancel", "", "Primary Only", "Secondary Only", "Both");
+            var result = await DisplayActionSheet("Filter Driver To Display: ", "Cancel", "", "Primary Only", "Secondary Only", "Both") ?? "Cancel";
             if (result.Equals("Primary Only"))
             {
                 await objOpenOrderPageView.DriverFilter(ViewDriver.Primary);
@@ -962,7 +966,7 @@ namespace MelsaTix.ViewPages.Order_Pages
             AlternateView.IsVisible = false;
             DefaultView.IsVisible = true;
 
-            var result = await DisplayActionSheet("View Only: ", "Cancel", "", "All Stops", "Unaccepted", "Picks", "Drops");
+            var result = await DisplayActionSheet("View Only: ", "Cancel", "", "All Stops", "Unaccepted", "Picks", "Drops") ?? "Cancel";
             if (result.Equals("All Stops"))
             {
                 await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.All);
