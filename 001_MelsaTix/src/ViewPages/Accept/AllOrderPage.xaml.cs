@@ -120,6 +120,7 @@ namespace MelsaTix.ViewPages.OrderPages
             }
             catch (Exception exception)
             {
+                UserDialogs.Instance.HideLoading();
                 UserDialogs.Instance.Alert(exception.Message, "OrdersClicked", "OK");
             }
         }
@@ -151,6 +152,7 @@ namespace MelsaTix.ViewPages.OrderPages
             }
             catch (Exception exception)
             {
+                UserDialogs.Instance.HideLoading();
                 UserDialogs.Instance.Alert(exception.Message, "StopsClicked", "OK");
             }
         }
@@ -180,6 +182,7 @@ namespace MelsaTix.ViewPages.OrderPages
             }
             catch (Exception exception)
             {
+                UserDialogs.Instance.HideLoading();
                 UserDialogs.Instance.Alert(exception.Message, "LocationsClicked", "OK");
             }
         }
@@ -405,24 +408,27 @@ namespace MelsaTix.ViewPages.OrderPages
                         isScanner = true;
                         Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                         {
+                            isScanner = false;
+                            //Process Scanned Text
+                            var toProcess = searchBar.Text;
+                            //Clear Search Text
+                            searchBar.Text = "";
+
                             _ = Task.Run(async () =>
                               {
-                                  //Process Scanned Text
-                                  var toProcess = searchBar.Text;
-                                  //Clear Search Text
-                                  searchBar.Text = "";
-
-                                  
                                   {
                                       System.Console.WriteLine("*** Process: " +  toProcess);
                                       ProcessScanResult result = await objOpenOrderPageView.ProcessScan(toProcess);
                                       if (result.NavigateTo != null)
                                       {
-                                          await Navigation.PushAsync(new OrderDetailPage(result.NavigateTo));
+                                          Device.BeginInvokeOnMainThread(async () =>
+                                          {
+                                              await Navigation.PushAsync(new OrderDetailPage(result.NavigateTo));
+                                          });
                                       }
                                   }
                               });
-                            return true;
+                            return false;
                         });
                     }
 
@@ -430,6 +436,10 @@ namespace MelsaTix.ViewPages.OrderPages
                     {
                         await objOpenOrderPageView.SearchFilter(e.NewTextValue);
                     }
+                }
+                else if (string.IsNullOrEmpty(e.NewTextValue) && !string.IsNullOrEmpty(e.OldTextValue))
+                {
+                    await objOpenOrderPageView.SearchFilter(e.NewTextValue);
                 }
 
             }

@@ -32,9 +32,9 @@ namespace MelsaTix.ViewPages.OrderPages
         {
             base.OnAppearing();
 
-            viewModel.ScannerSetup();
+            viewModel?.ScannerSetup();
 
-            if (viewModel.ViewingDocument)
+            if (viewModel?.ViewingDocument == true)
             {
                 viewModel.CheckAttachmentForModifications();
             }
@@ -42,7 +42,7 @@ namespace MelsaTix.ViewPages.OrderPages
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            viewModel.ScannerRelease();
+            viewModel?.ScannerRelease();
         }
         private void AccpetButton_Clicked(object sender, EventArgs e)
         {

@@ -162,7 +162,7 @@ namespace MelsaTix.ViewModel
 
             foreach (var x in list)
             {
-                OrderList.Add(x as Order);
+                Device.BeginInvokeOnMainThread(() => OrderList.Add(x as Order));
             }
         }
     }
