@@ -82,6 +82,14 @@ namespace MelsaTix.Tests
 
         static Picker Picker() => Driver.All<Picker>().Single();
 
+        // Types a label into the page on top and waits for its piece to be scanned out.
+        static async Task HandScan(string barcode)
+        {
+            Driver.Type("Hand Enter Barcode", barcode);
+            Driver.Press("Enter");
+            await Wait.Until(() => Driver.Screen.Contains(barcode + " 1 of 1 Scanned Out"));
+        }
+
         [Fact]
         public Task ScansTheItemsAtTheDrop() => Isolated.Run(async () =>
         {
@@ -131,6 +139,8 @@ namespace MelsaTix.Tests
             await Open<OrderAtDestinationPage>("300000001", "At Destination");
             Driver.Type("Hand Enter Barcode", "BC1");
             Driver.Press("Enter");
+            // No delivery exception: the driver leaves the picker at its first entry.
+            Picker().SelectedItem = "(None)";
             Assert.Equal("Signature is required", await Driver.AlertAfter("Complete Delivery"));
 
             Driver.Press("Signature");
@@ -160,6 +170,32 @@ namespace MelsaTix.Tests
             Assert.Equal(new[] { "BC1" }, sent.Descendants("ItemScanned").Select(i => i.Element("Barcode").Value));
             Assert.Equal(new[] { "40.66", "-74.21", "40.67", "-74.22" },
                 new[] { "ArriveLatitude", "ArriveLongitude", "DeliveryLatitude", "DeliveryLongitude" }.Select(n => sent.Element(n).Value));
+        });
+
+        // Both pieces were added at a pickup the server has not yet received, so neither has a load key yet: each is
+        // scanned out on its own, undone on its own and still counted when the driver comes back to the page.
+        [Fact]
+        public Task PiecesWithoutALoadKeyAreScannedOutOneByOne() => Isolated.Run(async () =>
+        {
+            await Driver.StartApp(Seed);
+            await Driver.LogIn();
+            await MelsaTixDatabase.Instance.Database.ExecuteAsync("update LineItemData set LoadKey = 0 where OrderNumber = ?", "300000001");
+            await Open<OrderAtDestinationPage>("300000001", "At Destination");
+            await HandScan("BC1");
+            await HandScan("BC2");
+            Driver.Press("Undo Last");
+            Assert.Contains("BC1 1 of 1 Scanned Out", Driver.Screen);
+            Assert.Contains("BC2 0 of 1 Scanned Out", Driver.Screen);
+            await HandScan("BC2");
+            Driver.Press("Back");
+            await Driver.OnTop<OrderDetailPage>();
+            Driver.Press("At Destination");
+            await Driver.OnTop<OrderAtDestinationPage>();
+            Driver.Sign();
+            Driver.Press("Complete Delivery");
+            await ServerHas("300000001", "CLS");
+            var sent = System.Xml.Linq.XElement.Parse((await Driver.Posted("/orderservice/order.xml/deliver")).Body);
+            Assert.Equal(new[] { "BC1", "BC2" }, sent.Descendants("ItemScanned").Select(i => i.Element("Barcode").Value).OrderBy(b => b));
         });
 
         [Fact]
@@ -229,6 +265,8 @@ namespace MelsaTix.Tests
             Driver.Press("Back");
             await Driver.OnTop<OrderDetailPage>();
             await Wait.Until(async () => (await Row<OrderDeliveryData>("300000003")).Notes == "Side door");
+            // The order keeps when the driver's wait at the drop began.
+            Assert.Equal((await Row<OrderDeliveryData>("300000003")).StartWaiting, (await Row<OrderData>("300000003")).StartWaitingAtDrop);
 
             Driver.Press("Back");
             await Open<OrderAtDestinationPage>("300000003", "At Destination");

@@ -19,12 +19,12 @@ namespace MelsaTix.Tests
     public class PickupTests
     {
         // D123 (who may edit orders) has accepted orders: one with instructions whose unknown barcodes need a yes, one
-        // without items, one needing a BOL photo whose unknown barcodes are added at once, one that takes no add-ons,
-        // and two picked up at the same hub.
+        // without items, one needing a BOL photo whose unknown barcodes are added at once, one that takes no add-ons and
+        // has two crates with one label, two picked up at the same hub, one with a two-piece tote and one with a coin bag.
         const string Seed = @"{
   ""Settings"": { ""Title"": ""MelsaTix"", ""CacheTimeout"": 60, ""WaitThresholdMinutes"": 15 },
   ""Contractors"": [ { ""Id"": ""D123"", ""Password"": ""pw"", ""FirstName"": ""Dana"", ""CanEditOrder"": true, ""Orders"": [
-    { ""OrderNumber"": ""300000001"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Alpha"", ""AddOnScanRules"": 1, ""InstructionsForPickup"": ""Use the side door"",
+    { ""OrderNumber"": ""300000001"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Alpha"", ""Pieces"": 2, ""AddOnScanRules"": 1, ""InstructionsForPickup"": ""Use the side door"",
       ""Origin"": { ""Id"": ""L1"", ""Name"": ""Alpha Dock"", ""City"": ""Newark"" }, ""Dest"": { ""Id"": ""L2"", ""Name"": ""Alpha Store"", ""City"": ""Elizabeth"" },
       ""LineItems"": [ { ""Barcode"": ""BC1001"", ""Description"": ""Box"" }, { ""Barcode"": ""BC1002"", ""Description"": ""Bag"" } ] },
     { ""OrderNumber"": ""300000002"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Bravo"", ""Pieces"": 3, ""Weight"": 40,
@@ -34,13 +34,19 @@ namespace MelsaTix.Tests
       ""LineItems"": [ { ""Barcode"": ""BC3001"", ""Description"": ""Drum"" } ] },
     { ""OrderNumber"": ""300000004"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Delta"", ""AddOnScanRules"": 0,
       ""Origin"": { ""Id"": ""L7"", ""Name"": ""Delta Pier"", ""City"": ""Bayonne"" }, ""Dest"": { ""Id"": ""L8"", ""Name"": ""Delta Shop"", ""City"": ""Kearny"" },
-      ""LineItems"": [ { ""Barcode"": ""BC4001"", ""Description"": ""Crate"" } ] },
+      ""LineItems"": [ { ""Barcode"": ""BC4001"", ""Description"": ""Crate"" }, { ""Barcode"": ""BC4001"", ""Description"": ""Crate"" } ] },
     { ""OrderNumber"": ""300000005"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Echo"",
       ""Origin"": { ""Id"": ""L9"", ""Name"": ""Echo Hub"", ""Addr1"": ""9 Hub Rd"", ""City"": ""Hamilton"" }, ""Dest"": { ""Id"": ""L10"", ""Name"": ""Echo Bank"", ""City"": ""Ewing"" },
       ""LineItems"": [ { ""Barcode"": ""BC5001"", ""Description"": ""Bag"" } ] },
     { ""OrderNumber"": ""300000006"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Echo"",
       ""Origin"": { ""Id"": ""L9"", ""Name"": ""Echo Hub"", ""Addr1"": ""9 Hub Rd"", ""City"": ""Hamilton"" }, ""Dest"": { ""Id"": ""L11"", ""Name"": ""Echo Vault"", ""City"": ""Ewing"" },
-      ""LineItems"": [ { ""Barcode"": ""BC6001"", ""Description"": ""Bag"" } ] } ] } ]
+      ""LineItems"": [ { ""Barcode"": ""BC6001"", ""Description"": ""Bag"" } ] },
+    { ""OrderNumber"": ""300000007"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Golf"",
+      ""Origin"": { ""Id"": ""L12"", ""Name"": ""Golf Vault"", ""City"": ""Trenton"" }, ""Dest"": { ""Id"": ""L13"", ""Name"": ""Golf Bank"", ""City"": ""Ewing"" },
+      ""LineItems"": [ { ""Barcode"": ""BC7001"", ""Description"": ""Tote"", ""Quantity"": 2 } ] },
+    { ""OrderNumber"": ""300000008"", ""StatusDescription"": ""ACC"", ""CustomerName"": ""Hotel"",
+      ""Origin"": { ""Id"": ""L14"", ""Name"": ""Hotel Safe"", ""City"": ""Trenton"" }, ""Dest"": { ""Id"": ""L15"", ""Name"": ""Hotel Bank"", ""City"": ""Ewing"" },
+      ""LineItems"": [ { ""PartNumber"": ""Coins"", ""IsCurrencyCoins"": true } ] } ] } ]
 }";
 
         // Starts the app, logs in and opens the manifest.
@@ -66,6 +72,14 @@ namespace MelsaTix.Tests
             await Driver.OnTop<OrderDetailPage>();
             Driver.Press("Back");
             await Driver.ManifestLoaded();
+        }
+
+        // From the manifest's Locations view: the location's page.
+        static async Task AtLocation(string locationId)
+        {
+            await Wait.Until(() => Driver.Manifest.Cells.Any(c => c.BindingContext is LocationManifestItem l && l.LocationId == locationId));
+            Driver.Manifest.NotifyItemTapped(Driver.Manifest.Cells.Select(c => c.BindingContext).First(i => i is LocationManifestItem l && l.LocationId == locationId));
+            await Driver.OnTop<LocationManifestItemPage>();
         }
 
         static void Scan(string barcode)
@@ -102,6 +116,17 @@ namespace MelsaTix.Tests
             await Driver.OnTop<PickUpOrderPage>();
             await Wait.Until(() => Driver.Screen.Contains("BC1002 1 of 1 Scanned In"));
             Assert.Equal(1, (await Driver.Item("BC1002")).QuantityScannedAtPick);
+
+            // Two crates carry one label: Undo Last takes back the crate scanned last.
+            await BackToManifest();
+            await AtPickup("300000004");
+            Scan("BC4001");
+            await Wait.Until(() => Driver.Screen.Contains("BC4001 1 of 1 Scanned In"));
+            Scan("BC4001");
+            await Wait.Until(() => !Driver.Screen.Contains("BC4001 0 of 1 Scanned In"));
+            Driver.Press("Undo Last");
+            Assert.Contains("BC4001 0 of 1 Scanned In", Driver.Screen);
+            Assert.Contains("BC4001 1 of 1 Scanned In", Driver.Screen);
         });
 
         [Fact]
@@ -181,6 +206,11 @@ namespace MelsaTix.Tests
             await Wait.Until(() => UserDialogs.Shown.Any(d => d.Title == "Invalid" && d.Message == "You need to enter notes to explain waiting time"));
             Assert.IsType<PickUpOrderPage>(Driver.Top);
 
+            // A reset that is no number leaves the wait as it is.
+            Driver.Type("Reset Wait Minutes", "ten");
+            Driver.Fire(await Driver.TimerOf(Driver.Top.BindingContext, "waitResetTimer"));
+            Assert.Contains("Waiting at Pick: 40.", Driver.Screen);
+
             // The driver counts only 10 of them, says why and when he will be at the drop.
             Driver.Type("Reset Wait Minutes", "10");
             Driver.Fire(await Driver.TimerOf(Driver.Top.BindingContext, "waitResetTimer"));
@@ -253,6 +283,7 @@ namespace MelsaTix.Tests
 
             var body = await Posted("/orderservice/order.xml/pickup");
             Assert.Equal(new[] { "XX0001" }, body.Element("ItemsToAdd").Elements().Select(e => (string)e.Element("Barcode")));
+            Assert.Equal(3, (int)body.Element("Pieces"));
             Assert.Equal("false", (string)body.Element("ShortException"));
             await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000001").StatusDescription) == "ONB");
             var items = Driver.OnServer(s => s.FindOrder("300000001").LineItems.ToDictionary(i => i.Barcode, i => (i.QuantityScannedAtPick, i.LoadKey)));
@@ -292,6 +323,7 @@ namespace MelsaTix.Tests
             Driver.Photo("queued.jpg");
             Driver.Press("Photo");
             await Wait.Until(() => Plugin.Media.CrossMedia.Taken.Count == 1);
+            Driver.Type("ETA", "12:30");
             Driver.Server.Stop();
             Driver.Press("Pickup");
             await Driver.ManifestLoaded();
@@ -301,6 +333,14 @@ namespace MelsaTix.Tests
             // The page's draft, the failed pickup and the failed photo post each store the photo: it stays one row.
             await Task.WhenAll(DraviLin.Services.OrderService.Instance.OrderTasks.ToList());
             Assert.Equal(1, await MelsaTixDatabase.Instance.Database.Table<OrderPhotoData>().Where(p => p.OrderNumber == "300000002").CountAsync());
+
+            // Back online, the queued pickup goes with the ETA of half past twelve.
+            using (var server = MelsaTixServer.Server.Start(System.IO.Path.Combine(Driver.DataDir, "seed.json"), Driver.Server.Port, MelsaTixServer.Server.DefaultCertPath))
+            {
+                await DraviLin.Services.UpdateService.Instance.ProcessQueue();
+                var eta = XElement.Parse(server.Received.Last(r => r.Path.EndsWith("/order.xml/pickup")).Body).Element("DriverEtaToDrop");
+                Assert.Equal(("12", "30"), ((string)eta.Element("Hours"), (string)eta.Element("Minutes")));
+            }
         });
 
         [Fact]
@@ -357,6 +397,31 @@ namespace MelsaTix.Tests
             await Wait.Until(() => Driver.OnServer(s => new[] { "300000005", "300000006" }.All(n => s.FindOrder(n).StatusDescription == "ONB")));
             Assert.Equal(new[] { 1, 1 }, Driver.OnServer(s => new[] { "300000005", "300000006" }.Select(n => s.FindOrder(n).LineItems.Single().QuantityScannedAtPick).ToArray()));
             Assert.Equal(new[] { "ONB", "ONB" }, new[] { await Driver.Status("300000005"), await Driver.Status("300000006") });
+        });
+
+        // One of the tote's two pieces scanned: the location shows its order as still scanning.
+        [Fact]
+        public Task LocationCountsTheOrdersPieces() => Isolated.Run(async () =>
+        {
+            await Manifest();
+            Driver.Press("Locations");
+            await AtLocation("L12");
+            Scan("BC7001");
+            await Wait.Until(async () => (await Driver.Item("BC7001")).QuantityScannedAtPick == 1);
+            HeadlessPlatform.SendBackButtonPressed();
+            await AtLocation("L12");
+            Assert.Contains("300000007 - Golf Bank (Scanning)", Driver.Screen);
+        });
+
+        // A coin bag has no label to scan: its order is picked up as it is.
+        [Fact]
+        public Task CoinBagIsPickedUpWithoutAScan() => Isolated.Run(async () =>
+        {
+            await Manifest();
+            await AtPickup("300000008");
+            Driver.Press("Pickup");
+            await Driver.ManifestLoaded();
+            await Wait.Until(() => Driver.OnServer(s => s.FindOrder("300000008").StatusDescription) == "ONB");
         });
     }
 }

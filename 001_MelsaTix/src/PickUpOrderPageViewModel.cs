@@ -449,7 +449,7 @@ namespace MelsaTix.ViewModel
 				{
 					var orderPhoto = order.PickupRequest.Photos[i];
 					string fileName = orderPhoto.FileName;
-					if (File.Exists(fileName))
+					if (!string.IsNullOrEmpty(fileName) && !File.Exists(fileName))
 					{
 						File.WriteAllBytes(fileName, orderPhoto.GetPhotoBytes());
 					}
@@ -467,8 +467,7 @@ namespace MelsaTix.ViewModel
 					if (!string.IsNullOrWhiteSpace(WaitMinutesReset))
 					{
 						int minutes;
-						int.TryParse(WaitMinutesReset, out minutes);
-						if (minutes < this.WaitMinutes)
+						if (int.TryParse(WaitMinutesReset, out minutes) && minutes < this.WaitMinutes)
 						{
 							order.PickupRequest.StartWaiting = DateTime.Now.AddMinutes(minutes * -1);
 							WaitMinutes = Convert.ToDouble(minutes);

@@ -57,6 +57,8 @@ namespace Xamarin.Forms
 
         bool hasAppeared;
 
+        public event EventHandler Disappearing;
+
         public Page()
         {
             Navigation = new NavigationProxy(this);
@@ -115,6 +117,7 @@ namespace Xamarin.Forms
             }
             hasAppeared = false;
             OnDisappearing();
+            Disappearing?.Invoke(this, EventArgs.Empty);
         }
 
         // The driver presses the back button while this page is shown; true when the page handled it.

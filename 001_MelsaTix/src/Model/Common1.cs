@@ -362,6 +362,7 @@ namespace DraviLin.Model
             this.RouteId = data.RouteId;
             this.StartWaiting = data.StartWaiting;
             this.Waiting = data.Waiting;
+            this.WebServiceError = data.WebServiceError;
             // DataLayer doesn't store child objects so need to populate instance objects here
             this.Photos = new List<OrderPhoto>();
             this.ScannedItems = new List<ItemScanned>();
@@ -639,7 +640,7 @@ namespace DraviLin.Model
                 Counter = this.Counter,
                 StopType = this.StopType.ToString(),
                 Photo = this.photoBytes,
-
+                FileName = this.FileName,
                 WebServiceError = this.WebServiceError
             };
         }

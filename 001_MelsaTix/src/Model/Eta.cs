@@ -42,10 +42,14 @@ namespace DraviLin.Model
             int minutes;
             Int32.TryParse(eta.Substring(position + 1, 2), out minutes);
 
-            //check and parse pm
-            if (eta.Contains("PM"))
+            //check and parse am/pm
+            if (eta.Contains("PM") && hours < 12)
             {
                 hours = hours + 12;
+            }
+            else if (eta.Contains("AM") && hours == 12)
+            {
+                hours = 0;
             }
 
             Hours = hours;

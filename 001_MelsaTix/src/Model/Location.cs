@@ -67,6 +67,10 @@ namespace DraviLin.Model
             ContactPhone = loc.ContactPhone;
             Comments = loc.Comments;
             BusinessType = loc.BusinessType;
+            ScheduledTime = loc.ScheduledTime;
+            ActualTime = loc.ActualTime;
+            Latitude = loc.Latitude;
+            Longitude = loc.Longitude;
         }
 
         public string CityStateZip

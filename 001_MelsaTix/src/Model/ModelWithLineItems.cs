@@ -24,7 +24,8 @@ namespace DraviLin.Model
             //if scanned this barcode ok then also add a scanneditem to the model's list of scanned items at this location
             if (quantityScanned > 0 && model.PickupRequestInterface != null)
             {
-                ItemScanned scan = model.PickupRequestInterface.ScannedItemsInterface.Where(x => x.Barcode == barcode).FirstOrDefault();
+                int currentLoadKey = itemScanned.LoadKey;
+                ItemScanned scan = model.PickupRequestInterface.ScannedItemsInterface.Where(x => x.Barcode == barcode && x.LoadKey == currentLoadKey).FirstOrDefault();
                 {
                     // select the scanned item for this load from the list of items scanned at this location
                     if (scan == null)
@@ -99,10 +100,11 @@ namespace DraviLin.Model
             if (quantityDelivered > 0 && model.DeliveryRequestInterface != null)
             {
                 int currentLoadKey = lineItem.LoadKey;
+                string currentBarcode = lineItem.Barcode;
                 // select the scanned item for this load from the list of items scanned at this location
 
-                // look for an existing item to update with the same load key
-                ItemScanned scan = model.DeliveryRequestInterface.ScannedItemsInterface.Where(x => x.LoadKey == currentLoadKey).FirstOrDefault();
+                // look for an existing item to update with the same load key and barcode
+                ItemScanned scan = model.DeliveryRequestInterface.ScannedItemsInterface.Where(x => x.LoadKey == currentLoadKey && x.Barcode == currentBarcode).FirstOrDefault();
                 if (scan == null)
                 {
                     // first time scanned this load, so add new item scanned and increment quantity
@@ -133,7 +135,7 @@ namespace DraviLin.Model
                 var itemScanned = model.PickupRequestInterface.ScannedItemsInterface.LastOrDefault();
                 if (itemScanned != null)
                 {
-                    var item = model.LineItemsInterface.Where(x => x.Barcode.Equals(itemScanned.Barcode)).FirstOrDefault();
+                    var item = model.LineItemsInterface.Where(x => x.Barcode.Equals(itemScanned.Barcode) && x.LoadKey == itemScanned.LoadKey).FirstOrDefault();
                     if (item != null)
                     {
                         item.QuantityScannedAtPick -= itemScanned.QuantityScanned;
@@ -154,7 +156,7 @@ namespace DraviLin.Model
                 var itemScanned = model.DeliveryRequestInterface.ScannedItemsInterface.LastOrDefault();
                 if (itemScanned != null)
                 {
-                    var item = model.LineItemsInterface.Where(x => x.Barcode.Equals(itemScanned.Barcode)).FirstOrDefault();
+                    var item = model.LineItemsInterface.Where(x => x.Barcode.Equals(itemScanned.Barcode) && x.LoadKey == itemScanned.LoadKey).FirstOrDefault();
                     if (item != null)
                     {
                         item.QuantityScannedAtDrop -= itemScanned.QuantityScanned;

@@ -82,6 +82,7 @@ namespace DraviLin.Model
             this.HandEntered = data.HandEntered;
             this.IsCurrencyCoins = data.IsCurrencyCoins;
             this.ScanInProgressAtDrop = data.ScanInProgressAtDrop;
+            this.CurrencyContents = new List<LineItemContent>();
         }
 
         public DataStore.LineItemData ToLineItemData()

@@ -60,6 +60,7 @@ namespace MelsaTix.ViewModel {
             if(cameraPermissionStatus != Plugin.Permissions.Abstractions.PermissionStatus.Granted) {
                 return "";
             }
+            var scanned = new TaskCompletionSource<string>();
             var scanPage = new ZXingScannerPage();
 
             scanPage.OnScanResult += (result) => {
@@ -67,8 +68,9 @@ namespace MelsaTix.ViewModel {
                 this.CameraScanResult = result.Text.Trim();
                 this.Navigation.PopModalAsync();
             };
+            scanPage.Disappearing += (s, e) => scanned.TrySetResult(CameraScanResult);
             await this.Navigation.PushModalAsync(scanPage);
-            return CameraScanResult;
+            return await scanned.Task;
         }
 
         public void Log(string tag, string message) {

@@ -149,7 +149,7 @@ namespace DraviLin.Model
             get
             {
                 string showAddress = OppositeLocation.ToString();
-                if (OrderAction.Equals("Pickup"))
+                if (OppositeAction.Equals("Pickup"))
                 {
                     if (!OppositeLocation.Id.Trim().Equals(Original_PickupId))
                     {
@@ -495,7 +495,7 @@ namespace DraviLin.Model
             foreach (LineItem item in LineItems)
             {
                 if ((item.QuantityScannedAtDrop > 0) &&
-                    (DeliveryRequest.ScannedItems.Where(x => x.LoadKey.Equals(item.LoadKey)).Count() == 0))
+                    (DeliveryRequest.ScannedItems.Where(x => x.LoadKey.Equals(item.LoadKey) && x.Barcode.Equals(item.Barcode)).Count() == 0))
                 {
                     DeliveryRequest.ScannedItems.Add(new ItemScanned
                     {
@@ -556,7 +556,7 @@ namespace DraviLin.Model
             {
                 // Keep the scanned quantities on the PickupRequest updated as we scan
                 if (IsPick && (PickupRequest != null))
-                    PickupRequest.Pieces += quantity;
+                    PickupRequest.Pieces = LineItems.Sum(x => x.QuantityScannedAtPick);
             }
             return ret;
         }
@@ -1140,6 +1140,8 @@ namespace DraviLin.Model
                 StartWaitingAtPick = PickupRequest.StartWaiting;
             if (DeliveryRequest != null)
                 StartWaitingAtDrop = DeliveryRequest.StartWaiting;
+            data.StartWaitingAtPick = StartWaitingAtPick;
+            data.StartWaitingAtDrop = StartWaitingAtDrop;
             return data;
         }
         ~Order()

@@ -138,6 +138,7 @@ namespace MelsaTix.ViewModel
                     }
                     else
                     {
+                        selectedException = new CustomerDeliveryExceptionData();
                         orderData.DeliveryRequest.ExceptionSystemPkey = 0;
                     }
                 }
@@ -376,8 +377,7 @@ namespace MelsaTix.ViewModel
                     if (!string.IsNullOrWhiteSpace(WaitMinutesReset))
                     {
                         int minuteswaiting;
-                        int.TryParse(WaitMinutesReset, out minuteswaiting);
-                        if (minuteswaiting < WaitMinutes)
+                        if (int.TryParse(WaitMinutesReset, out minuteswaiting) && minuteswaiting < WaitMinutes)
                         {
                             orderData.DeliveryRequest.StartWaiting = DateTime.Now.AddMinutes(minuteswaiting * -1);
                             WaitMinutes = Convert.ToDouble(minuteswaiting);

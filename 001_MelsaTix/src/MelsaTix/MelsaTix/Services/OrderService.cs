@@ -335,7 +335,7 @@ namespace DraviLin.Services
 					{
 						manifest.StopList.Add(new OrderStop(stp, o));
 					}
-					if (order.NextStop)
+					if (order.NextStop && stp != null)
 					{
 						manifest.StopList.Last().NextStop = true;
 					}
@@ -975,7 +975,7 @@ namespace DraviLin.Services
 
       order.CreateNoDeliveryRequest(request);
 
-      return request;
+      return order.NoDelivery;
     }
     public async Task<Order> GetOrderByBarcode(string barcode)
     {

@@ -215,7 +215,7 @@ namespace DraviLin.Model
                 StringBuilder sb = new StringBuilder();
                 foreach (string orderNumber in OrderNumbers)
                 {
-                    int itemCount = LineItems.Where(x => x.OrderNumber == orderNumber).Count();
+                    int itemCount = LineItems.Where(x => x.OrderNumber == orderNumber).Sum(x => x.Quantity);
                     int scannedCount = 0;
                     if (IsPick)
                         scannedCount = LineItems.Where(x => x.OrderNumber == orderNumber).Sum(x => x.QuantityScannedAtPick);
@@ -350,7 +350,7 @@ namespace DraviLin.Model
             }
             foreach (var item in LineItems)
             {
-                if (item.QuantityScannedAtPick > 0 && PickupRequest.ScannedItems.Count(x => x.LoadKey == item.LoadKey) == 0)
+                if (item.QuantityScannedAtPick > 0 && PickupRequest.ScannedItems.Count(x => x.LoadKey == item.LoadKey && x.Barcode == item.Barcode) == 0)
                 {
                     ItemScanned itemScanned = new ItemScanned();
                     itemScanned.LoadKey = item.LoadKey;
@@ -379,7 +379,7 @@ namespace DraviLin.Model
             }
             foreach (var item in LineItems)
             {
-                if (item.QuantityScannedAtDrop > 0 && DeliveryRequest.ScannedItems.Count(x => x.LoadKey == item.LoadKey) == 0)
+                if (item.QuantityScannedAtDrop > 0 && DeliveryRequest.ScannedItems.Count(x => x.LoadKey == item.LoadKey && x.Barcode == item.Barcode) == 0)
                 {
                     ItemScanned itemScanned = new ItemScanned();
                     itemScanned.LoadKey = item.LoadKey;
