@@ -92,6 +92,28 @@ namespace MelsaTix.Tests
             Assert.Equal("D123", LocationService.Instance.LastLocation.ContractorId);
             Assert.Equal(2, LocationService.Instance.LastLocation.Accuracy);
             await Posted(41.5m);
+            // Logout sends "STOP": the in-app updates end with the service's.
+            await Driver.TapTile("Logout.png");
+            await Driver.OnTop<MelsaTix.ViewPages.LogoutPopUpPage>();
+            Driver.Press("Logout");
+            await Driver.OnTop<MelsaTix.ViewPages.LoginPage>();
+            Assert.Equal(0, AndroidHost.LocationListeners);
+            AndroidHost.Reset();
+        });
+
+        // The location dependency the shared app can resolve hands on each GPS fix once asked for it.
+        [Fact]
+        public Task TheLocationDependencyHandsOnFixes() => Isolated.Run(async () =>
+        {
+            await Driver.Prepare();
+            AndroidHost.Launch(typeof(MainActivity).Assembly);
+            await Driver.OnTop<MelsaTix.ViewPages.LoginPage>();
+            var location = Xamarin.Forms.DependencyService.Get<MelsaTix.DependencyService.IMyLocation>();
+            double latitude = 0;
+            location.locationObtained += (sender, e) => latitude = e.lat;
+            location.ObtainMyLocation();
+            AndroidHost.SupplyLocation(40.7, -74.1);
+            Assert.Equal(40.7, latitude);
             AndroidHost.Reset();
         });
 

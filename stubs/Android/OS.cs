@@ -70,6 +70,9 @@ namespace Android.OS
         {
             return null;
         }
+
+        // The main thread's looper.
+        public static Looper MainLooper { get; } = new Looper();
     }
 
     public class HandlerThread : Java.Lang.Object

@@ -127,11 +127,10 @@ namespace MelsaTix.Droid
                     if ((int)Android.OS.Build.VERSION.SdkInt >= 26) {
                         if (ForegroundLocationService != null) {
                             ForegroundLocationService.StopProcesses();
-                        } else {
-                            if (fusedLocationClient != null) {
-                                fusedLocationClient.RemoveLocationUpdates(fusedLocationCallback);
-                                fusedLocationClient = null;
-                            }
+                        }
+                        if (fusedLocationClient != null) {
+                            fusedLocationClient.RemoveLocationUpdates(fusedLocationCallback);
+                            fusedLocationClient = null;
                         }
                     }
                     var intent = new Intent(this, typeof(LocationServices.SFLocationService));
@@ -399,7 +398,7 @@ namespace MelsaTix.Droid
             fusedLocationService = new FusedLocationService(this);
             fusedLocationClient = fusedLocationService.GetFusedLocationProviderClient();
             fusedLocationCallback = new FusedLocationProviderCallback(this, contractorId);
-            fusedLocationClient.RequestLocationUpdates(fusedLocationService.GetFusedLocationRequest(), fusedLocationCallback, null);
+            fusedLocationClient.RequestLocationUpdates(fusedLocationService.GetFusedLocationRequest(), fusedLocationCallback, Android.OS.Looper.MainLooper);
         }
 
         private void startBackgroundServie(string contractorId, bool useOldLocation) {

@@ -31,6 +31,7 @@ namespace MelsaTix.Droid.DependencyServices
         public event EventHandler<ILocationEventArgs> locationObtained;
         public void ObtainMyLocation()
         {
+            lm = lm ?? (LocationManager)Application.Context.GetSystemService(Context.LocationService);
             lm.RequestLocationUpdates("gps", 10000, 0, this);
         }
 
