@@ -116,6 +116,26 @@ namespace MelsaTix.Tests
             AndroidHost.Reset();
         });
 
+        // The second scanner provider (no page uses it) hands on scan after scan; a bare line break does not end its reading.
+        [Fact]
+        public Task SecondProviderReadsScanAfterScan() => Isolated.Run(async () =>
+        {
+            var scanner = AndroidHost.PairBluetoothDevice("Skorpio X4 #17", "00:11:22:33:44:55");
+            var provider = new MelsaTix.Droid.DependencyServices.BluetoothProvider1();
+            var scans = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            provider.ReadDelegate += data => scans.Enqueue(data);
+            Assert.True(provider.Initialize("SKORPIO"));
+            provider.AsyncConnect();
+            scanner.Supply("BC2001\r");
+            await Wait.Until(() => scans.Contains("BC2001"));
+            scanner.Supply("\r");
+            await Wait.Until(() => scans.Contains(""));
+            scanner.Supply("BC3001\r");
+            await Wait.Until(() => scans.Contains("BC3001"));
+            Assert.True(scanner.IsConnected);
+            AndroidHost.Reset();
+        });
+
         [Fact]
         public Task HandsFreeReadsANewOrderAndOpensItsAcceptPage() => Isolated.Run(async () =>
         {

@@ -1,7 +1,7 @@
 // Stand-in for Mono.Android's Android.Bluetooth: the adapter, its paired (bonded) devices and RFCOMM sockets. A
 // paired device is a barcode scanner whose bytes a test or the example supplies: they wait in the device until a
 // connected socket's InputStream reads them (Read blocks until bytes come or the socket is closed; after Close it
-// throws IOException, as a lost connection does on Android).
+// throws IOException, as a lost connection does on Android). Closing the InputStream closes its socket.
 //
 // Stub-only API (for tests and the example):
 //   AndroidHost.PairBluetoothDevice(name, address)   pairs a device (it shows in BondedDevices); returns it.
@@ -306,6 +306,13 @@ namespace Android.Bluetooth
             public override int Read(byte[] buffer, int offset, int count)
             {
                 return Socket.Read(buffer, offset, count);
+            }
+
+            // As on Android, closing a socket's InputStream closes the socket.
+            protected override void Dispose(bool disposing)
+            {
+                Socket.Close();
+                base.Dispose(disposing);
             }
 
             public override void Write(byte[] buffer, int offset, int count)

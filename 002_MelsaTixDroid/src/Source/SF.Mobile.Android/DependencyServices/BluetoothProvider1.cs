@@ -51,11 +51,11 @@ namespace MelsaTix.Droid.DependencyServices
                 readData = "";
 
                 string retData = tempData.Trim();
-                char cFirst = retData.ToCharArray().First();
-                while (!(Char.IsLetterOrDigit(cFirst) || cFirst == '-'))
+                char cFirst = retData.ToCharArray().FirstOrDefault();
+                while (retData.Length > 0 && !(Char.IsLetterOrDigit(cFirst) || cFirst == '-'))
                 {
                     retData = retData.Substring(1);
-                    cFirst = retData.ToCharArray().First();
+                    cFirst = retData.ToCharArray().FirstOrDefault();
                 }
                 Android.Util.Log.Info(logTag, retData);
                 return retData;
@@ -133,22 +133,19 @@ namespace MelsaTix.Droid.DependencyServices
                             Encoding enc = Encoding.GetEncoding("utf-8");
                             try
                             {
-                                using (Stream sInput = socket.InputStream)
+                                Stream sInput = socket.InputStream;
+                                while (!readData.Contains("\r") && (!readData.Contains("\n")))
                                 {
-                                    while (!readData.Contains("\r") && (!readData.Contains("\n")))
-                                    {
-                                        readingStream = true;
-                                        int bytesRead = sInput.Read(buffer, 0, buffer.Length);
-                                        if (bytesRead > 0)
-                                            readData += enc.GetString(buffer).Substring(0, bytesRead);
-                                        string statMsg = "bytes read: " + bytesRead.ToString() + " " + readData;
-                                        Android.Util.Log.Info(logTag2, statMsg);
-                                    }
-                                    readingStream = false;
-                                    sInput.Flush();
-                                    sInput.Close();
+                                    readingStream = true;
+                                    int bytesRead = sInput.Read(buffer, 0, buffer.Length);
+                                    if (bytesRead > 0)
+                                        readData += enc.GetString(buffer, 0, bytesRead);
+                                    string statMsg = "bytes read: " + bytesRead.ToString() + " " + readData;
+                                    Android.Util.Log.Info(logTag2, statMsg);
                                 }
-                                Android.Util.Log.Info(logTag2, "Finished Reading: " + readData + " Closing Socket");
+                                readingStream = false;
+                                sInput.Flush();
+                                Android.Util.Log.Info(logTag2, "Finished Reading: " + readData);
 
                                 if (HaveData)
                                 {
@@ -323,7 +320,7 @@ namespace MelsaTix.Droid.DependencyServices
                                 int bytesRead = sInput.Read(buffer, 0, buffer.Length);
                                 string statMsg = "bytes read: " + bytesRead.ToString();
                                 Android.Util.Log.Info(logTag2, statMsg);
-                                readData += enc.GetString(buffer).Substring(0, bytesRead);
+                                readData += enc.GetString(buffer, 0, bytesRead);
                             }
                             sInput.Close();
                         }
