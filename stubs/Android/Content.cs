@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android's Android.Content (Context, Intent with extras, ComponentName, service connections,
-// broadcast receivers), Android.Content.PM (package info, config changes) and Android.Content.Res (Resources).
+// broadcast receivers), Android.Content.PM (package info, config changes), Android.Content.Res (Resources) and the
+// support library's FileProvider.
 // Every Context hands its requests to AndroidHost (Host.cs), which plays the OS.
 //
 // Intent.Action, Data, Type and Flags (real getters) are how a test reads AndroidHost.ExternalIntents.
@@ -280,6 +281,27 @@ namespace Android.Content
         }
 
         internal List<string> Actions { get; } = new List<string>();
+    }
+}
+
+namespace Android.Support.V4.Content
+{
+    // The manifest's provider: a file in the app's external files folder or elsewhere on external storage is shared
+    // under its path below that root, named as the app's file paths name it.
+    public class FileProvider : Java.Lang.Object
+    {
+        public static Android.Net.Uri GetUriForFile(Android.Content.Context context, string authority, Java.IO.File file)
+        {
+            var roots = new[] { ("external_app_files", context.GetExternalFilesDir(null).CanonicalPath), ("external_files", new Java.IO.File(AndroidHost.ExternalStorageRoot).CanonicalPath) };
+            foreach (var (name, root) in roots)
+            {
+                if (file.CanonicalPath.StartsWith(root + "/"))
+                {
+                    return Android.Net.Uri.Parse("content://" + authority + "/" + name + file.CanonicalPath.Substring(root.Length));
+                }
+            }
+            throw new ArgumentException("Failed to find configured root that contains " + file.CanonicalPath);
+        }
     }
 }
 

@@ -53,7 +53,7 @@ namespace MelsaTix.Droid.DependencyServices
                         intent.SetFlags(ActivityFlags.GrantReadUriPermission);
                         intent.AddFlags(ActivityFlags.NewTask);
                         var androidFile = new Java.IO.File(longFileName);
-                        var uri10 = Android.Net.Uri.Parse("content://com.MelsaTix.TalnoVio.MelsaTix.fileprovider" + longFileName); 
+                        var uri10 = Android.Support.V4.Content.FileProvider.GetUriForFile(currentActivity, "com.MelsaTix.TalnoVio.MelsaTix.fileprovider", androidFile);
                         intent.SetDataAndType(uri10, "application/vnd.android.package-archive");
                         Platform.CurrentActivity.StartActivity(intent);                                                
                     }
@@ -152,9 +152,9 @@ namespace MelsaTix.Droid.DependencyServices
                 try
                 {
                     Intent openIntent = new Intent(Android.Content.Intent.ActionView);
-                    openIntent.SetFlags(ActivityFlags.ClearTop);
+                    openIntent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.GrantReadUriPermission);
                     var f = new Java.IO.File(File);
-                    openIntent.SetDataAndType(Android.Net.Uri.FromFile(f), Manager.GetMimeTypeForDownloadedFile(DownloadId));
+                    openIntent.SetDataAndType(Android.Support.V4.Content.FileProvider.GetUriForFile(CurrentActivity, "com.MelsaTix.TalnoVio.MelsaTix.fileprovider", f), Manager.GetMimeTypeForDownloadedFile(DownloadId));
                     CurrentActivity.StartActivity(openIntent);
                     CurrentActivity.UnregisterReceiver(this);
                     CurrentActivity.Finish();
