@@ -60,9 +60,16 @@ namespace Android.App
             vibrationPattern = pattern;
         }
 
+        public void EnableLights(bool lights)
+        {
+            Lights = lights;
+        }
+
+        internal bool Lights { get; private set; }
+
         public bool ShouldShowLights()
         {
-            return false;
+            return Lights;
         }
 
         public bool ShouldVibrate()

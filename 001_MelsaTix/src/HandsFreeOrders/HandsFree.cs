@@ -559,6 +559,10 @@ namespace MelsaTix.HandsFree
 				Console.WriteLine ("..." + message + " " + yesNo);
 
 			}
+			else
+			{
+				return await sayTextMessageCommand ();
+			}
 			return SpeechProcessResult.InProgress;
 		}
 

@@ -37,7 +37,7 @@ namespace MelsaTix.Droid
                 hub.Register(token, tags.ToArray());
 
                 Log.Debug(TAG, $"Successful registration of ID {regID}");
-            } catch(System.Exception ex) { Log.Error(TAG, $"Error Registering NotificationHub", ex.ToString()); }
+            } catch(System.Exception ex) { Log.Error(TAG, $"Error Registering NotificationHub: {ex}"); }
         }
    }
 }

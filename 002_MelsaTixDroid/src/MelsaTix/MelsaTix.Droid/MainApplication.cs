@@ -105,13 +105,13 @@ namespace MelsaTix.Droid
 
             orderChannel.SetShowBadge(true);
             orderChannel.SetVibrationPattern(new long[] { 100, 100, 100, 100, 100 });
-            orderChannel.ShouldShowLights();
+            orderChannel.EnableLights(true);
             orderChannel.ShouldVibrate();
             orderChannel.LightColor = Color.Red;
 
             messageChannel.SetShowBadge(true);
             messageChannel.SetVibrationPattern(new long[] { 100, 100, 100, 100, 500 });
-            messageChannel.ShouldShowLights();
+            messageChannel.EnableLights(true);
             messageChannel.ShouldVibrate();
 
             locationChannel.SetShowBadge(true);

@@ -28,11 +28,11 @@ namespace MelsaTix.Droid.LocationServices
                     {
                         Android.Util.Log.Debug("TalnoVio", $"Queue: {processResult.QueueSize} Processed: {processResult.Processed} Failed: {processResult.Failed}");
                         System.Console.WriteLine($"Queue: {processResult.QueueSize} Processed: {processResult.Processed} Failed: {processResult.Failed}");
-                    }
 
-                    foreach (var failed in processResult.FailedMessages)
-                    {
-                        Android.Util.Log.Debug("TalnoVio", failed);
+                        foreach (var failed in processResult.FailedMessages)
+                        {
+                            Android.Util.Log.Debug("TalnoVio", failed);
+                        }
                     }
 
                     while (service.LogMessages.Count > 0)
