@@ -71,6 +71,11 @@ namespace MelsaTix.Tests
             var status = Driver.All<Label>().Single(l => l.Text == "SKORPI");
             await Wait.Until(() => status.TextColor == Color.Blue);
 
+            // A bare line break reads as nothing; the scanner stays connected for the next scan.
+            var handed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            App.BluetoothProvider.ReadDelegate += data => handed.Enqueue(data);
+            scanner.Supply("\r");
+            await Wait.Until(() => handed.Contains(""));
             scanner.Supply("100000002\r");
             await Shown<OrderDetailPage>();
             Assert.Contains("Camden Clinic", Driver.Screen);

@@ -130,7 +130,7 @@ namespace MelsaTix.Droid.DependencyServices
                                 {
                                     int bytesRead = sInput.Read(buffer, 0, buffer.Length);
                                     if (bytesRead > 0)
-                                        readData += enc.GetString(buffer).Substring(0, bytesRead);
+                                        readData += enc.GetString(buffer, 0, bytesRead);
                                     string statMsg = "bytes read: " + bytesRead.ToString() + " " + readData;
                                     Android.Util.Log.Info(logTag2, statMsg);
 
@@ -198,11 +198,11 @@ namespace MelsaTix.Droid.DependencyServices
             readData = "";
 
             string retData = tempData.Trim();
-            char cFirst = retData.ToCharArray().First();
-            while (!(Char.IsLetterOrDigit(cFirst) || cFirst=='-'))
+            char cFirst = retData.ToCharArray().FirstOrDefault();
+            while (retData.Length > 0 && !(Char.IsLetterOrDigit(cFirst) || cFirst=='-'))
             {
                 retData = retData.Substring(1);
-                cFirst = retData.ToCharArray().First();
+                cFirst = retData.ToCharArray().FirstOrDefault();
             }
             Android.Util.Log.Info(logTag, retData);
             return retData;
