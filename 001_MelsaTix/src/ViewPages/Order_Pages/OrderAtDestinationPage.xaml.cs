@@ -34,9 +34,9 @@ namespace MelsaTix.ViewPages.OrderPages
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            objOrderAtDestinationViewModel.ScannerSetup();
+            objOrderAtDestinationViewModel?.ScannerSetup();
 
-            if (objOrderAtDestinationViewModel.ViewingDocument)
+            if (objOrderAtDestinationViewModel?.ViewingDocument == true)
             {
                 objOrderAtDestinationViewModel.CheckAttachmentForModifications();
             }
@@ -45,6 +45,10 @@ namespace MelsaTix.ViewPages.OrderPages
         protected override async void OnDisappearing()
         {
             base.OnDisappearing();
+            if (objOrderAtDestinationViewModel == null)
+            {
+                return;
+            }
             objOrderAtDestinationViewModel.ScannerRelease();
             await objOrderAtDestinationViewModel.SaveDeliveryRequest();
         }
