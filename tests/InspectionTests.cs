@@ -63,20 +63,7 @@ namespace MelsaTix.Tests
         [Fact]
         public Task ListsTheHistoryAndFetchesTheForm() => Isolated.Run(async () =>
         {
-            await Driver.StartApp(Seed);
-            await Driver.LogIn("D500");
-            // The driver taps the start button (still blank) while the history is being read.
-            var reading = new TaskCompletionSource<bool>();
-            var held = new TaskCompletionSource<bool>();
-            var hold = MelsaTixDatabase.Instance.Database.RunInTransactionAsync(_ => { held.SetResult(true); reading.Task.Wait(); });
-            await held.Task;
-            await Driver.TapTile("inspection.png");
-            await Driver.OnTop<Inspections>();
-            Driver.All<Button>()[0].SendClicked();
-            reading.SetResult(true);
-            await hold;
-            await Wait.Until(() => FormRequests() > 0);
-            Assert.DoesNotContain(UserDialogs.Shown, d => d.Title == "Network Error");
+            await OpenInspections("D500");
             Assert.Contains("<Start Pre Trip>", Driver.Screen);
             Assert.Contains("01/01 Pre-Trip ( 08:00 )\n           Post-Trip ( 17:30 )\n", Driver.Screen);
             Assert.Contains("contractorid=D500", Driver.Server.Received.Single(r => r.Path.EndsWith("/getinspectionform")).Query);

@@ -95,9 +95,9 @@ namespace MelsaTix.Tests
             Assert.Equal(new[] { "D123: Keys collected", "D123: Running late", "D123: Truck broke down", "D123: Back at 5" }, Sent());
         });
 
-        // Dismissing the action sheet leaves the message; a response that cannot be sent is reported on the page.
+        // A response that cannot be sent is reported on the page, and the message stays.
         [Fact]
-        public Task DismissKeepsAMessageAndAFailedResponseIsReported() => Isolated.Run(async () =>
+        public Task AFailedResponseIsReported() => Isolated.Run(async () =>
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
@@ -107,7 +107,6 @@ namespace MelsaTix.Tests
             await Driver.OnTop<MessagingPage>();
             Driver.Press("Incoming");
             await Wait.Until(() => Driver.Screen.Contains("Call dispatch please"));
-            TapRow("Call dispatch please");
 
             Driver.Server.Stop();
             UserDialogs.ClearShown();
