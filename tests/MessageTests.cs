@@ -51,17 +51,24 @@ namespace MelsaTix.Tests
             await Wait.Until(() => NotificationHub.Registrations.Any());
         }
 
-        [Fact]
-        public Task MessagingPageShowsDeletesAnswersAndSends() => Isolated.Run(async () =>
+        // Logged in with these messages from dispatch stored, on the messaging page.
+        static async Task OnMessagingPage(params string[] queued)
         {
             await Driver.StartApp(Seed);
             await Driver.LogIn();
-            await Queue("Call dispatch please");
-            await Queue("Spare keys at the desk");
-            await Queue("Fuel card renewed");
+            foreach (var message in queued)
+            {
+                await Queue(message);
+            }
             await MessageService.Instance.DownloadMessagesNotReceived();
             await Driver.TapTile("Messages.png");
             await Driver.OnTop<MessagingPage>();
+        }
+
+        [Fact]
+        public Task MessagingPageShowsDeletesAnswersAndSends() => Isolated.Run(async () =>
+        {
+            await OnMessagingPage("Call dispatch please", "Spare keys at the desk", "Fuel card renewed");
             await Wait.Until(() => Driver.Screen.Contains("Truck broke down"));
             Assert.DoesNotContain("Call dispatch please", Driver.Screen);
 
@@ -99,12 +106,7 @@ namespace MelsaTix.Tests
         [Fact]
         public Task AFailedResponseIsReported() => Isolated.Run(async () =>
         {
-            await Driver.StartApp(Seed);
-            await Driver.LogIn();
-            await Queue("Call dispatch please");
-            await MessageService.Instance.DownloadMessagesNotReceived();
-            await Driver.TapTile("Messages.png");
-            await Driver.OnTop<MessagingPage>();
+            await OnMessagingPage("Call dispatch please");
             Driver.Press("Incoming");
             await Wait.Until(() => Driver.Screen.Contains("Call dispatch please"));
 

@@ -372,9 +372,7 @@ namespace MelsaTix.Tests
         {
             await Manifest();
             Driver.Press("Locations");
-            await Wait.Until(() => Driver.Manifest.Cells.Any(c => c.BindingContext is LocationManifestItem l && l.LocationId == "L9"));
-            Driver.Manifest.NotifyItemTapped(Driver.Manifest.Cells.Select(c => c.BindingContext).First(i => i is LocationManifestItem l && l.LocationId == "L9"));
-            await Driver.OnTop<LocationManifestItemPage>();
+            await AtLocation("L9");
             Assert.Contains("300000005 - Echo Bank", Driver.Screen);
             Assert.Contains("300000006 - Echo Vault", Driver.Screen);
 
