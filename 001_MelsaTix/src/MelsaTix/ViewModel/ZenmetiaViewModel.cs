@@ -196,18 +196,15 @@ namespace MelsaTix.ViewModel
                         VehicleTypeList.Add(vt);
                     }
                 }
-
-                lastRefresh = DateTime.Now;
-                refreshTimer.Start();
             }
             catch (Exception ex)
             {
                 await UserDialogs.Instance.AlertAsync(ex.Message, "Web Service Error");
-                lastRefresh = DateTime.Now;
-                refreshTimer.Start();
             }
             finally
             {
+                lastRefresh = DateTime.Now;
+                refreshTimer.Start();
                 UserDialogs.Instance.HideLoading();
             }
         }
