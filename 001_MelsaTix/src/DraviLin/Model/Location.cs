@@ -103,8 +103,7 @@ namespace DraviLin.Model
 
         public string ViewComments(int lineLength)
         {
-            string val = Comments.Trim();
-            return val;
+            return Comments.Trim();
         }
 
         /// <summary>

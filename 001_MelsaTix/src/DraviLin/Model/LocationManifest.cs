@@ -25,13 +25,13 @@ namespace DraviLin.Model
 
         public List<IManifestItem> GetManifestList(ManifestSort sort)
         {
-            List<IManifestItem> mis = new List<IManifestItem>();
+            List<IManifestItem> manifestItems = new List<IManifestItem>();
             foreach (var loc in LocationStops)
             {
-                mis.Add(loc);
+                manifestItems.Add(loc);
             }
 
-            return mis;
+            return manifestItems;
         }
 
         public List<LocationManifestItem> LocationStops { get; set; }

@@ -13,7 +13,7 @@ namespace DraviLin.Model
             this.Message = "";
             this.OrderNumber = "";
             this.ErrorMessage = "";
-            this.MessageDate = new DateTime(1900,1,1);
+            this.MessageDate = emptyDate;
         }
 
         public NotificationMessage(NotificationMessageData data)

@@ -354,8 +354,7 @@ namespace DraviLin.Model
         {
             get
             {
-                var tempStr = string.Join(",",CoinTypesUsed);
-                return "<List>" + tempStr.Replace("$", "[d]") + "</List>";
+                return "<List>" + string.Join(",",CoinTypesUsed).Replace("$", "[d]") + "</List>";
             }
         }
         public bool ContainsMandatoryScanItemsNotScanned

@@ -438,32 +438,32 @@ namespace DraviLin.Model
                 }
             }
 
-            List<Order> temp = new List<Order>();
+            List<Order> sortedList = new List<Order>();
             if (sort == ManifestSort.StopAsc)
             {
-                temp = this.OrderList.OrderBy(x => x.Sequence).ThenBy(x => x.ManifestStopTime).ToList();
+                sortedList = this.OrderList.OrderBy(x => x.Sequence).ThenBy(x => x.ManifestStopTime).ToList();
             }
             else if (sort == ManifestSort.StopDesc)
             {
-                temp = this.OrderList.OrderByDescending(x => x.Sequence).ThenBy(x => x.ManifestStopTime).ToList();
+                sortedList = this.OrderList.OrderByDescending(x => x.Sequence).ThenBy(x => x.ManifestStopTime).ToList();
             }
             else if (sort == ManifestSort.Driver)
             {
-                temp = this.OrderList.OrderBy(x => x.ContractorId).ToList();
+                sortedList = this.OrderList.OrderBy(x => x.ContractorId).ToList();
             }
             else if (sort == ManifestSort.Due)
             {
-                temp = this.OrderList.OrderBy(x => x.Due).ToList();
+                sortedList = this.OrderList.OrderBy(x => x.Due).ToList();
             }
             else if (sort == ManifestSort.City)
             {
-                temp = this.OrderList.OrderBy(x => x.City).ToList();
+                sortedList = this.OrderList.OrderBy(x => x.City).ToList();
             }
             else if (sort == ManifestSort.Distance)
             {
-                temp = this.OrderList.OrderBy(x => x.DistanceToDriver).ToList();
+                sortedList = this.OrderList.OrderBy(x => x.DistanceToDriver).ToList();
             }
-            foreach (var item in temp)
+            foreach (var item in sortedList)
             {
                 manifestItemsList.Add(item);
             }

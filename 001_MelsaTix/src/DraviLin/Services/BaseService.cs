@@ -73,9 +73,9 @@ namespace DraviLin.Services
 	        var httpClient = getHttpClient();
 	        try
 	        {
-	            var respString = await httpClient.GetAsync(uri);
-	            respString.EnsureSuccessStatusCode();
-	            using (Stream stream = await respString.Content.ReadAsStreamAsync())
+	            var response = await httpClient.GetAsync(uri);
+	            response.EnsureSuccessStatusCode();
+	            using (Stream stream = await response.Content.ReadAsStreamAsync())
 	            using (StreamReader sr = new StreamReader(stream))
 						using (JsonTextReader reader = new JsonTextReader(sr))
 						{
@@ -106,9 +106,9 @@ namespace DraviLin.Services
 			var httpClient = getHttpClient();
 			try
 			{
-				var respString = await httpClient.PostAsync(uri, content);
-				respString.EnsureSuccessStatusCode();
-				return respString.Content;
+				var response = await httpClient.PostAsync(uri, content);
+				response.EnsureSuccessStatusCode();
+				return response.Content;
 			}
 			catch (ObjectDisposedException)
 			{
@@ -127,9 +127,9 @@ namespace DraviLin.Services
 
 	        logItems.Add("OrderService: Posting to: " + BaseURL + uriPath);
 	        var httpClient =  getHttpClient();
-	        var respString = await httpClient.PostAsync(uri, content);
-	        respString.EnsureSuccessStatusCode();
-	        Stream result = await respString.Content.ReadAsStreamAsync();
+	        var response = await httpClient.PostAsync(uri, content);
+	        response.EnsureSuccessStatusCode();
+	        Stream result = await response.Content.ReadAsStreamAsync();
             return await Task.Run(() =>
             {
                 return (T)new XmlSerializer(typeof(T)).Deserialize(result);
@@ -152,7 +152,7 @@ namespace DraviLin.Services
 	        return _httpClient;
 	    }
 
-	    private HttpClient getHttpClient1()
+	    private HttpClient getNativeHttpClient()
 		{
 			return new HttpClient(new NativeMessageHandler());
 		}

@@ -92,29 +92,29 @@ namespace DraviLin.Services
 			await database.InsertAllAsync(menuoptions, true);
 			await database.InsertAsync(Settings);
 
-			foreach (var inspectionData in CurrentInspection)
+			foreach (var inspection in CurrentInspection)
 			{
 				var newInspectionData = new InspectionData();
-                newInspectionData.InspectionId = inspectionData.InspectionId;
-                newInspectionData.ContractorId = inspectionData.ContractorId;
-                newInspectionData.VehicleId = inspectionData.VehicleId;
-                newInspectionData.VINLast6 = inspectionData.VINLast6;
-                newInspectionData.MakeModel = inspectionData.MakeModel;
-                newInspectionData.ContractorId = inspectionData.ContractorId;
-                newInspectionData.TimeStamp = inspectionData.TimeStamp;
-                newInspectionData.InspectionType = inspectionData.InspectionType;
-                newInspectionData.SignatureVerification = inspectionData.SignatureVerification;
-                newInspectionData.Signature = inspectionData.Signature;
-                newInspectionData.Odometer = inspectionData.Odometer;
-                newInspectionData.Downloaded = inspectionData.Downloaded;
-                newInspectionData.ErrorMessage = inspectionData.ErrorMessage;
-                newInspectionData.LastPostTripRepairsVerified = inspectionData.LastPostTripRepairsVerified;
-                newInspectionData.LastPostTripReviewedSignature = inspectionData.LastPostTripReviewedSignature;
-                newInspectionData.ExternalId = inspectionData.ExternalId;
-                newInspectionData.InspectionLinkId = inspectionData.InspectionLinkId;
+                newInspectionData.InspectionId = inspection.InspectionId;
+                newInspectionData.ContractorId = inspection.ContractorId;
+                newInspectionData.VehicleId = inspection.VehicleId;
+                newInspectionData.VINLast6 = inspection.VINLast6;
+                newInspectionData.MakeModel = inspection.MakeModel;
+                newInspectionData.ContractorId = inspection.ContractorId;
+                newInspectionData.TimeStamp = inspection.TimeStamp;
+                newInspectionData.InspectionType = inspection.InspectionType;
+                newInspectionData.SignatureVerification = inspection.SignatureVerification;
+                newInspectionData.Signature = inspection.Signature;
+                newInspectionData.Odometer = inspection.Odometer;
+                newInspectionData.Downloaded = inspection.Downloaded;
+                newInspectionData.ErrorMessage = inspection.ErrorMessage;
+                newInspectionData.LastPostTripRepairsVerified = inspection.LastPostTripRepairsVerified;
+                newInspectionData.LastPostTripReviewedSignature = inspection.LastPostTripReviewedSignature;
+                newInspectionData.ExternalId = inspection.ExternalId;
+                newInspectionData.InspectionLinkId = inspection.InspectionLinkId;
                 
 				await database.InsertAsync(newInspectionData);
-				foreach (var inspectionDetails in inspectionData.InspectionDetailItems)
+				foreach (var inspectionDetails in inspection.InspectionDetailItems)
 				{
 					var newInspectionDetailData = new InspectionDetailItemData();
 					newInspectionDetailData.InspectionDetailId = inspectionDetails.InspectionDetailId;

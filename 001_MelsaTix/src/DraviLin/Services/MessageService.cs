@@ -38,8 +38,7 @@ namespace DraviLin.Services
         private async Task<List<CannedDispatchMessage>> downloadCannedMessages()
         {
             string url = "/messageservice/dispatchmessage.json/cannedmessages/get";
-            var result = await HttpGet<List<CannedDispatchMessage>>(url, false);
-            return result;
+            return await HttpGet<List<CannedDispatchMessage>>(url, false);
         }
 
 

@@ -393,8 +393,7 @@ namespace DraviLin.Services
 
       foreach (var stop in stops)
       {
-        List<LineItemData> items;
-        items = await MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(x => x.OrderNumber.Equals(stop.OrderNumber)).ToListAsync();
+        List<LineItemData> items = await MelsaTixDatabase.Instance.Database.Table<LineItemData>().Where(x => x.OrderNumber.Equals(stop.OrderNumber)).ToListAsync();
         List<LineItem> lineitems = new List<LineItem>();
         foreach (var i in items)
         {
@@ -981,8 +980,7 @@ namespace DraviLin.Services
     {
       barcode = barcode.Trim();
 
-			LineItemData item;
-			item = await Database.Table<LineItemData>().Where(x => x.Barcode.Equals(barcode)).FirstOrDefaultAsync();
+			LineItemData item = await Database.Table<LineItemData>().Where(x => x.Barcode.Equals(barcode)).FirstOrDefaultAsync();
 
 
 
@@ -1117,9 +1115,9 @@ namespace DraviLin.Services
 				result.SuccessfulCall();
         LogMessages.Enqueue($"Order {pickup.OrderNumber} Pickup WS Successful");
       }
-      catch (Exception ox)
+      catch (Exception ex)
 			{
-        pickup.WebServiceError = ox.Message;
+        pickup.WebServiceError = ex.Message;
         try
         {
           await SavePickupRequest(pickup);
@@ -1206,9 +1204,9 @@ namespace DraviLin.Services
       }
       return result;
     }
-    public async Task<HttpContent> WSOrderNextStop(OrderNextStopData nextstop)
+    public async Task<HttpContent> WSOrderNextStop(OrderNextStopData nextStopData)
     {
-      OrderNextStop nextStop = new OrderNextStop(nextstop);
+      OrderNextStop nextStop = new OrderNextStop(nextStopData);
       var content = new ByteArrayContent(XmlSerializeObjectToBytes(nextStop));
       content.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
       return await HttpPost("/orderservice/order.xml/nextstop", content);

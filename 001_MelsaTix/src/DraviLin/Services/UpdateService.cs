@@ -101,28 +101,28 @@ namespace DraviLin.Services
         public bool HasQueue { get; set; }
         public async Task<UpdateQueueResult> ProcessQueue()
         {
-            var ows = OrderService.Instance;
-            var msgs = MessageService.Instance;
+            var orderService = OrderService.Instance;
+            var messageService = MessageService.Instance;
 
-            ows.CleanupTasks();
+            orderService.CleanupTasks();
 
             var result = new UpdateQueueResult();
             result.Timestamp = DateTime.Now;
 
             // pause for up to 10 seconds if the manifest is downloading
             var interval = 0;
-            while (ows.RefreshingManifest)
+            while (orderService.RefreshingManifest)
             {
                 this.LogMessages.Enqueue("ProcessQueue Waiting for Manifest to Be done");
                 interval++;
                 await Task.Delay(1000);
-                if (!ows.RefreshingManifest || interval > 10)
+                if (!orderService.RefreshingManifest || interval > 10)
                 {
                     break;
                 }
             }
 
-            if (ows.RefreshingManifest)
+            if (orderService.RefreshingManifest)
             {
                 this.LogMessages.Enqueue("ProcessQueue Bailing Because Manifest STILL processing");
                 return null;
@@ -176,11 +176,11 @@ namespace DraviLin.Services
                         var order = await database.Table<OrderData>().Where(x => x.OrderNumber.Equals(acceptData.OrderNumber)).FirstOrDefaultAsync();
                         if (order != null)
                         {
-                            this.LogMessages.Enqueue($"UPDATEQUEUE {acceptData.OrderNumber} {"Accept"}");
-                            var dt = new OrderAccept(acceptData);
-                            await ows.WSOrderAccept(dt);
+                            this.LogMessages.Enqueue($"UPDATEQUEUE {acceptData.OrderNumber} Accept");
+                            var accept = new OrderAccept(acceptData);
+                            await orderService.WSOrderAccept(accept);
                             result.Processed++;
-                            this.LogMessages.Enqueue($"...SUCCESS {acceptData.OrderNumber} {"Accept"}");
+                            this.LogMessages.Enqueue($"...SUCCESS {acceptData.OrderNumber} Accept");
                         }
                         this.acceptQueue.Remove(acceptData);
                         await database.DeleteAsync(acceptData);
@@ -188,7 +188,7 @@ namespace DraviLin.Services
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {acceptData.OrderNumber} {"ACC"} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE {acceptData.OrderNumber} ACC {ex.ToString()}");
                     }
                 }
 
@@ -201,7 +201,7 @@ namespace DraviLin.Services
                         var order = await database.Table<OrderData>().Where(x => x.OrderNumber.Equals(pickupData.OrderNumber)).FirstOrDefaultAsync();
                         if (order != null)
                         {
-                            this.LogMessages.Enqueue($"UPDATEQUEUE {pickupData.OrderNumber} {"PICKUP"}");
+                            this.LogMessages.Enqueue($"UPDATEQUEUE {pickupData.OrderNumber} PICKUP");
                             var pickup = new OrderPickup(pickupData);
                             var items = await database.Table<LineItemData>().Where(x => x.OrderNumber.Equals(pickupData.OrderNumber)).ToListAsync();
                             foreach (var item in items)
@@ -223,9 +223,9 @@ namespace DraviLin.Services
                                 }
                             }
 
-                            await ows.WSOrderPickup(pickup);
+                            await orderService.WSOrderPickup(pickup);
                             result.Processed++;
-                            this.LogMessages.Enqueue($"...SUCCESS {pickupData.OrderNumber} {"Pickup"}");
+                            this.LogMessages.Enqueue($"...SUCCESS {pickupData.OrderNumber} Pickup");
                         }
                         this.pickupQueue.Remove(pickupData);
                         await database.DeleteAsync(pickupData);
@@ -233,7 +233,7 @@ namespace DraviLin.Services
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {pickupData.OrderNumber} {"ONB"} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE {pickupData.OrderNumber} ONB {ex.ToString()}");
                     }
                 }
 
@@ -246,7 +246,7 @@ namespace DraviLin.Services
                         var order = await database.Table<OrderData>().Where(x => x.OrderNumber.Equals(delvData.OrderNumber)).FirstOrDefaultAsync();
                         if (order != null)
                         {
-                            this.LogMessages.Enqueue($"UPDATEQUEUE {delvData.OrderNumber} {"DELIVER"}");
+                            this.LogMessages.Enqueue($"UPDATEQUEUE {delvData.OrderNumber} DELIVER");
                             var delv = new OrderDelivery(delvData);
                             var items = await database.Table<LineItemData>().Where(x => x.OrderNumber.Equals(delvData.OrderNumber)).ToListAsync();
 
@@ -264,9 +264,9 @@ namespace DraviLin.Services
                                 }
                             }
 
-                            await ows.WSOrderDeliver(delv);
+                            await orderService.WSOrderDeliver(delv);
                             result.Processed++;
-                            this.LogMessages.Enqueue($"...SUCCESS {delvData.OrderNumber} {"DELIVER"}");
+                            this.LogMessages.Enqueue($"...SUCCESS {delvData.OrderNumber} DELIVER");
                         }
                         this.deliveryQueue.Remove(delvData);
                         await database.DeleteAsync(delvData);
@@ -274,7 +274,7 @@ namespace DraviLin.Services
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {delvData.OrderNumber} {"CLS"} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE {delvData.OrderNumber} CLS {ex.ToString()}");
 
                     }
                 }
@@ -288,11 +288,11 @@ namespace DraviLin.Services
                         var order = await database.Table<OrderData>().Where(x => x.OrderNumber.Equals(nodelData.OrderNumber)).FirstOrDefaultAsync();
                         if (order != null)
                         {
-                            this.LogMessages.Enqueue($"UDPATEQUEUE {nodelData.OrderNumber} {"NO DELIVERY"}");
-                            var os = new OrderNoDelivery(nodelData);
-                            await ows.WSOrderNoDeliver(os);
+                            this.LogMessages.Enqueue($"UDPATEQUEUE {nodelData.OrderNumber} NO DELIVERY");
+                            var noDelivery = new OrderNoDelivery(nodelData);
+                            await orderService.WSOrderNoDeliver(noDelivery);
                             result.Processed++;
-                            this.LogMessages.Enqueue($"...SUCCESS {nodelData.OrderNumber} {"NO DELIVERY"}");
+                            this.LogMessages.Enqueue($"...SUCCESS {nodelData.OrderNumber} NO DELIVERY");
                         }
                         this.nodeliveryQueue.Remove(nodelData);
                         await database.DeleteAsync(nodelData);
@@ -300,7 +300,7 @@ namespace DraviLin.Services
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {nodelData.OrderNumber} {"UND"} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE {nodelData.OrderNumber} UND {ex.ToString()}");
                     }
                 }
 
@@ -309,15 +309,15 @@ namespace DraviLin.Services
                     try
                     {
                         result.QueueSize++;
-                        var op = new OrderPhoto(photoData);
-                        await ows.WSOrderSendPhoto(op);
+                        var photo = new OrderPhoto(photoData);
+                        await orderService.WSOrderSendPhoto(photo);
                         await database.DeleteAsync(photoData);
                         result.Processed++;
                     }
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {"PHOTO"} {photoData.OrderNumber} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE PHOTO {photoData.OrderNumber} {ex.ToString()}");
                     }
                 }
 
@@ -326,15 +326,15 @@ namespace DraviLin.Services
                     try
                     {
                         result.QueueSize++;
-                        var acc = new Attachment(attachdata);
-                        await ows.WSOrderSendAttachment(acc);
+                        var attachment = new Attachment(attachdata);
+                        await orderService.WSOrderSendAttachment(attachment);
                         await database.DeleteAsync(attachdata);
                         result.Processed++;
                     }
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UDPATEQUEUE {"ATTACH"} {attachdata.OrderNumber} {ex.ToString()}");
+                        result.FailedMessages.Add($"UDPATEQUEUE ATTACH {attachdata.OrderNumber} {ex.ToString()}");
                     }
                 }
 
@@ -343,15 +343,15 @@ namespace DraviLin.Services
                     try
                     {
                         result.QueueSize++;
-                        var acc = new CompliancePhoto(compdata);
-                        await msgs.WSContractorSendCompliancePhoto(acc);
+                        var compliancePhoto = new CompliancePhoto(compdata);
+                        await messageService.WSContractorSendCompliancePhoto(compliancePhoto);
                         await database.DeleteAsync(compdata);
                         result.Processed++;
                     }
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {"COMPPHOTO"} {compdata.UserId} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE COMPPHOTO {compdata.UserId} {ex.ToString()}");
                     }
                 }
 
@@ -359,22 +359,22 @@ namespace DraviLin.Services
                 {
                     var inspection = insp.ToInspection();
 
-                    var insps = await MelsaTixDatabase.Instance.Database.Table<InspectionDetailItemData>()
+                    var detailItems = await MelsaTixDatabase.Instance.Database.Table<InspectionDetailItemData>()
                         .Where(x => x.InspectionId == inspection.Id).ToListAsync();
 
-                     inspection.SetInspectionItems(insps);
+                     inspection.SetInspectionItems(detailItems);
 
-                    var i = new XmlSerializer(typeof(int));
+                    var serializer = new XmlSerializer(typeof(int));
 
                     try
                     {
-                        var r = await InspectionService.Instance.WSAddNewInspectionAsync(inspection);
-                        var v = (int)i.Deserialize(await r.ReadAsStreamAsync());
-                        inspection.InspectionId = v;
-                        inspection.ExternalId = v;
+                        var response = await InspectionService.Instance.WSAddNewInspectionAsync(inspection);
+                        var newId = (int)serializer.Deserialize(await response.ReadAsStreamAsync());
+                        inspection.InspectionId = newId;
+                        inspection.ExternalId = newId;
 
-                        insp.InspectionId = v;
-                        insp.ExternalId = v;
+                        insp.InspectionId = newId;
+                        insp.ExternalId = newId;
                         insp.Downloaded = true;
                         insp.ErrorMessage = "";
                         result.Processed++;
@@ -383,7 +383,7 @@ namespace DraviLin.Services
                     {
                         insp.ErrorMessage = ex.ToString();
                         result.Failed++;
-                        result.FailedMessages.Add($"{"Inspection"} {insp.TimeStamp.ToShortDateString()} {ex.ToString()}");
+                        result.FailedMessages.Add($"Inspection {insp.TimeStamp.ToShortDateString()} {ex.ToString()}");
                     }
                     finally
                     {
@@ -396,15 +396,15 @@ namespace DraviLin.Services
                     try
                     {
                         result.QueueSize++;
-                        var l = new GeoLocation(loc);
-                        await locationService.WSLocation(l);
+                        var location = new GeoLocation(loc);
+                        await locationService.WSLocation(location);
                         await database.DeleteAsync(loc);
                         result.Processed++;
                     }
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedMessages.Add($"UPDATEQUEUE {"GPS"} {loc.ToString()} {ex.ToString()}");
+                        result.FailedMessages.Add($"UPDATEQUEUE GPS {loc.ToString()} {ex.ToString()}");
                     }
                 }
 

@@ -48,9 +48,9 @@ namespace DraviLin.Services
         public async Task WSZenmetiaMakeBid(OrderBidRequest bidRequest)
         {
             var url = $"/zenmetiaservice/zenmetia.xml/makebid";
-            var ms = new ByteArrayContent(XmlSerializeObjectToBytes(bidRequest));
-            ms.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
-            await HttpPost(url, ms);
+            var content = new ByteArrayContent(XmlSerializeObjectToBytes(bidRequest));
+            content.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
+            await HttpPost(url, content);
         }
     }
 }
