@@ -23,8 +23,8 @@ namespace MelsaTix.ViewModel
                     try
                     {
                         UserDialogs.Instance.ShowLoading("Downloading Attachment...");
-                        var attachment = await OrderService.Instance.GetOrderAttachments(vm.OrderNumber);
-                        vm.SetAttachments(attachment);
+                        var attachments = await OrderService.Instance.GetOrderAttachments(vm.OrderNumber);
+                        vm.SetAttachments(attachments);
                     }
                     catch (Exception e) { await UserDialogs.Instance.AlertAsync("Unable to download order attachments" + Environment.NewLine + e.Message, "OK"); }
                     finally

@@ -121,9 +121,9 @@ namespace MelsaTix.ViewModel
             var inspections = await InspectionService.Instance.getInspectionsAsync();
             if (inspections != null && inspections.Count > 0)
             {
-                var preTripInspection = inspections.OrderByDescending(x => x.TimeStamp).First();
-                if (preTripInspection.InspectionType == InspectionType.PreTrip)
-                    message += Environment.NewLine + "Post Trip: for the Pre-Trip on: " + (preTripInspection).TimeStamp.ToString("MM/dd");
+                var lastInspection = inspections.OrderByDescending(x => x.TimeStamp).First();
+                if (lastInspection.InspectionType == InspectionType.PreTrip)
+                    message += Environment.NewLine + "Post Trip: for the Pre-Trip on: " + lastInspection.TimeStamp.ToString("MM/dd");
                 message += Environment.NewLine + "Pre Trip: for today";
             }
             else

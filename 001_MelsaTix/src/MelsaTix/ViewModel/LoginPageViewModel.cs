@@ -303,10 +303,10 @@ namespace MelsaTix.ViewModel
                 changeServerAddressHitCount = 0;
                 if (await UserDialogs.Instance.ConfirmAsync(cc))
                 {
-                    string msg1 = "Enter a new " + (ServerConfigData.UseSecondary ? " Secondary Server Address" : "Primary Server Address");
+                    string promptMessage = "Enter a new " + (ServerConfigData.UseSecondary ? " Secondary Server Address" : "Primary Server Address");
                     PromptConfig pc = new PromptConfig()
                     {
-                        Message = msg1,
+                        Message = promptMessage,
                         OkText = "OK",
                         CancelText = "Cancel",
                         Title = "Server Address:"

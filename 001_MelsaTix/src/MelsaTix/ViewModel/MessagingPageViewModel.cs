@@ -244,7 +244,7 @@ namespace MelsaTix.ViewModel
 
             foreach (var item in CannedOutgoingMessageList.Where(x => x.Selected))
             {
-                selected.Add((CannedDispatchMessage)item);
+                selected.Add(item);
             }
 
             if (!string.IsNullOrEmpty(CustomOutgoingMessage))

@@ -964,19 +964,19 @@ namespace MelsaTix.ViewModel
                     // Add strike through 
                     if (origItem is Order)
                     {
-                        Order neworder = origItem as Order;
+                        Order removedOrder = origItem as Order;
 
 
 
                         string name = "REMOVED (";
-                        foreach (var character in neworder.Origin.Name)
+                        foreach (var character in removedOrder.Origin.Name)
                             name += $"{character}\u0336";
-                        neworder.Origin.Name = name + ")";
+                        removedOrder.Origin.Name = name + ")";
 
                         name = "REMOVED (";
-                        foreach (var character in neworder.Dest.Name)
+                        foreach (var character in removedOrder.Dest.Name)
                             name += $"{character}\u0336";
-                        neworder.Dest.Name = name + ")";
+                        removedOrder.Dest.Name = name + ")";
                     }
                 }
 

@@ -524,8 +524,7 @@ namespace MelsaTix.ViewModel
                     {
                         try
                         {
-                            var clicked = await cameraMethod(ImageType.DeliveryPhoto).ConfigureAwait(true);
-                            ClickedImageSource = clicked;
+                            ClickedImageSource = await cameraMethod(ImageType.DeliveryPhoto).ConfigureAwait(true);
                             if (!string.IsNullOrEmpty(ClickedImageSource))
                             {
                                 MessagingCenter.Send("Notify", "NewImageAdded");
@@ -711,8 +710,7 @@ namespace MelsaTix.ViewModel
                                 Device.BeginInvokeOnMainThread(async () =>
                                 {
                                     await Navigation.PopAsync();
-                                    var newresult = result.Text;
-                                    await ProcessDeliveryScan(newresult);
+                                    await ProcessDeliveryScan(result.Text);
                                 });
                             };
 

@@ -654,9 +654,7 @@ namespace MelsaTix.ViewModel
             }
 
             string message = instructionhead.ToUpper() + Environment.NewLine + Environment.NewLine + instructions + Environment.NewLine + Environment.NewLine + pickupcommentshead.ToUpper() + Environment.NewLine + Environment.NewLine + pickupcomments;
-            var result = await UserDialogs.Instance.ConfirmAsync(message, "Instructions", "I Accept These Instructions", "Back");
-
-            return result;
+            return await UserDialogs.Instance.ConfirmAsync(message, "Instructions", "I Accept These Instructions", "Back");
         }
 
         public async void RejectOrder()

@@ -128,9 +128,9 @@ namespace MelsaTix.ViewModel
                 SetOrder(thisorder);
                 customerExceptions = thisorder.Exceptions.Where(x => x.CustomerId.Equals(thisorder.CustomerId) && x.DropAllowed == false).OrderBy(x => x.Description).ToList();
                 CustomerExceptionStringList.Clear();
-                foreach (var exceptionput in customerExceptions)
+                foreach (var customerException in customerExceptions)
                 {
-                    CustomerExceptionStringList.Add(exceptionput.Description);
+                    CustomerExceptionStringList.Add(customerException.Description);
                 }
                 CustomerExceptionStringList.Insert(0, NONE_STRING);
 
