@@ -223,7 +223,7 @@ namespace MelsaTix.ViewPages.OrderPages
                     myposition = new Position(MyLat, MyLng);
                 }
 
-                GeoLocation rm = new GeoLocation()
+                GeoLocation myPoint = new GeoLocation()
                 {
                     Latitude = (decimal)myposition.Latitude,
                     Longitude = (decimal)myposition.Longitude,
@@ -238,7 +238,7 @@ namespace MelsaTix.ViewPages.OrderPages
                     if (order.Latitude != 0)
                     {
 
-                        decimal distanceFrom = rm.DistanceTo(order.Latitude, order.Longitude, "Miles");
+                        decimal distanceFrom = myPoint.DistanceTo(order.Latitude, order.Longitude, "Miles");
                         if (distanceFrom > distance)
                         {
                             distance = distanceFrom;
@@ -266,7 +266,7 @@ namespace MelsaTix.ViewPages.OrderPages
                     }
                 }
 
-                var searchRange = Convert.ToDouble(distance * (decimal)1.5);
+                var searchRange = Convert.ToDouble(distance * 1.5M);
                 MyMap.MoveToRegion(MapSpan.FromCenterAndRadius(myposition, Distance.FromMiles(searchRange)));
 
                 UserDialogs.Instance.HideLoading();
@@ -338,8 +338,8 @@ namespace MelsaTix.ViewPages.OrderPages
 
         private async void Picker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            var selectedItem = sender as Picker;
-            switch (selectedItem.SelectedItem.ToString())
+            var picker = sender as Picker;
+            switch (picker.SelectedItem.ToString())
             {
                 case "Unaccepted":
 

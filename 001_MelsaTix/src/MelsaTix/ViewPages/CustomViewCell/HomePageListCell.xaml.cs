@@ -42,7 +42,7 @@ namespace MelsaTix.ViewPages.CustomViewCell
                 {
                     return;
                 }
-                int indexVariable = 0;
+                int column = 0;
 
                 var grid = new Grid
                 {
@@ -79,7 +79,7 @@ namespace MelsaTix.ViewPages.CustomViewCell
                         BorderColor = Color.Transparent,
                         HasShadow = false
                     };
-                    var subStackLayout = new Grid
+                    var optionGrid = new Grid
                     {
                         RowDefinitions =
                         {
@@ -98,12 +98,12 @@ namespace MelsaTix.ViewPages.CustomViewCell
                     };
 
                     frame.Content = image;
-                    subStackLayout.Children.Add(frame, 0, 0);
+                    optionGrid.Children.Add(frame, 0, 0);
                     if (mainMenuOption.OptionNavigation == "OrderManifest")
                     {
-                        subStackLayout.Children.Add(circleButton, 0, 0);
+                        optionGrid.Children.Add(circleButton, 0, 0);
                     }
-                    grid.Children.Add(subStackLayout, indexVariable++, 0);
+                    grid.Children.Add(optionGrid, column++, 0);
 
                     var tapGestureRecognizer = new TapGestureRecognizer();
                     tapGestureRecognizer.Tapped += (s, e) =>

@@ -106,7 +106,7 @@ namespace MelsaTix.ViewPages.CustomViewCell
                         orderInformationText.IsVisible = true;
                     }
                     line1.Text = item.ManifestLine1;
-                    manifestStopTime.Text = ManifestItemExtension.ManifestTimeDisplay(item);
+                    manifestStopTime.Text = item.ManifestTimeDisplay();
                     line2.Text = item.ManifestLine2;
                     manifestStatus.Text = item.ManifestStatus;
                     line2.WidthRequest = manifestSpaceHolder.Width * .9;
@@ -199,12 +199,11 @@ namespace MelsaTix.ViewPages.CustomViewCell
 
         private void nextStopSwitch_Toggled(object sender, ToggledEventArgs e)
         {
-            Switch @switch = sender as Switch;
             if (LastToggled != null)
             {
                 LastToggled.IsToggled = false;
             }
-            LastToggled = @switch;
+            LastToggled = sender as Switch;
         }
 
 

@@ -13,7 +13,7 @@ namespace MelsaTix.ViewPages.CustomViewCell {
         System.ComponentModel.PropertyChangedEventHandler switchChanged;
         public ViewInspectionListCell () {
             InitializeComponent ();
-            this.CheckSwitch.IsEnabled = ViewInspectionsViewModel.Instance.ListViewEnabled ? true : false;
+            this.CheckSwitch.IsEnabled = ViewInspectionsViewModel.Instance.ListViewEnabled;
         }
 		
 		protected override void OnBindingContextChanged() {

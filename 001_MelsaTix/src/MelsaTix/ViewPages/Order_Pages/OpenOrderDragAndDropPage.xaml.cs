@@ -90,7 +90,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                         }
                         else if (handsFree == HandsFreeSetting.WhenDriving)
                         {
-                            var velocity = (decimal)0;
+                            var velocity = 0M;
                             var timestamp = DateTime.MinValue;
                             if (location != null)
                             {
@@ -293,14 +293,13 @@ namespace MelsaTix.ViewPages.Order_Pages
 
             foreach (var item in objOpenOrderPageView.OrdersList)
             {
-                var coords = item.Latitude != 0 ? item : null;
-                if (null != coords)
+                if (item.Latitude != 0)
                 {
-                    var distToMe = myPoint.DistanceTo(coords.Latitude, coords.Longitude, "Miles");
+                    var distToMe = myPoint.DistanceTo(item.Latitude, item.Longitude, "Miles");
                     if (distToMe > maxDist) maxDist = distToMe;
                     plotted += 1;
 
-                    var stopPos = new Position(((double?)coords.Latitude) ?? 0.0, ((double?)coords.Longitude) ?? 0.0);
+                    var stopPos = new Position((double)item.Latitude, (double)item.Longitude);
                     if (boundingPos.Latitude > stopPos.Latitude || boundingPos.Longitude < stopPos.Longitude)
                     {
                         boundingPos = stopPos;
@@ -310,8 +309,8 @@ namespace MelsaTix.ViewPages.Order_Pages
                     {
                         Position = stopPos,
                         Type = PinType.Place,
-                        Label = $"{coords.Sequence} {coords.ManifestLine1} {coords.ManifestTimeDisplay()}",
-                        Address = coords.KeyValue
+                        Label = $"{item.Sequence} {item.ManifestLine1} {item.ManifestTimeDisplay()}",
+                        Address = item.KeyValue
                     };
                     pin.Clicked += Pin_Clicked;
                     myMap.Pins.Add(pin);
@@ -554,11 +553,11 @@ namespace MelsaTix.ViewPages.Order_Pages
                                 {
                                     if (item.Type == "P")
                                     {
-                                        item.Sequence = (int)sequence;
+                                        item.Sequence = sequence;
                                     }
                                     else
                                     {
-                                        item.Sequence = (int)sequence;
+                                        item.Sequence = sequence;
                                     }
 
                                 }
@@ -566,7 +565,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                                 {
                                     if (item.Type == "D")
                                     {
-                                        item.Sequence = (int)sequence;
+                                        item.Sequence = sequence;
                                     }
                                 }
                                 await sqliteConnection.UpdateAsync(item);

@@ -38,9 +38,9 @@ namespace MelsaTix.ViewPages
         }
         private void ListView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
-            OrderBidLineDisplay someOl = e.Item as OrderBidLineDisplay;
+            OrderBidLineDisplay bidLine = e.Item as OrderBidLineDisplay;
 
-            someOl.BidMade += (object o, EventArgs e1) =>
+            bidLine.BidMade += (object o, EventArgs e1) =>
             {
                     Device.BeginInvokeOnMainThread(
                         async () =>
@@ -51,14 +51,14 @@ namespace MelsaTix.ViewPages
 
             viewModel.StopTimer();
 
-            OrderBidPage myORderBidPage = new OrderBidPage(someOl);
-            Navigation.PushAsync(myORderBidPage);
+            OrderBidPage orderBidPage = new OrderBidPage(bidLine);
+            Navigation.PushAsync(orderBidPage);
         }
         private async void ListView_Refreshing(object sender, EventArgs e)
         {
-            var some = sender as ListView;
+            var listView = sender as ListView;
             await viewModel.RefreshZenmetia();
-            some.EndRefresh();          
+            listView.EndRefresh();          
         }
 
         protected override void OnDisappearing()
