@@ -163,8 +163,8 @@ namespace MelsaTix
 
             try
             {
-                var locStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
-                if (locStatus != PermissionStatus.Granted)
+                var storageStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
+                if (storageStatus != PermissionStatus.Granted)
                 {
                     if (await CrossPermissions.Current.ShouldShowRequestPermissionRationaleAsync(Permission.Storage))
                     {
@@ -172,13 +172,13 @@ namespace MelsaTix
                     }
 
                     var permissionResults = await CrossPermissions.Current.RequestPermissionsAsync(Permission.Storage);
-                    locStatus = permissionResults[Permission.Storage];
+                    storageStatus = permissionResults[Permission.Storage];
                 }
-                if (locStatus == PermissionStatus.Granted)
+                if (storageStatus == PermissionStatus.Granted)
                 {
                     results = true;
                 }
-                else if (locStatus != PermissionStatus.Unknown)
+                else if (storageStatus != PermissionStatus.Unknown)
                 {
                     await UserDialogs.Instance.AlertAsync("MelsaTix needs storage access", "Unknown Storage Permissions");
                 }
@@ -196,19 +196,19 @@ namespace MelsaTix
         {
             bool results = false;
 
-            var locStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Speech);
-            if (locStatus != PermissionStatus.Granted)
+            var speechStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Speech);
+            if (speechStatus != PermissionStatus.Granted)
             {
                 await UserDialogs.Instance.AlertAsync("MelsaTix needs to record speech for hands free communication", "Invalid Speech Permissions");
 
                 var permissionResults = await CrossPermissions.Current.RequestPermissionsAsync(Permission.Speech);
-                locStatus = permissionResults[Permission.Speech];
+                speechStatus = permissionResults[Permission.Speech];
             }
-            if (locStatus == PermissionStatus.Granted)
+            if (speechStatus == PermissionStatus.Granted)
             {
                 results = true;
             }
-            else if (locStatus != PermissionStatus.Unknown)
+            else if (speechStatus != PermissionStatus.Unknown)
             {
                 await UserDialogs.Instance.AlertAsync("MelsaTix needs to record speech for hands free", "Unknown Speech Permissions");
             }

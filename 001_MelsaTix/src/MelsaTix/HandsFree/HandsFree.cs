@@ -196,36 +196,36 @@ namespace MelsaTix.HandsFree
 
                 case "yes":
                     didNotUnderstandCounter = 0;
-                    if ((yesCommand == SpeechYesCommand.ReadMessage))
+                    if (yesCommand == SpeechYesCommand.ReadMessage)
                     {
                         result = await sayMessageCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.AcceptOrder))
+                    else if (yesCommand == SpeechYesCommand.AcceptOrder)
                     {
                         Console.WriteLine("...accepting order       no more commands");
                         result = await acceptOrderCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.ConfirmRecording))
+                    else if (yesCommand == SpeechYesCommand.ConfirmRecording)
                     {
                         Console.WriteLine("...sending message to dispatch     no more commands");
                         result = await sendMessageToDispatchCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.ReRecordMessage))
+                    else if (yesCommand == SpeechYesCommand.ReRecordMessage)
                     {
                         Console.WriteLine("...re-record your message     <awaiting command>");
                         result = await sayRecordMessageCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.RejectOrder))
+                    else if (yesCommand == SpeechYesCommand.RejectOrder)
                     {
                         Console.WriteLine("...rejecting order.     no more commands");
                         result = await rejectOrderCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.ReadPickupAddress))
+                    else if (yesCommand == SpeechYesCommand.ReadPickupAddress)
                     {
                         orderCommand = "long";
                         result = await sayOrderLongCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.AcceptAllOrders))
+                    else if (yesCommand == SpeechYesCommand.AcceptAllOrders)
                     {
                         result = SpeechProcessResult.ProcessOrders;
                         await textToSpeech("Accept All Screen Loaded");
@@ -238,17 +238,17 @@ namespace MelsaTix.HandsFree
                     break;
                 case "no":
                     didNotUnderstandCounter = 0;
-                    if ((yesCommand == SpeechYesCommand.ConfirmRecording))
+                    if (yesCommand == SpeechYesCommand.ConfirmRecording)
                     {
                         Console.WriteLine("...umm ok.  do you want to re-record message instead?   <awaiting command>");
                         result = await sayReRecordMessageCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.AcceptOrder))
+                    else if (yesCommand == SpeechYesCommand.AcceptOrder)
                     {
                         Console.WriteLine("...umm ok.   do you want to reject the order instead?    <awaiting command>");
                         result = await sayRejectCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.ReadMessage))
+                    else if (yesCommand == SpeechYesCommand.ReadMessage)
                     {
                         result = SpeechProcessResult.ProcessAll;
                         stopProcessingCommand();
@@ -259,7 +259,7 @@ namespace MelsaTix.HandsFree
                         result = SpeechProcessResult.ProcessAll; //so main app can stop the service
                         recordedMessage = "";
                         Console.WriteLine("... no more commands");
-                        if ((yesCommand == SpeechYesCommand.ReadMessage))
+                        if (yesCommand == SpeechYesCommand.ReadMessage)
                         {
                             Console.WriteLine("...Quitting");
                             stopProcessing = true;
@@ -268,12 +268,12 @@ namespace MelsaTix.HandsFree
                     break;
                 case "more":
                     didNotUnderstandCounter = 0;
-                    if ((yesCommand == SpeechYesCommand.AcceptOrder))
+                    if (yesCommand == SpeechYesCommand.AcceptOrder)
                     {
                         Console.WriteLine("..Available commands are Details or Reject    <awaiting command>");
                         result = await sayMoreOrderOptionsCommand();
                     }
-                    else if ((yesCommand == SpeechYesCommand.ReadPickupAddress))
+                    else if (yesCommand == SpeechYesCommand.ReadPickupAddress)
                     {
                         Console.WriteLine("... saying OrderLongCommand()");
                         result = await sayOrderLongCommand();
@@ -287,7 +287,7 @@ namespace MelsaTix.HandsFree
 
                 case "options":
                     didNotUnderstandCounter = 0;
-                    if ((yesCommand == SpeechYesCommand.AcceptOrder))
+                    if (yesCommand == SpeechYesCommand.AcceptOrder)
                     {
                         Console.WriteLine("..Available commands are Details or Reject    <awaiting command>");
                         result = await sayMoreOrderOptionsCommand();

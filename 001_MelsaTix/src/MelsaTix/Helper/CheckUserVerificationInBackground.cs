@@ -52,7 +52,7 @@ namespace MelsaTix.Helper
                     else
                     {
                         System.Console.WriteLine($"Log ShouldContinue: {ShouldContinue}");
-                        NewMethod();
+                        CheckVerificationStatus();
                     }
                     return !ShouldContinue;
                 }
@@ -63,7 +63,7 @@ namespace MelsaTix.Helper
             });
         }
 
-        private static async void NewMethod()
+        private static async void CheckVerificationStatus()
         {
             try
             {

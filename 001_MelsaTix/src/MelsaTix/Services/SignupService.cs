@@ -101,8 +101,7 @@ namespace MelsaTix.Services
         {
             string getUrl = $"/loginservice/login.xml/ContractorRegistration/GetContractorVerificationStatus?id={RegistrationId}";
 
-            NewContractorVerification verificationStatus = await HttpGet<NewContractorVerification>(getUrl, false);
-            return verificationStatus;
+            return await HttpGet<NewContractorVerification>(getUrl, false);
         }
     }
 }
