@@ -308,9 +308,7 @@ namespace MelsaTix.Droid
                         await UserDialogs.Instance.AlertAsync($"MelsaTix needs location permissions set to 'Allow All The Time'.  {Environment.NewLine}" +
                                                               $"{Environment.NewLine}Location is only used when you are logged in so that dispatchers can see you on the map", "Invalid Location Permissions", "OK");
 
-                        var statusLocation2 = await Xamarin.Essentials.Permissions.RequestAsync<Permissions.LocationAlways>();
-
-                        statusLocation = statusLocation2;
+                        statusLocation = await Xamarin.Essentials.Permissions.RequestAsync<Permissions.LocationAlways>();
                     }
                 }
             } else {
@@ -321,8 +319,7 @@ namespace MelsaTix.Droid
                         await UserDialogs.Instance.AlertAsync($"MelsaTix needs access to your location. {Environment.NewLine}" +
                                                               $"{Environment.NewLine}This information is only used when you are loggedin.  When you are working the dispatchers need to see you on the map", "Invalid Location Permissions", "OK");
 
-                        var statusLocation2 = await Xamarin.Essentials.Permissions.RequestAsync<Permissions.LocationWhenInUse>();
-                        statusLocation = statusLocation2;
+                        statusLocation = await Xamarin.Essentials.Permissions.RequestAsync<Permissions.LocationWhenInUse>();
                     }
                 }
             }

@@ -78,10 +78,8 @@ namespace MelsaTix.Droid.DependencyServices
 
         public void LaunchAttachment()
         {
-            var root = fullFileName;
-
             Intent intent = new Intent(Intent.ActionView);
-            Android.Net.Uri data = Android.Net.Uri.Parse("content://com.MelsaTix.TalnoVio.MelsaTix.fileprovider" + root);
+            Android.Net.Uri data = Android.Net.Uri.Parse("content://com.MelsaTix.TalnoVio.MelsaTix.fileprovider" + fullFileName);
             
             intent.SetFlags(ActivityFlags.GrantReadUriPermission);
             intent.SetDataAndType(data, attachment.Action);

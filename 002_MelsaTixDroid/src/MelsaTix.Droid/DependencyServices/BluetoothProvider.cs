@@ -286,7 +286,7 @@ namespace MelsaTix.Droid.DependencyServices
             btAdapter = BluetoothAdapter.DefaultAdapter;
             if (btAdapter != null && btAdapter.IsEnabled)
             {
-                BluetoothDevice disposeDevice = null;
+                BluetoothDevice foundDevice = null;
                 
                 // The scanner is expected to be paired already, so only the bonded devices are searched
                 foreach (BluetoothDevice thisDevice in btAdapter.BondedDevices)
@@ -294,13 +294,13 @@ namespace MelsaTix.Droid.DependencyServices
                     var upDeviceName = thisDevice.Name.ToUpper();
                     if(upDeviceName.Contains(deviceName.ToUpper()))
                     {
-                        disposeDevice = thisDevice;
+                        foundDevice = thisDevice;
                     }
                 }
 
-                if (disposeDevice != null)
+                if (foundDevice != null)
                 {
-                    btDevice = btAdapter.GetRemoteDevice(disposeDevice.Address);
+                    btDevice = btAdapter.GetRemoteDevice(foundDevice.Address);
 
                     // Don't want to open socket on initialize to just soak up the chatter . . . if no listener should not even
                     // try to open the socket

@@ -9,7 +9,7 @@ using System;
 namespace MelsaTix.Droid.DependencyServices
 {
     // Android version of the Location Data for Android
-    public class GetMyLocation : Activity, IMyLocation, Android.Locations.ILocationListener, Android.Runtime.IJavaObject, IDisposable, Java.Interop.IJavaPeerable
+    public class GetMyLocation : Activity, IMyLocation, Android.Locations.ILocationListener
     {
 
         LocationManager lm;

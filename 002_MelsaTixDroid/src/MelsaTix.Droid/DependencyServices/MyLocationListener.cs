@@ -13,7 +13,7 @@ namespace MelsaTix.Droid.DependencyServices
         public DateTime timestamp { get; set; }
     }
 
-    public class MyLocationListener : Java.Lang.Object, ILocationListener, Android.Runtime.IJavaObject, IDisposable, Java.Interop.IJavaPeerable
+    public class MyLocationListener : Java.Lang.Object, ILocationListener
     {
 
 

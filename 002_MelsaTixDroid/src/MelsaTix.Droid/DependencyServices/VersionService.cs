@@ -42,8 +42,8 @@ namespace MelsaTix.Droid.DependencyServices
             {
                 System.IO.File.Delete(longFileName);
             }
-            WebClient contentOfFile = new WebClient();
-            contentOfFile.DownloadFileCompleted += (object o, AsyncCompletedEventArgs e) =>
+            WebClient webClient = new WebClient();
+            webClient.DownloadFileCompleted += (object o, AsyncCompletedEventArgs e) =>
             {
                 if (!e.Cancelled && e.Error == null)
                 {
@@ -53,8 +53,8 @@ namespace MelsaTix.Droid.DependencyServices
                         intent.SetFlags(ActivityFlags.GrantReadUriPermission);
                         intent.AddFlags(ActivityFlags.NewTask);
                         var androidFile = new Java.IO.File(longFileName);
-                        var uri10 = Android.Support.V4.Content.FileProvider.GetUriForFile(currentActivity, "com.MelsaTix.TalnoVio.MelsaTix.fileprovider", androidFile);
-                        intent.SetDataAndType(uri10, "application/vnd.android.package-archive");
+                        var apkUri = Android.Support.V4.Content.FileProvider.GetUriForFile(currentActivity, "com.MelsaTix.TalnoVio.MelsaTix.fileprovider", androidFile);
+                        intent.SetDataAndType(apkUri, "application/vnd.android.package-archive");
                         Platform.CurrentActivity.StartActivity(intent);                                                
                     }
                     catch (Exception ex)
@@ -65,7 +65,7 @@ namespace MelsaTix.Droid.DependencyServices
                 }
 
             };
-            contentOfFile.DownloadProgressChanged += (object o, DownloadProgressChangedEventArgs e) =>
+            webClient.DownloadProgressChanged += (object o, DownloadProgressChangedEventArgs e) =>
             {
                 int i = e.ProgressPercentage;
                 if (i > 10 && i < 12)
@@ -106,11 +106,11 @@ namespace MelsaTix.Droid.DependencyServices
                 }
 
             };
-            contentOfFile.DownloadFileAsync(new System.Uri(url), longFileName);
+            webClient.DownloadFileAsync(new System.Uri(url), longFileName);
 
         }
 
-        public void ManageUpdate1(string url, string fileName)
+        public void ManageUpdateWithDownloadManager(string url, string fileName)
         {
             try
             {

@@ -236,11 +236,11 @@ namespace MelsaTix.Droid.LocationServices
                         Log.Debug(this.Tag, DraviLin.Services.UpdateService.Instance.LogMessages.Dequeue());
 
                     //Download Messages
-                    string channelname = await MessageService.Instance.DownloadMessagesNotReceived();
-                    if (!string.IsNullOrEmpty(channelname))
+                    string notificationText = await MessageService.Instance.DownloadMessagesNotReceived();
+                    if (!string.IsNullOrEmpty(notificationText))
                     {
                         NotificationRegistry registry = new NotificationRegistry();
-                        registry.CreateNotification(channelname);
+                        registry.CreateNotification(notificationText);
                     }
                 }
                 catch (Exception ex)
@@ -369,9 +369,9 @@ namespace MelsaTix.Droid.LocationServices
                     Velocity = (decimal)location.Speed
                 };
 
-                DateTime triggerdt2 = new DateTime(1970, 1, 1);
-                triggerdt2 = triggerdt2.AddMilliseconds(location.Time);
-                geolocation.TimeStamp = triggerdt2.ToLocalTime();
+                DateTime locationTime = new DateTime(1970, 1, 1);
+                locationTime = locationTime.AddMilliseconds(location.Time);
+                geolocation.TimeStamp = locationTime.ToLocalTime();
 
                 MessagingCenter.Send(geolocation, "");
 

@@ -46,8 +46,7 @@ namespace MelsaTix.Droid.LocationServices
             Database = MelsaTixDatabase.Instance;
             Task.Run(async () =>
              {
-                 var serverConfig = await Database.Database.Table<ServerConfigData>().FirstOrDefaultAsync();
-                 ServerConfig = serverConfig;
+                 ServerConfig = await Database.Database.Table<ServerConfigData>().FirstOrDefaultAsync();
 
                  if (intent == null)
                  {

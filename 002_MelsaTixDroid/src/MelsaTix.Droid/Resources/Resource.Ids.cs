@@ -1,5 +1,5 @@
-// The resource ids the head's code uses, for the resources in 002_MelsaTixDroid/Resources (aapt numbering; the
-// designer partials beside the code hold only Xml.xamarin_essentials_fileprovider_file_paths = 0x7f0f0000).
+// The resource ids the head's code uses, for the resources in 002_MelsaTixDroid/Resources (aapt numbering;
+// Resource.Xml.cs beside it holds the Xml id).
 namespace MelsaTix.Droid
 {
     public partial class Resource
