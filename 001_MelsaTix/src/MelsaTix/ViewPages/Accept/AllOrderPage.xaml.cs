@@ -18,7 +18,7 @@ namespace MelsaTix.ViewPages.OrderPages
 {
     public partial class AllOrderPage : ContentPage, IManifestPage
     {
-        private OpenOrderPageViewModel objOpenOrderPageView;
+        private OpenOrderPageViewModel viewModel;
         private bool StopsTapped;
         private bool LocationsTapped;
         private bool MapTapped;
@@ -41,8 +41,8 @@ namespace MelsaTix.ViewPages.OrderPages
 
         private void SetupPage()
         {
-            if (objOpenOrderPageView == null)
-                BindingContext = objOpenOrderPageView = new OpenOrderPageViewModel();
+            if (viewModel == null)
+                BindingContext = viewModel = new OpenOrderPageViewModel();
 
             OrderListview.IsVisible = true;
             MyMap.IsVisible = false;
@@ -63,13 +63,13 @@ namespace MelsaTix.ViewPages.OrderPages
 
         public async Task RefreshManifest()
         {
-            await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadIfNeeded);
+            await viewModel.GetManifest(ManifestDownLoadTask.DownloadIfNeeded);
         }
 
 
         public async Task RefreshManifestStatusChange()
         {
-            await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DonwnloadNone);
+            await viewModel.GetManifest(ManifestDownLoadTask.DonwnloadNone);
         }
 
 
@@ -80,18 +80,18 @@ namespace MelsaTix.ViewPages.OrderPages
 
         protected override void OnDisappearing()
         {
-            objOpenOrderPageView.ScannerRelease();
+            viewModel.ScannerRelease();
             MessagingCenter.Unsubscribe<DraviLin.Model.NotificationMessage>(this, "NEW");
         }
 
         protected override void OnAppearing()
         {
-            objOpenOrderPageView.ScannerSetup();
+            viewModel.ScannerSetup();
             MessagingCenter.Instance.Subscribe<DraviLin.Model.NotificationMessage>(this, "NEW", message =>
             {
                 if (message != null)
                 {
-                    objOpenOrderPageView.SubscribeHandleNewTextMessage(message);
+                    viewModel.SubscribeHandleNewTextMessage(message);
                 }
             });            
         }
@@ -114,7 +114,7 @@ namespace MelsaTix.ViewPages.OrderPages
                 StopsButton.TextColor = LocationsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
                 StopsBoxView.Color = LocationBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
 
-                await objOpenOrderPageView.OrdersFunction();
+                await viewModel.OrdersFunction();
 
                 UserDialogs.Instance.HideLoading();
             }
@@ -146,7 +146,7 @@ namespace MelsaTix.ViewPages.OrderPages
                 OrdersBoxview.Color = LocationBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
 
 
-                await objOpenOrderPageView.StopsFunction();
+                await viewModel.StopsFunction();
 
                 UserDialogs.Instance.HideLoading();
             }
@@ -176,7 +176,7 @@ namespace MelsaTix.ViewPages.OrderPages
                 OrdersButton.TextColor = StopsButton.TextColor = MapButton.TextColor = DisableButtonTextColor;
                 OrdersBoxview.Color = StopsBoxView.Color = MapBoxView.Color = DisableBoxviewColor;
 
-                await objOpenOrderPageView.LocationsFunction();
+                await viewModel.LocationsFunction();
 
                 UserDialogs.Instance.HideLoading();
             }
@@ -233,7 +233,7 @@ namespace MelsaTix.ViewPages.OrderPages
                 Position ordersUL = myposition;
                 int ordersCount = 0;
                 decimal distance = 0;
-                foreach (IManifestItem order in objOpenOrderPageView.OrdersList)
+                foreach (IManifestItem order in viewModel.OrdersList)
                 {
                     if (order.Latitude != 0)
                     {
@@ -318,7 +318,7 @@ namespace MelsaTix.ViewPages.OrderPages
 
             sfsortpage.SortChanged += (o, os) =>
             {
-                objOpenOrderPageView.ChangeSort(os.SortOrder);
+                viewModel.ChangeSort(os.SortOrder);
             };
 
             Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(sfsortpage);
@@ -343,23 +343,23 @@ namespace MelsaTix.ViewPages.OrderPages
             {
                 case "Unaccepted":
 
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
 
                     break;
                 case "Picks":
 
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Picks);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Picks);
 
                     break;
                 case "Drops":
 
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Drops);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Drops);
 
                     break;
                 default:
                     AlternateView.IsVisible = false;
                     DefaultView.IsVisible = true;
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.All);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.All);
                     break;
             }
         }
@@ -381,7 +381,7 @@ namespace MelsaTix.ViewPages.OrderPages
         {
             try
             {
-                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadAcceptAll);
+                await viewModel.GetManifest(ManifestDownLoadTask.DownloadAcceptAll);
 
             }
             finally
@@ -418,7 +418,7 @@ namespace MelsaTix.ViewPages.OrderPages
                               {
                                   {
                                       System.Console.WriteLine("*** Process: " +  toProcess);
-                                      ProcessScanResult result = await objOpenOrderPageView.ProcessScan(toProcess);
+                                      ProcessScanResult result = await viewModel.ProcessScan(toProcess);
                                       if (result.NavigateTo != null)
                                       {
                                           Device.BeginInvokeOnMainThread(async () =>
@@ -434,12 +434,12 @@ namespace MelsaTix.ViewPages.OrderPages
 
                     if (!isScanner)
                     {
-                        await objOpenOrderPageView.SearchFilter(e.NewTextValue);
+                        await viewModel.SearchFilter(e.NewTextValue);
                     }
                 }
                 else if (string.IsNullOrEmpty(e.NewTextValue) && !string.IsNullOrEmpty(e.OldTextValue))
                 {
-                    await objOpenOrderPageView.SearchFilter(e.NewTextValue);
+                    await viewModel.SearchFilter(e.NewTextValue);
                 }
 
             }
@@ -454,7 +454,7 @@ namespace MelsaTix.ViewPages.OrderPages
         {
             try
             {
-                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadOptimize);
+                await viewModel.GetManifest(ManifestDownLoadTask.DownloadOptimize);
             }
             finally
             {
@@ -489,7 +489,7 @@ namespace MelsaTix.ViewPages.OrderPages
         {
             try
             {
-                await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadRefresh);
+                await viewModel.GetManifest(ManifestDownLoadTask.DownloadRefresh);
                 OrderListview.IsRefreshing = false;
 
 

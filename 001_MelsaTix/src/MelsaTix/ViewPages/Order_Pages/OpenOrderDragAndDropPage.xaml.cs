@@ -23,7 +23,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 {
     public partial class OpenOrderDragAndDropPage : ContentPage, OrderPages.IManifestPage
     {
-        OpenOrderPageViewModel objOpenOrderPageView;
+        OpenOrderPageViewModel viewModel;
         bool OrdersTapped = true;
         bool StopsTapped = false;
         bool LocationsTapped = false;
@@ -128,17 +128,17 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                 MessagingCenter.Subscribe<NotificationMessage>(this, "NEWORDER", async (msg) =>
                 {
-                    await objOpenOrderPageView.SubscribeHandleNewOrder(msg);
+                    await viewModel.SubscribeHandleNewOrder(msg);
                 });
 
                 MessagingCenter.Subscribe<DraviLin.Model.NotificationMessage>(this, "DELORDER", (msg) =>
                 {
-                    objOpenOrderPageView.SubscribeHandleRemovedOrder(msg);
+                    viewModel.SubscribeHandleRemovedOrder(msg);
                 });
 
                 MessagingCenter.Subscribe<DraviLin.Model.NotificationMessage>(this, "NEWTEXT", (msg) =>
                 {
-                    objOpenOrderPageView.SubscribeHandleNewTextMessage(msg);
+                    viewModel.SubscribeHandleNewTextMessage(msg);
                 });
             }
             catch (Exception ex)
@@ -163,7 +163,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
         void SetupPage()
         {
-            BindingContext = objOpenOrderPageView = new ViewModel.OpenOrderPageViewModel();
+            BindingContext = viewModel = new ViewModel.OpenOrderPageViewModel();
 
             searchBar.WidthRequest = App.ScreenWidth - 160;
             OrderListview.IsVisible = true;
@@ -209,7 +209,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                         Task.Run(() =>
                         {
-                            objOpenOrderPageView.SetDragandDropList();
+                            viewModel.SetDragandDropList();
                         });
 
                         UserDialogs.Instance.HideLoading();
@@ -291,7 +291,7 @@ namespace MelsaTix.ViewPages.Order_Pages
             var plotted = 0;
             var maxDist = 0M;
 
-            foreach (var item in objOpenOrderPageView.OrdersList)
+            foreach (var item in viewModel.OrdersList)
             {
                 if (item.Latitude != 0)
                 {
@@ -324,30 +324,30 @@ namespace MelsaTix.ViewPages.Order_Pages
 
         public async Task RefreshManifest()
         {
-            var orderList = await this.objOpenOrderPageView.GetManifest(
+            var orderList = await this.viewModel.GetManifest(
                 ManifestDownLoadTask.DownloadIfNeeded
                 );
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                this.objOpenOrderPageView.UpdateOrderList(orderList);
+                this.viewModel.UpdateOrderList(orderList);
             });
             if (MapBoxView.IsVisible)
             {
                 await mapPlotAllPoints(); // refresh map pois
             }
-            this.objOpenOrderPageView.ScannerSetup();
+            this.viewModel.ScannerSetup();
         }
 
         public async Task RefreshManifestStatusChange()
         {
-            var orderList = await this.objOpenOrderPageView.GetManifest(
+            var orderList = await this.viewModel.GetManifest(
                 ManifestDownLoadTask.DonwnloadNone
                 );
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                this.objOpenOrderPageView.UpdateOrderList(orderList);
+                this.viewModel.UpdateOrderList(orderList);
             });
             if (MapBoxView.IsVisible)
             {
@@ -373,7 +373,7 @@ namespace MelsaTix.ViewPages.Order_Pages
         /// </summary>
         protected override void OnDisappearing()
         {
-            this.objOpenOrderPageView.ScannerRelease();
+            this.viewModel.ScannerRelease();
             MessagingCenter.Unsubscribe<SpeechCommand>(this, "REFRESH");
             MessagingCenter.Unsubscribe<OpenOrderPageViewModel>(this, "StartRefresh");
             MessagingCenter.Unsubscribe<OpenOrderPageViewModel>(this, "EndRefresh");
@@ -396,13 +396,13 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                         if (HomePage.HomePageViewModel.OrderDownloadTask != null)
                         {
-                            items = await this.objOpenOrderPageView.GetManifest(
+                            items = await this.viewModel.GetManifest(
                              ManifestDownLoadTask.DownloadIfNeeded,
                              HomePage.HomePageViewModel.OrderDownloadTask);
                         }
                         else
                         {
-                            items = await this.objOpenOrderPageView.GetManifest(
+                            items = await this.viewModel.GetManifest(
                                 ManifestDownLoadTask.DownloadIfNeeded);
                         }
 
@@ -411,7 +411,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                             System.Console.WriteLine($"GetManifest returned: {items.Count} items");
                             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                             {
-                                this.objOpenOrderPageView.UpdateOrderList(items);
+                                this.viewModel.UpdateOrderList(items);
                             });
                         }
 
@@ -438,7 +438,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                 }
             }
 
-            this.objOpenOrderPageView.ScannerSetup();
+            this.viewModel.ScannerSetup();
 
             MessagingCenter.Subscribe<SpeechCommand>(this, "REFRESH", async (speech) =>
             {
@@ -480,7 +480,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                 StopsButton.TextColor = MapButton.TextColor = LocationsButton.TextColor = DisableButtonTextColor;
                 StopsBoxView.Color = MapBoxView.Color = LocationBoxView.Color = DisableBoxviewColor;
 
-                await objOpenOrderPageView.OrdersFunction();
+                await viewModel.OrdersFunction();
             }
             catch (Exception ex)
             {
@@ -505,7 +505,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                 OrdersButton.TextColor = MapButton.TextColor = LocationsButton.TextColor = DisableButtonTextColor;
                 OrdersBoxview.Color = MapBoxView.Color = LocationBoxView.Color = DisableBoxviewColor;
 
-                await objOpenOrderPageView.StopsFunction();
+                await viewModel.StopsFunction();
             }
             catch (Exception ex)
             {
@@ -522,9 +522,9 @@ namespace MelsaTix.ViewPages.Order_Pages
                 var sqliteConnection = melsaTixDatabase.Database;
                 int sequence = 0;
 
-                for (int a = 0; a < objOpenOrderPageView.RearrangeList.Count; a++)
+                for (int a = 0; a < viewModel.RearrangeList.Count; a++)
                 {
-                    var manitem = objOpenOrderPageView.RearrangeList[a];
+                    var manitem = viewModel.RearrangeList[a];
                     if (!string.IsNullOrEmpty(manitem.KeyValue))
                     {
                         if (manitem.IsPick || manitem.IsDrop)
@@ -577,7 +577,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                 // now that we have updated the data, call  if we retrieve a new manifest
                 // it will overwrite the sequences :(
-            objOpenOrderPageView.UpdateOrderList(await objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadResequence));
+            viewModel.UpdateOrderList(await viewModel.GetManifest(ManifestDownLoadTask.DownloadResequence));
             }
             catch (Exception ex)
             {
@@ -607,7 +607,7 @@ namespace MelsaTix.ViewPages.Order_Pages
                 OrdersButton.TextColor = MapButton.TextColor = StopsButton.TextColor = DisableButtonTextColor;
                 OrdersBoxview.Color = MapBoxView.Color = StopsBoxView.Color = DisableBoxviewColor;
 
-                await objOpenOrderPageView.LocationsFunction();
+                await viewModel.LocationsFunction();
             }
             catch (Exception ex)
             {
@@ -692,7 +692,7 @@ namespace MelsaTix.ViewPages.Order_Pages
             var popUp = new OrderPages.SortPopupPage();
             popUp.SortChanged += (o, os) =>
             {
-                this.objOpenOrderPageView.ChangeSort(os.SortOrder);
+                this.viewModel.ChangeSort(os.SortOrder);
             };
             PopupNavigation.Instance.PushAsync(popUp);
         }
@@ -720,18 +720,18 @@ namespace MelsaTix.ViewPages.Order_Pages
             switch (selectedItem)
             {
                 case "Unaccepted":
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
                     break;
                 case "Picks":
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Picks);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Picks);
                     break;
                 case "Drops":
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Drops);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.Drops);
                     break;
                 default:
                     AlternateView.IsVisible = false;
                     DefaultView.IsVisible = true;
-                    await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.All);
+                    await viewModel.FilterManifestStopFilter(ManifestViewStop.All);
                     break;
             }
 
@@ -801,7 +801,7 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                                 Task.Run(async () =>
                                 {
-                                   var result = await objOpenOrderPageView.ProcessScan(process);
+                                   var result = await viewModel.ProcessScan(process);
                                    if (result.NavigateTo != null)
                                    {
                                        Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
@@ -818,13 +818,13 @@ namespace MelsaTix.ViewPages.Order_Pages
 
                         if (!isScanner)
                         {
-                            await objOpenOrderPageView.SearchFilter(e.NewTextValue);
+                            await viewModel.SearchFilter(e.NewTextValue);
                         }
                     }
                 }
                 else if (String.IsNullOrEmpty(e.NewTextValue) && !String.IsNullOrEmpty(e.OldTextValue))
                 {
-                    await objOpenOrderPageView.SearchFilter(e.NewTextValue);
+                    await viewModel.SearchFilter(e.NewTextValue);
                 }
             }
             catch (Exception ex)
@@ -841,8 +841,8 @@ namespace MelsaTix.ViewPages.Order_Pages
                 MoreOptionPopup.IsVisible = false;
 
                 OrderListview.IsRefreshing = true;
-                var orderList = await this.objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadOptimize);
-                this.objOpenOrderPageView.UpdateOrderList(orderList);
+                var orderList = await this.viewModel.GetManifest(ManifestDownLoadTask.DownloadOptimize);
+                this.viewModel.UpdateOrderList(orderList);
                 OrderListview.IsRefreshing = false;
             }
             catch (Exception ex)
@@ -859,17 +859,17 @@ namespace MelsaTix.ViewPages.Order_Pages
             {
                 UserDialogs.Instance.ShowLoading();
 
-                var lastRefreshed = objOpenOrderPageView.LastRefreshed;
+                var lastRefreshed = viewModel.LastRefreshed;
                 SetupPage();
-                objOpenOrderPageView.LastRefreshed = lastRefreshed;
+                viewModel.LastRefreshed = lastRefreshed;
 
                 // if last refreshed was empty (because db isn't populated)
                 // then we need to download the manifest now
-                var orderList = await this.objOpenOrderPageView.GetManifest(
+                var orderList = await this.viewModel.GetManifest(
                 ManifestDownLoadTask.DonwnloadNone
                 );
 
-                this.objOpenOrderPageView.UpdateOrderList(orderList);
+                this.viewModel.UpdateOrderList(orderList);
                 MoreOptionPopup.IsVisible = false;
                 UserDialogs.Instance.HideLoading();
             }
@@ -946,16 +946,16 @@ namespace MelsaTix.ViewPages.Order_Pages
             var result = await DisplayActionSheet("Filter Driver To Display: ", "Cancel", "", "Primary Only", "Secondary Only", "Both") ?? "Cancel";
             if (result.Equals("Primary Only"))
             {
-                await objOpenOrderPageView.DriverFilter(ViewDriver.Primary);
+                await viewModel.DriverFilter(ViewDriver.Primary);
             }
             else if (result.Equals("Secondary Only"))
             {
-                await objOpenOrderPageView.DriverFilter(ViewDriver.Secondary);
+                await viewModel.DriverFilter(ViewDriver.Secondary);
             }
 
             else if (result.Equals("Both"))
             {
-                await objOpenOrderPageView.DriverFilter(ViewDriver.Both);
+                await viewModel.DriverFilter(ViewDriver.Both);
             }
         }
 
@@ -968,21 +968,21 @@ namespace MelsaTix.ViewPages.Order_Pages
             var result = await DisplayActionSheet("View Only: ", "Cancel", "", "All Stops", "Unaccepted", "Picks", "Drops") ?? "Cancel";
             if (result.Equals("All Stops"))
             {
-                await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.All);
+                await viewModel.FilterManifestStopFilter(ManifestViewStop.All);
             }
             else if (result.Equals("Unaccepted"))
             {
-                await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
+                await viewModel.FilterManifestStopFilter(ManifestViewStop.Unaccepted);
             }
 
             else if (result.Equals("Picks"))
             {
-                await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Picks);
+                await viewModel.FilterManifestStopFilter(ManifestViewStop.Picks);
             }
 
             else if (result.Equals("Drops"))
             {
-                await objOpenOrderPageView.FilterManifestStopFilter(ManifestViewStop.Drops);
+                await viewModel.FilterManifestStopFilter(ManifestViewStop.Drops);
             }
         }
 
@@ -993,8 +993,8 @@ namespace MelsaTix.ViewPages.Order_Pages
                 if (OrderListview.IsVisible)
                 {
                     OrderListview.IsRefreshing = true;
-                    var orderList = await this.objOpenOrderPageView.GetManifest(ManifestDownLoadTask.DownloadRefresh);
-                    this.objOpenOrderPageView.UpdateOrderList(orderList);
+                    var orderList = await this.viewModel.GetManifest(ManifestDownLoadTask.DownloadRefresh);
+                    this.viewModel.UpdateOrderList(orderList);
                     OrderListview.IsRefreshing = false;
                 }
             }
