@@ -95,9 +95,7 @@ namespace MelsaTix.Tests
         {
             await StartAt<OrderAtDestinationPage>("300000001", "At Destination");
             Assert.Contains("BC1 0 of 1 Scanned Out", Driver.Screen);
-            Driver.Type("Hand Enter Barcode", "BC1");
-            Driver.Press("Enter");
-            await Wait.Until(() => Driver.Screen.Contains("BC1 1 of 1 Scanned Out"));
+            await HandScan("BC1");
             Driver.Press("Undo Last");
             Assert.Contains("BC1 0 of 1 Scanned Out", Driver.Screen);
             await Wait.Until(async () => (await Driver.Item("BC1")).QuantityScannedAtDrop == 0);
